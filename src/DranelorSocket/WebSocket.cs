@@ -1,0 +1,304 @@
+using pub;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Linq.Expressions;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Runtime.CompilerServices;
+using Microsoft.CSharp.RuntimeBinder;
+
+namespace pub.DranelorSocket
+{
+    public class WebSocket
+    {
+        private readonly object readObj = new object();
+        Encoding encode = Encoding.UTF8;
+        private List<Thread> threads = new List<Thread>();
+        Thread thread1 = null;
+        Thread listenThread = null;
+        readonly int intType = 2;
+        AutoResetEvent ato = new AutoResetEvent(false);
+        bool bListenRun = true;
+        TcpListener serverWelcomeSocket = null;
+        string ip_ = null;
+        int port_ = 0;
+        public WebSocket(string ip_, int port_)
+        {
+            this.ip_ = ip_;
+            this.port_ = port_;
+        }
+        /// <summary>
+        /// 服务启动监听
+        /// </summary>
+        public void ServiceStartListen()
+        {
+            if (string.IsNullOrEmpty(ip_))
+            {
+                throw new System.Exception("IP 未设置");
+            }
+            if (port_ == 0)
+            {
+                throw new System.Exception("port 未设置");
+            }
+            try
+            {
+                bListenRun = false;
+                SocketCommon.Instance.Stop(serverWelcomeSocket);
+                SocketCommon.Instance.StopThread(listenThread);
+                ato.WaitOne(1000);
+                serverWelcomeSocket = SocketCommon.Instance.CreateServiceSocket(ip_, port_, true);
+                bListenRun = true;
+                listenThread = null;
+                thread1 = new Thread(() =>
+                {
+                    Socket sSocket = null;
+                    try
+                    {
+                        Msg("开始监听");
+                        while ((sSocket = serverWelcomeSocket.AcceptSocket()) != null)
+                        {
+                            string strIP = sSocket.RemoteEndPoint.ToString() + intType;
+                            Msg(strIP + "挂起client...");
+                            sSocket.SendTimeout = 120 * 1000;
+                            sSocket.ReceiveTimeout = 120 * 1000;
+                            sSocket.SendBufferSize = 10 * 1024 * 1024;
+                            sSocket.ReceiveBufferSize = 10 * 1024 * 1024;
+                            InfoModel model = new InfoModel();
+                            model.sSocket = sSocket;
+                            model.intSocketType = intType;
+                            model.strIP = strIP;
+                            SocketCommon.Instance.PutModel(strIP, model); //保存client进hash
+
+                            ParameterizedThreadStart pts = new ParameterizedThreadStart(ExecListener);
+                            Thread myThread = new Thread(pts);
+                            myThread.IsBackground = true;
+                            myThread.Start(model);
+                        }
+                    }
+                    catch (Exception we)
+                    {
+                    }
+                    threads.Add(Thread.CurrentThread);
+                });
+                thread1.IsBackground = true;
+                thread1.Name = "MessageMain";
+                thread1.Start();
+                listenThread = new Thread(() =>
+                {
+                    while (bListenRun)
+                    {
+                        try
+                        {
+                            if (Monitor.TryEnter(readObj, 10 * 1000))
+                            {
+                                if (threads.Count == 0)
+                                {
+                                    Thread.Sleep(1000);
+                                    continue;
+                                }
+                                else
+                                {
+                                    bool signal = ato.WaitOne(1000);
+                                    for (int i = 0; i < threads.Count; i++)
+                                    {
+                                        Thread thread = threads[i];
+                                        threads.Remove(threads[i]);
+                                        SocketCommon.Instance.StopThread(thread);
+                                        thread = null;
+                                        i--;
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception e1)
+                        {
+                            setLog.Info("killThreadException", e1.ToString());
+                        }
+                        finally
+                        {
+                            Monitor.Exit(readObj);
+                            ato.Set();
+                        }
+                    }
+                    bListenRun = true;
+                    ato.Set();
+                });
+                listenThread.IsBackground = true;
+                listenThread.Start();
+            }
+            catch (Exception ew)
+            {
+                setLog.Info("WebSocket", ew.ToString());
+                GC.Collect();
+            }
+        }
+
+        private void ExecListener(dynamic model)
+        {
+            DateTime lastDt = DateTime.Now;
+            string result1 = "";
+            try
+            {
+                if (!Monitor.TryEnter(model, 180 * 1000))
+                {
+                    setLog.Info("DeathLock", "ExecListener");
+                }
+                else
+                {
+                    while (true)
+                    {
+                        Socket _sSocket = model.sSocket;
+                        if ((DateTime.Now - lastDt).TotalMinutes >= 10)
+                        {
+                            setLog.Info("Exception", "链接超时ExecListener");
+                            SocketCommon.Instance.RemoveModel(model.strIP);
+                            threads.Add(Thread.CurrentThread);
+                            return;
+                        }
+                        if (_sSocket.Available > 0)
+                        {
+                            byte[] buffs = new byte[_sSocket.Available];
+                            int sReadSize = _sSocket.Receive(buffs);
+                            List<byte> Listbuff = buffs.ToList();
+                            string strReceive = encode.GetString(Listbuff.ToArray());
+
+                            if (!strReceive.Contains("Sec-WebSocket-Key"))
+                            {
+                                SocketCommon.Instance.RemoveModel(model.strIP);
+                                threads.Add(Thread.CurrentThread);
+                                return;
+                            }
+                            _sSocket.Send(SocketCommon.Instance.PackHandShakeData(SocketCommon.Instance.GetSecKeyAccetp(strReceive)));
+
+                            string SocketAjaxRequest = strReceive.Split(new string[] { "GET /" }, StringSplitOptions.None)[1].Split(new string[] { " HTTP/1.1" }, StringSplitOptions.None)[0];
+                            if (string.IsNullOrEmpty(SocketAjaxRequest))
+                            {
+                                SocketCommon.Instance.RemoveModel(model.strIP);
+                                threads.Add(Thread.CurrentThread);
+                                return;
+                            }
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Msg("Connect Exception ip=" + model.strIP + " result1=" + result1 + " Exception" + e.Message);
+                SocketCommon.Instance.RemoveModel(model.strIP);
+                threads.Add(Thread.CurrentThread);
+                return;
+            }
+            finally
+            {
+                Monitor.Exit(model);
+            }
+            while (true)
+            {
+                try
+                {
+                    if (!Monitor.TryEnter(model, 180 * 1000))
+                    {
+                        setLog.Info("DeathLock", "ExecListener");
+                    }
+                    else
+                    {
+                        Thread.Sleep(1 * 1000);
+                        Socket _sSocket = model.sSocket;
+
+                        if (!_sSocket.Connected)
+                        {
+                            SocketCommon.Instance.RemoveModel(model.strIP);
+                            if (!threads.Contains(Thread.CurrentThread)) threads.Add(Thread.CurrentThread);
+                            break;
+                        }
+
+                        if (_sSocket.Connected)
+                        {
+                            int iCount = _sSocket.Available;
+                            if (iCount == 0)
+                            {
+                                if ((DateTime.Now - lastDt).TotalMinutes >= 10)
+                                {
+                                    lastDt = DateTime.Now;
+                                    SocketCommon.Instance.SendMessage(model, setLog.writeMapSuccess(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "离线状态" + model.strIP), 4);
+                                }
+                                continue;
+                            }
+                            else
+                            {
+                                lastDt = DateTime.Now;
+                                byte[] Receive_ReadBuffer = new byte[_sSocket.Available];
+                                int sReadSize = _sSocket.Receive(Receive_ReadBuffer);
+
+                                string strReceive = SocketCommon.Instance.AnalyticData(Receive_ReadBuffer, Receive_ReadBuffer.Length);
+
+                                Map map = valueControler.ObjectToMap(strReceive);
+                                if (map == null || map.Count == 0)
+                                {
+                                    SocketCommon.Instance.SendMessage(model, "{\"result\":\"err\",\"errMsg\":\"无效信息\",\"sysMsg\":\"无效信息\"}");
+                                    continue;
+                                }
+
+                                Map map1 = SocketCommon.Instance.SocketAjaxRequest(map);
+
+                                if (map.containKey("strMethod"))
+                                {
+                                    map1.put("strMethod", map.get("strMethod"));
+                                }
+                                else if (map1.containKey("param") && map1.get("param") != null)
+                                {
+                                    map1.put("strMethod", valueControler.ObjectToMap(map.get("param")).get("strMethod"));
+                                }
+                                map1.put("uid", map.get("uid"));
+
+                                Msg(valueControler.GetJsonString(map1));
+                                SocketCommon.Instance.SendMessage(model, map1);
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    Msg("ip=" + model.strIP + " result1=" + result1 + " Exception" + e.Message);
+                    try
+                    {
+                        switch (e.Message)
+                        {
+                            case "无法访问已释放的对象。\r\n对象名:“System.Net.Sockets.Socket”。":
+                            case "远程主机强迫关闭了一个现有的连接。":
+                            case "您的主机中的软件中止了一个已建立的连接。":
+                                SocketCommon.Instance.RemoveModel(model.strIP);
+                                threads.Add(Thread.CurrentThread);
+                                return;
+                            default:
+                                SocketCommon.Instance.SendMessage(model, setLog.writeMapError(e.Message));
+                                break;
+                        }
+                    }
+                    catch (Exception e1)
+                    {
+                        Msg("MsgExceptionListener=" + e1.ToString());
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(model);
+                }
+            }
+            SocketCommon.Instance.RemoveModel(model.strIP);
+        }
+
+        public void Stop()
+        {
+            SocketCommon.Instance.Stop(serverWelcomeSocket);
+        }
+        private void Msg(string result)
+        {
+            setLog.Info("WebMsg", result);
+        }
+    }
+}

@@ -1,0 +1,359 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Text;
+using System;
+using System.Linq;
+
+namespace pub.Dao
+{
+    public class MapDao
+    {
+        private Map connects = null;
+        public MapDao() {
+            connects = valueControler.getConnect();
+        }
+
+        public Map tbSave(Map map)
+        {
+            return tbSave(null, map);
+        }
+
+        public Map tbSave(string con, Map map)
+        {
+            return tbSave(con,map,null);
+        }
+
+        /// <summary>
+        /// 数据集保存
+        /// 简化接口
+        /// </summary>
+        /// <param name="con"></param>
+        /// <param name="map"></param>
+        /// <param name="condition"></param>
+        /// <returns></returns>
+        public Map tbSave(string con, Map condition, Map map)
+        {
+            Map param = null;
+            try
+            {
+                param = new Map();
+                Map pp = new Map();
+                pp.put("data", map);
+                pp.put("condition", condition);
+                if (con == null) con = "default";
+                param.put(con, pp);
+
+                dynamic oo = tbSaveDTC(param);
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+             return map;
+        }
+
+        internal Map getDataAndOper(string con,Map map,Map condition)
+        {
+            Dao dao = new Dao();
+            var ie = map.getKeys();
+            Map ppr = new Map();
+            while (ie.MoveNext())
+            {
+                string tbName = ie.Current;
+                List<Map> lm = new List<Map>();
+                dynamic dyData = map.get(tbName);
+                string dataType = dyData.GetType().Name;
+                if (dataType == "Map")
+                {
+                    lm.Add(valueControler.ObjectToMap(dyData));
+                }
+                else if (dataType == "List`1")
+                {
+                    lm = valueControler.objectToListMap(dyData);
+                }
+
+                DataTable dc = pubDao.getTableColumns(tbName);
+                dc.TableName = tbName;
+                var ie2 = dc.Rows.GetEnumerator();
+                DataRow[] drr = dc.Select("isPrimary=1");
+                if (drr.Length == 0) return setLog.writeMapError(string.Format("表{0} 不存在主键", tbName));
+                string primary = drr[0]["colName"].ToString();
+                Map tbValue=new Map();
+                if(condition!=null&&condition.containKey(tbName))
+                {
+                    Map conditionMap = new Map();
+                    Map nm =valueControler.ObjectToMap(condition.get(tbName));
+                    if(nm.Count!=0)
+                    {
+                        var ie3=nm.getKeys();
+                        while(ie3.MoveNext())
+                        {
+                            bool b1 = false;
+                            while (ie2.MoveNext())
+                            {
+                                string colName = ((DataRow)ie2.Current)["colName"].ToString();
+                                if (colName.ToLower() == ie3.Current.ToLower())
+                                {
+                                    b1 = true;
+                                    break;
+                                }
+                            }
+                            if (b1)
+                            {
+                                 conditionMap.put(ie3.Current, nm.get(ie3.Current));
+                            }
+                            ie2.Reset();
+                        }
+                        if (conditionMap.Count >= 0)
+                        {
+                            tbValue.put("condition", conditionMap);
+                            tbValue.put("mutil", true);
+                        }
+                    }
+                }
+
+                DataTable tbData =null;
+                if (dataType == "DataTable") tbData =(DataTable) dyData;
+                else tbData = valueControler.objectToDataTable(lm);
+                for (int i = 0; i < tbData.Columns.Count;i++ )
+                {
+                    //判断是否存在对应的列
+                    bool b1 = false;
+                    string colName = tbData.Columns[i].ToString();
+                    while (ie2.MoveNext())
+                    {
+                        string valColName = ((DataRow)ie2.Current)["colName"].ToString();
+                        if (valColName.ToLower() == colName.ToLower()) b1 = true;
+                    }
+                    ie2.Reset();
+                    if (!b1)
+                    {
+                        tbData.Columns.Remove(colName);
+                        i--;
+                    }
+                }
+                lm = valueControler.objectToListMap(tbData);
+                var ie1 = lm.GetEnumerator();
+                List<Map> upd = new List<Map>(), ins = new List<Map>();
+                while (ie1.MoveNext())
+                {
+                    Map val=ie1.Current;
+                    var ie4=val.getKeys();
+                    object mVal1=null;
+                    while(ie4.MoveNext())
+                    {
+                        string fieldName = ie4.Current;
+                        dynamic fvVal = val.get(fieldName);
+                        DataRow[] drs = dc.Select(string.Format(" colName='{0}'", fieldName));
+                        DataRow dr = drs[0];
+                        int isIdentity = Convert.ToInt32(dr["isIdentity"]);
+                        object PDefaultVal = dr["colDefaultValue"];
+                        bool isNull = Convert.ToInt32(dr["bIsNull"])==1?true:false;
+                        dynamic mVal = val.get(fieldName);
+                        if(isNull&&(mVal==null||mVal.ToString()==""))
+                        {
+                            return setLog.writeMapError(string.Format("表名:[{0}],字段名:{1}值不能为空", tbName, fieldName));
+                        }
+
+                        string dataTypeStr = dr["dataType"].ToString();
+                        if (dataTypeStr != "text")
+                        {
+                            int maxLength = 0;
+                            if (dataTypeStr == "uniqueidentifier") maxLength = 36;
+                            else
+                                maxLength = Convert.ToInt32(dr["maxLength"]);
+                            if (fvVal!=null&&fvVal.ToString().Length > maxLength) return setLog.writeMapError(string.Format("表名:[{0}],字段名:{1}字段最大长度为{2}", tbName, fieldName, maxLength));
+                        }
+
+                        if (primary == fieldName)
+                        {
+                            if (!(fvVal!=null && fvVal.ToString()!="") ||(fvVal!=null&&isIdentity!=0&&!tbValue.containKey("condition"))) return setLog.writeMapError(string.Format("{0}为自增长字段", primary));
+                            else
+                                mVal1=mVal;
+                        }
+                    }
+
+                    if(!tbData.Columns.Contains(primary)&&!tbValue.containKey("mutil"))
+                    {
+                        ins.Add(val);
+                        continue;
+                    }
+                    bool bIsExist = MapSqlHelper.bExistData(con,string.Format(" select top 1 1 from {0} where {1}=@{1}", tbName, primary), primary, mVal1);
+                    if (bIsExist)
+                    {
+                        val.put("@", new a<string, dynamic>(primary, mVal1));
+                        upd.Add(val);
+                    }
+                    else
+                    {
+                        ins.Add(val);
+                    }
+                }
+                tbValue.put("update", upd);
+                tbValue.put("insert", ins);
+                 ie2.Reset();
+                ppr.put(tbName, tbValue);
+            }
+
+            return ppr;
+        }
+
+        /// <summary>
+        /// 分布式事务保存数据
+        /// </summary>
+        /// <param name="param"></param>
+        /// <returns></returns>
+        public dynamic tbSaveDTC(Map param=null)
+        {
+            if(param==null) return  setLog.writeMapError("没有任何数据需要处理");
+            if (connects == null || connects.Count==0) return setLog.writeMapError("连接丢失");
+            var ie = param.getKeys();
+            Map tbsPara = new Map();
+            while (ie.MoveNext())
+            {
+                string tbs = ie.Current;
+
+                dynamic connectStr = connects.get(tbs);
+                if (Convert.ToString(connectStr) == "") connectStr = connects.get("default");
+
+                string connectConfig = Convert.ToString(valueControler.ObjectToMap(connectStr).get("con"));
+                Map ms = valueControler.ObjectToMap(connectStr);
+                string connect = "";
+
+                bool bisDecode = ms.containKey("decode") ? Convert.ToBoolean(ms.get("decode")) : false;
+                if (bisDecode)
+                {
+                    connect = Convert.ToString(SecurityEncrypt.Decrypt(ms.get("con").ToString()));
+                }
+                else
+                {
+                    connect = Convert.ToString(ms.get("con").ToString());
+                }
+
+                dynamic val = param.get(tbs);
+                if (val == null || val.GetType().Name != "Map")
+                {
+                    return setLog.writeMapError(string.Format("{0}数据集请用Map类型进行装载", tbs));
+                }
+                Map tb = valueControler.ObjectToMap(param.get(tbs));
+                if (!tb.containKey("data"))
+                {
+                    return setLog.writeMapError("关键字data丢失");
+                }
+
+                Map tbOper = this.getDataAndOper(connect, valueControler.ObjectToMap(tb.get("data")), tb.containKey("condition") ? (!(tb.get("condition") == null)?valueControler.ObjectToMap(tb.get("condition")):null ):null);
+                if (tbOper.containKey("errMsg")) return tbOper;
+
+                dynamic res = getSqlInfo(tbOper);
+
+                tbsPara.put(connect, res);
+            }
+
+           int res1= MapSqlHelper.tbSave(tbsPara);
+           return null;
+        }
+        /// <summary>
+        /// 获取组合的sql及参数
+        /// SqlParameter[] OP
+        /// </summary>
+        /// <param name="param"></param>
+        /// <returns></returns>
+        internal dynamic getSqlInfo(Map param)
+        {
+            var ie = param.getKeys();
+            Map tbs = new Map();
+            while (ie.MoveNext())
+            {
+                Map ppr = new Map();
+                string tbName = ie.Current;
+                Map infoM = valueControler.ObjectToMap(param.get(tbName));
+                List<Map> insLs = valueControler.objectToListMap(infoM.get("insert"));
+                List<Map> updLs = valueControler.objectToListMap(infoM.get("update"));
+                if (insLs.Count > 0)
+                {
+                    StringBuilder parasIns = new StringBuilder();
+                    IEnumerator<Map> insER = insLs.GetEnumerator();
+                    List<SqlParameter[]> pa = new List<SqlParameter[]>();
+                    while (insER.MoveNext())
+                    {
+                        Map tbValue = insER.Current;
+                        var ie1 = tbValue.getKeys();
+                        SqlParameter[] p1 = MapSqlHelper.getSqlParams(tbValue);
+                        if (parasIns.Length == 0)
+                        {
+                            while (ie1.MoveNext())
+                            {
+                                string tbField = ie1.Current;
+                                parasIns.AppendFormat("{0},", tbField);
+                            }
+                        }
+                        pa.Add(p1);
+                    }
+                    parasIns.Remove(parasIns.Length - 1, 1);
+                    string sql = string.Format(" insert into {0}({1}) values(@{2})", tbName, parasIns.ToString(), parasIns.ToString().Replace(",", ",@"));
+                    ppr.put(sql, pa);
+                }
+
+                if (updLs.Count > 0)
+                {
+                    Map whereMap=null;
+                    if (infoM.containKey("condition"))
+                    {
+                        whereMap = valueControler.ObjectToMap(infoM.get("condition"));
+                    }
+                    IEnumerator<Map> updER = updLs.GetEnumerator();
+                    List<SqlParameter[]> pi = new List<SqlParameter[]>();
+                    List<SqlParameter[]> pu = new List<SqlParameter[]>();
+                    string sql1 = null;
+                    string sqlWhere = null;
+                    string upSql = string.Format(" update {0} set ",tbName);
+                    while (updER.MoveNext())
+                    {
+                       Map tbValue = updER.Current;
+                        StringBuilder colValue = new StringBuilder();
+                        if (tbValue.containKey("@"))
+                        {
+                            SqlParameter[] ps = MapSqlHelper.getSqlParams(tbValue);
+                            pi.Add(ps);
+                            if (sql1 != null) continue;
+                            Map m=valueControler.ObjectToMap(tbValue.getWithClearKey("@"));
+                            var ie1 = tbValue.getKeys();
+                            string primary = Convert.ToString(m.get("primary"));
+                            dynamic pmVal = m.get("obj");
+                            while (ie1.MoveNext())
+                            {
+                                string tbField = ie1.Current;
+                                colValue.Append(tbField);
+                                colValue.AppendFormat("=@" + tbField + ",");
+                            }
+                            sql1 = string.Format(" {0} {1} where {2}=@{3} ", upSql, colValue.ToString().TrimEnd(new char[] { ',' }), primary, primary);
+                        }
+                        else
+                        {
+                            tbValue.putAll(whereMap);
+                           SqlParameter[] ps= MapSqlHelper.getSqlParams(tbValue);
+                            pu.Add(ps);
+                            if (sqlWhere != null) continue;
+                            var ie1 = tbValue.getKeys();
+                            while (ie1.MoveNext())
+                            {
+                                string tbField = ie1.Current;
+                                colValue.Append(tbField);
+                                colValue.AppendFormat("=@" + tbField + ",");
+                            }
+                            sqlWhere = string.Format(" {0} {1}  where {2} ", upSql, colValue.ToString().TrimEnd(new char[]{','}));
+                        }
+                        
+                    }
+                    if(sql1!=null) ppr.put(sql1, pi);
+                    if (sqlWhere != null) ppr.put(sqlWhere, pu);
+                }
+                tbs.put(tbName, ppr);
+
+            }
+
+            return tbs;
+        }
+    }
+}

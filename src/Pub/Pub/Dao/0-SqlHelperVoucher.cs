@@ -1,0 +1,444 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Data;
+using System.Data.SqlClient;
+using System.Transactions;
+
+
+namespace pub.Dao
+{
+    /// <summary>
+    /// SQLHelper 的摘要说明
+    /// 实现 ADO.NET 中的常见 数据处理方法，提高开发效率
+    /// </summary>
+    public class SqlHelperVoucher
+    {
+        /// <summary>
+        /// 连接字符串
+        /// </summary>
+        private static string _con = null;
+
+        /// <summary>
+        /// 系统数据连接方式2
+        /// </summary>
+        private static string syscon = null;
+
+        public SqlHelperVoucher()
+        {
+            _con = ((Map)valueControler.getConnect().get("default")).get("con").ToString();
+            syscon = _con;
+        }
+
+        /// <summary>
+        /// 连接字符窜
+        /// </summary>
+        public static string ConPoproty
+        {
+            get { return _con; }
+            set { _con = value; }
+        }
+
+        /// <summary>
+        /// 获取系统数据连接字符串 方式2
+        /// </summary>
+        public static string getSyscon
+        {
+            get { return syscon; }
+            set { syscon = value; }
+        }
+
+        private static Boolean _returnInsertID = false;
+
+        private static Map mapID = null;
+
+        public static Map getInsertMapID
+        {
+            get { return mapID; }
+            set { mapID = value; }
+        }
+
+        /// <summary>
+        ///  返回下插入的ID列名与ID值映射 
+        /// </summary>
+        public static Boolean returnInsertID
+        {
+            get { return _returnInsertID; }
+            set
+            {
+                if (value) mapID = new Map();
+                else mapID = null;
+                _returnInsertID = value;
+            }
+        }
+
+
+        #region 执行一条计算查询结果语句，返回查询结果（object）。
+
+        /// <summary>
+        /// 循环保存 
+        /// </summary>
+        /// <param name="msql"></param>
+        /// <returns></returns>
+        public static object tbSave(Map msql)
+        {
+            string idVouch = "";
+            if (msql.containKey("idVouch"))
+            {
+                idVouch = msql.getWithClearKey("idVouch").ToString();
+            }
+
+            string tblVouch = "";
+            if (msql.containKey("tblVouch"))
+            {
+                tblVouch = msql.getWithClearKey("tblVouch").ToString();
+            }
+
+            return tbSave(idVouch, tblVouch, msql);
+        }
+
+        /// <summary>
+        /// 循环保存 
+        /// </summary>
+        /// <param name="idVouch"></param>
+        /// <param name="tblVouch">数据表名 控制编号生成规则，如果导入数据表名与当前实体类不符合则不能用此参数</param>
+        /// <param name="msql"></param>
+        /// <returns></returns>
+        internal static object tbSave(string idVouch, string tblVouch, Map msql)
+        {
+
+            int ir = 0;
+            object obj = null;
+            CommittableTransaction trans = null;
+            try
+            {
+                trans = new CommittableTransaction();//创建事务实例
+                IEnumerator<string> ienums = msql.getKeys();
+                while (ienums.MoveNext())
+                {
+                    string consql = ienums.Current;
+                    if (string.IsNullOrEmpty(consql)) consql = ConPoproty;
+                    using (SqlConnection _con = new SqlConnection(consql))
+                    {
+                        _con.Open();
+                        _con.EnlistTransaction(trans);//将连接到事务上
+
+                        Map map = msql.get(consql) as Map;
+                        IEnumerator<string> ienu = map.getKeys();
+                        while (ienu.MoveNext())
+                        {
+                            string sql = ienu.Current;
+
+                            using (SqlCommand sqlComm = _con.CreateCommand())
+                            {
+                                sqlComm.CommandText = sql;
+                                DataTable dt = valueControler.objectToDataTable(map.get(sql));
+
+                                if (dt.Columns.Contains(idVouch))
+                                {
+                                    sqlComm.CommandText = string.Format("delete from {0} where {1}=@{1}", dt.TableName, idVouch);
+
+                                    sqlComm.Parameters.Clear();
+                                    sqlComm.Parameters.Add(new SqlParameter(string.Format("@{0}", idVouch), dt.Rows[0][idVouch]));
+
+                                    //触发器如校验数据修改时则会出错
+
+                                    sqlComm.ExecuteNonQuery();
+                                }
+
+
+
+                                sqlComm.Parameters.Clear();
+                                sqlComm.CommandText = sql;
+
+                                sqlComm.CommandTimeout = 3600000;
+
+                                if (dt.Columns.Contains(idVouch))
+                                {
+                                    Map prams = getSqlParams(dt, idVouch, tblVouch, mapID);
+                                    IEnumerator<string> inumer = prams.getKeys();
+                                    if (dt.Columns.Count > 1)
+                                    {
+                                        while (inumer.MoveNext())
+                                        {
+                                            SqlParameter[] aa = (SqlParameter[])prams.get(inumer.Current);
+                                            sqlComm.Parameters.AddRange(aa);
+                                            ir += sqlComm.ExecuteNonQuery();
+                                            sqlComm.Parameters.Clear();
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    //单据编号规则
+
+                                    DataTable dtCodeRule = null;
+
+                                    bool flag = false;
+
+                                    if (sql.StartsWith("insert into"))
+                                    {
+                                        string cacheKey = string.Format("SysVouchRuleTbl{0}", dt.TableName);
+                                        if (CacheInfo.getCache(cacheKey) != null)
+                                        {
+                                            flag = true;
+                                        }
+                                        else
+                                        {
+                                            // 查询表 SysVouchRule 是否设置了 单据编号规则 若没设置则不设置 
+                                            dtCodeRule = SqlHelper.getDataTable(consql, string.Format(" if not object_id('SysVouchRule') is null " +
+                                " select  strProject ,strRule ,intRuleLength ,strCodeName from SysVouchRule where strEntity='{0}' order by intOrderBy", dt.TableName.Replace("'", "''")), null);
+
+                                            if (dtCodeRule != null && dtCodeRule.Rows.Count == 0)
+                                            {
+                                                if (dtCodeRule.Rows.Count >= 1 && !dt.Columns.Contains(Convert.ToString(dtCodeRule.Rows[0]["strCodeName"])))
+                                                {
+                                                    // 没有单据编号规则,标记这个实体不设置自动单据编号
+                                                    flag = true;
+
+                                                    CacheInfo.setCache(cacheKey, true);
+                                                }
+                                            }
+                                        }
+                                    }
+
+
+
+                                    if (!flag)
+                                    {
+                                        Map prams = getSqlParams(dt, idVouch, tblVouch, mapID);
+                                        IEnumerator<string> inumer = prams.getKeys();
+
+                                        while (inumer.MoveNext())
+                                        {
+                                            SqlParameter[] aa = (SqlParameter[])prams.get(inumer.Current);
+                                            sqlComm.Parameters.AddRange(aa);
+                                            string tabName = dt.TableName;
+                                            if (sql.ToLower().Contains("insert") && tblVouch == tabName && dt.Rows.Count == 1)
+                                            {
+                                                var tname = tabName.Replace("..", "");
+                                                sqlComm.CommandText = string.Format("{0} \n SELECT  ISNULL(SCOPE_IDENTITY(),1)  {1}", sql, tname);
+                                                var da = new SqlDataAdapter(sqlComm);
+                                                DataTable abl = new DataTable();
+                                                da.Fill(abl);
+                                                obj = abl.Rows[0][tname];
+
+
+                                                ir++;
+                                            }
+                                            else
+                                            {
+
+                                                ir += sqlComm.ExecuteNonQuery();
+                                            }
+
+                                            sqlComm.Parameters.Clear();
+                                        }
+
+
+                                    }
+                                    else
+                                    {//////////////////////////////////////子表自动编号填充/////////////////////////////
+
+                                        var ienumRows = dt.Rows.GetEnumerator();
+                                        var ienumCols = dt.Columns.GetEnumerator();
+                                        StringBuilder columnValue = new StringBuilder();
+                                        StringBuilder strSQLMAX = new StringBuilder(" select isnull(max(intMaxId),0)+1 from SysVouchNumber ");
+                                        strSQLMAX.AppendFormat(" where strEntity='{0}' and strRule='", dt.TableName.Replace("'", "''"));
+
+                                        string CodeName = "strCode";
+                                        var Prow = dtCodeRule.Select(" isnull(strCodeName,'')<>'' ");//对单却编码行列的定义，根据定义得到编码列指出
+                                        if (Prow.Length >= 1)
+                                        {
+                                            CodeName = Prow[0]["strCodeName"].ToString();
+                                        }
+                                        for (int i = 0; i < dtCodeRule.Rows.Count; i++)
+                                        {
+                                            string veProject = Convert.ToString(dtCodeRule.Rows[i]["strProject"]);//项目种类
+                                            string veRule = Convert.ToString(dtCodeRule.Rows[i]["strRule"]).Replace("'", "");//前缀
+                                            string veLength = Convert.ToString(dtCodeRule.Rows[i]["intRuleLength"]);//长度
+
+                                            string vename = "";//临时变量
+                                            switch (veProject)
+                                            {
+                                                case "curDate":
+                                                    vename = DateTime.Now.ToString(veRule);
+                                                    break;
+                                                case "mySelf":
+                                                    vename = veRule;
+                                                    break;
+                                                case "identifier":
+                                                    vename = veRule;
+                                                    break;
+                                                default:
+                                                    break;
+                                            }
+
+
+
+                                            strSQLMAX.Append(vename);
+                                            columnValue.Append(vename);
+                                        }
+
+                                        strSQLMAX.Append("' ");
+                                        while (ienumRows.MoveNext())
+                                        {
+                                            DataRow drRow = (DataRow)ienumRows.Current;
+                                            {
+                                                ienumCols.Reset();
+                                                DataTable dtMAX = SqlHelper.getDataTable(consql, strSQLMAX.ToString(), null);
+
+                                                string intMaxId = dtMAX.Rows[0][0].ToString();
+                                                if (intMaxId == "1")
+                                                    sqlComm.CommandText = string.Format("insert into SysVouchNumber (intMaxId ,strEntity,strRule ) values({0},'{1}','{2}') ", intMaxId, dt.TableName.Replace("'", "''"), columnValue);
+                                                else
+                                                    sqlComm.CommandText = string.Format("update SysVouchNumber set intMaxId={0} where strEntity='{1}' and strRule='{2}' ", intMaxId, dt.TableName.Replace("'", "''"), columnValue);
+
+                                                columnValue.Append(intMaxId);
+
+                                                sqlComm.ExecuteNonQuery();
+                                                sqlComm.CommandText = sql;
+                                                drRow[CodeName] = columnValue.ToString().Trim();
+
+                                                int j = 0;
+                                                SqlParameter[] aa = new SqlParameter[dt.Columns.Count];
+                                                while (ienumCols.MoveNext())
+                                                {
+                                                    DataColumn dbc = (DataColumn)ienumCols.Current;
+
+                                                    if (dbc.ColumnName == idVouch && (drRow[dbc.ColumnName] == null || Convert.ToString(drRow[dbc.ColumnName]) == ""))
+                                                    {
+                                                        if (!string.IsNullOrEmpty(tblVouch) && mapID != null)
+                                                            drRow[dbc.ColumnName] = mapID.get(tblVouch);
+                                                    }
+                                                    aa[j] = new SqlParameter("@" + dbc.ColumnName, drRow[dbc.ColumnName]);
+
+                                                    j++;
+                                                }
+
+                                                sqlComm.Parameters.AddRange(aa);
+                                                string tabName = dt.TableName;
+                                                if (sql.ToLower().Contains("insert") && tblVouch == tabName)
+                                                {
+                                                    var tname = tabName.Replace("..", "");
+                                                    sqlComm.CommandText = string.Format("{0} \n SELECT  ISNULL(SCOPE_IDENTITY(),1)  {1}", sql, tname);
+                                                    var da = new SqlDataAdapter(sqlComm);
+                                                    DataTable abl = new DataTable();
+                                                    da.Fill(abl);
+                                                    obj = abl.Rows[0][tname];
+
+
+                                                    ir++;
+                                                }
+                                                else
+                                                {
+                                                    try
+                                                    {
+                                                        ir += sqlComm.ExecuteNonQuery();
+                                                    }
+                                                    catch (Exception ex)
+                                                    {
+                                                        throw ex;
+                                                    }
+                                                }
+
+                                                sqlComm.Parameters.Clear();
+
+
+
+                                            }
+                                        }
+                                    }
+                                }
+
+                            }
+
+
+                        }
+
+                    }
+                }
+
+                trans.Commit();
+            }
+            catch (Exception e)
+            {
+                if (trans != null) trans.Rollback();
+                System.GC.Collect();
+                throw e;
+            }
+
+            if (trans != null)
+            {
+                trans.Dispose();
+                trans = null;
+            }
+
+            return obj == null ? ir : obj;
+        }
+
+
+        /// <summary>
+        /// 获取参数
+        /// </summary>
+        /// <param name="dt"></param>
+        /// <returns></returns>
+        protected static Map getSqlParams(DataTable dt, string idVouch, string tblVouch, Map mapID)
+        {
+            Map mapreturn = new Map();
+            try
+            {
+                int i = 0;
+                var ienumRows = dt.Rows.GetEnumerator();
+                var ienumCols = dt.Columns.GetEnumerator();
+
+                while (ienumRows.MoveNext())
+                {
+                    DataRow drRow = (DataRow)ienumRows.Current;
+                    int j = 0;
+                    SqlParameter[] aa = new SqlParameter[dt.Columns.Count];
+                    while (ienumCols.MoveNext())
+                    {
+                        DataColumn dbc = (DataColumn)ienumCols.Current;
+
+                        if (dbc.ColumnName == idVouch && (drRow[dbc.ColumnName] == null || Convert.ToString(drRow[dbc.ColumnName]) == ""))
+                        {
+                            if (!string.IsNullOrEmpty(tblVouch) && mapID != null)
+                                drRow[dbc.ColumnName] = mapID.get(tblVouch);
+                        }
+                        aa[j] = new SqlParameter("@" + dbc.ColumnName, drRow[dbc.ColumnName]);
+
+                        j++;
+                    }
+                    ienumCols.Reset();
+                    mapreturn.put(i.ToString(), aa);
+                    i++;
+                }
+
+                return mapreturn;
+
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+
+        }
+
+        #endregion
+
+        public static object DTCTransaction(Map map)
+        {
+            return null;
+        }
+
+        public static object ThreadTransaction(string con, Map map)
+        {
+            return null;
+        }
+    }
+
+
+}

@@ -1,0 +1,4 @@
+namespace pub.NORVIVIASocket
+{
+    public delegate void AutoSocketCallBack(object d=null);
+}

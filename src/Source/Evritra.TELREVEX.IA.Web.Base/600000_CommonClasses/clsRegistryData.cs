@@ -1,0 +1,148 @@
+using System;
+using Microsoft.Win32;
+
+
+namespace Evritra.TELREVEX.IA.Pub
+{
+    public class RegistryData
+    {
+        public RegistryData() { }
+
+        public static string GetRegistryDataHKLM(string name, string dir)
+        {
+            try
+            {
+                RegistryKey rLocalMachine = Registry.LocalMachine;
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                string str = OpenKey.GetValue(name).ToString();
+                return str;
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        public static string GetRegistryDataHKCU(string name, string dir)
+        {
+            try
+            {
+                RegistryKey rLocalMachine = Registry.CurrentUser;
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                string str = OpenKey.GetValue(name).ToString();
+                return str;
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        public static void WriteRegistryHKLM(string name, string keyValue, string dir)
+        {
+            RegistryKey rLocalMachine = Registry.LocalMachine;
+            RegistryKey CreateKey = rLocalMachine.CreateSubKey(dir);
+            CreateKey.SetValue(name, keyValue);
+        }
+
+        public static void WriteRegistryHKCU(string name, string keyValue, string dir)
+        {
+            RegistryKey rLocalMachine = Registry.CurrentUser;
+            RegistryKey CreateKey = rLocalMachine.CreateSubKey(dir);
+            CreateKey.SetValue(name, keyValue);
+        }
+
+        public static void DeleteRegistryHKLM(string name, string dir)
+        {
+            try
+            {
+                RegistryKey rLocalMachine = Registry.LocalMachine;
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+
+                String[] names = OpenKey.GetValueNames();
+                // Loop through the array and delete the matching name.
+                foreach (string s in names)
+                {
+                    if (s == name)
+                    {
+                        OpenKey.DeleteValue(name);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                string exStr = ex.Message;
+            }
+        }
+
+        public static void DeleteRegistryHKCU(string name, string dir)
+        {
+            try
+            {
+                RegistryKey rLocalMachine = Registry.CurrentUser;
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+
+                String[] names = OpenKey.GetValueNames();
+                // Loop through the array and delete the matching name.
+                foreach (string s in names)
+                {
+                    if (s == name)
+                    {
+                        OpenKey.DeleteValue(name);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                string exStr = ex.Message;
+            }
+        }
+
+        public static void DeleteRegistryAllHKLM(string dir)
+        {
+            try
+            {
+                RegistryKey rLocalMachine = Registry.LocalMachine;
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+
+                String[] names = OpenKey.GetValueNames();
+                // Loop through the array and delete all names.
+                foreach (string s in names)
+                {
+                    OpenKey.DeleteValue(s);
+                }
+            }
+            catch (Exception ex)
+            {
+                string exStr = ex.Message;
+            }
+        }
+
+        public static bool FindRegistryKeyHKLM(string name, string dir)
+        {
+            try
+            {
+                bool findFlag = false;
+                RegistryKey rLocalMachine = Registry.LocalMachine;
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                String[] subkeyNames;
+                subkeyNames = OpenKey.GetSubKeyNames();
+                foreach (string subkeyName in subkeyNames)
+                {
+                    if (subkeyName == name)
+                    {
+                        findFlag = true;
+                        return findFlag;
+                    }
+                }
+                return findFlag;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+
+
+}

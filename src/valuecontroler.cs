@@ -42,7 +42,7 @@ namespace pub
         /// </summary>
         /// <param name="key"></param>
         /// <returns></returns>
-        public static object getCache(String key)
+        public static dynamic getCache(String key)
         {
             if (!cache.Contains(key))
             {

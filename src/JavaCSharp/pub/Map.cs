@@ -20,7 +20,7 @@ namespace pub
             else
                 base.Add(key, obj);
         }
-        public object get(string key)
+        public dynamic get(string key)
         {
 
             if (containKey(key))
@@ -34,7 +34,7 @@ namespace pub
         /// </summary>
         /// <param name="key"></param>
         /// <returns></returns>
-        public object getWithClearKey(string key)
+        public dynamic getWithClearKey(string key)
         {
             if (containKey(key))
             {

@@ -383,7 +383,7 @@ namespace pub.DranelorSocket
                 RemoveModel(ip);
             clients.Add(ip, info);
         }
-        public object GetModel(string ip)
+        public dynamic GetModel(string ip)
         {
             if (clients.ContainsKey(ip))
                 return clients[ip];

@@ -1,6 +1,6 @@
 namespace pub.NORVIVIASocket
 {
-    using pub.DranelorSocket;
+    using global::pub.DranelorSocket;
     using System;
     using System.Collections.Generic;
     using System.Linq;

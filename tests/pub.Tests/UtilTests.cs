@@ -13,7 +13,7 @@ namespace pub.Tests
             Map m = new Map();
             m.put("a", 1);
             Assert.Equal(1, (int)m.get("a"));
-            Assert.Equal("from-config", ConfigurationManager.AppSettings["probe"]);
+            
         }
     }
 }

@@ -21,7 +21,7 @@ namespace pub.Dao
 
         public Map tbSave(string con, Map map)
         {
-            return tbSave(con,map,null);
+            return tbSave(con,null,map);
         }
 
         /// <summary>
@@ -314,10 +314,10 @@ namespace pub.Dao
                         StringBuilder colValue = new StringBuilder();
                         if (tbValue.containKey("@"))
                         {
+                            Map m=valueControler.ObjectToMap(tbValue.getWithClearKey("@"));
                             SqlParameter[] ps = MapSqlHelper.getSqlParams(tbValue);
                             pi.Add(ps);
                             if (sql1 != null) continue;
-                            Map m=valueControler.ObjectToMap(tbValue.getWithClearKey("@"));
                             var ie1 = tbValue.getKeys();
                             string primary = Convert.ToString(m.get("primary"));
                             dynamic pmVal = m.get("obj");

@@ -133,12 +133,11 @@ namespace pub.Dao
                                     while (kk.MoveNext())
                                     {
                                         string k = kk.Current;
-                                        SqlParameter[] param_arr = valueControler.objectToObject(parms.get(k), typeof(SqlParameter[])) as SqlParameter[];
+                                        foreach (SqlParameter[] param_arr in (System.Collections.Generic.List<SqlParameter[]>)parms.get(k)) {
                                         cmd.Parameters.AddRange(param_arr);
                                         if (returnInsertID && k.ToLower().Contains("insert"))
                                         {
-                                            k = k + " \n SELECT  ISNULL(SCOPE_IDENTITY(),1)   " + tbSql;
-                                            cmd.CommandText = k;
+                                            cmd.CommandText = k + " \n SELECT  ISNULL(SCOPE_IDENTITY(),1)   " + tbSql;
                                             SqlDataAdapter da = new SqlDataAdapter(cmd);
                                             DataTable tb = new DataTable();
                                             da.Fill(tb);
@@ -152,6 +151,7 @@ namespace pub.Dao
                                             ret += cmd.ExecuteNonQuery();
                                         }
                                         cmd.Parameters.Clear();
+                                        }
                                     }
                                 }
                             }

@@ -127,7 +127,7 @@ namespace pub
                     {
                         return setLog.writeMapError("请求失败，请求地址非正确地址");
                     }
-                    strServerUrl = ((Map)map_key_outsider.getWithClearKey(strUrl)).get("con").ToString();
+                    strServerUrl = ((Map)map_key_outsider.get(strUrl)).get("con").ToString();
                 }
             }
             else
@@ -476,7 +476,7 @@ namespace pub
                 if (isUseCert)
                 {					
 
-                    string path = AppDomain.CurrentDomain.BaseDirectory + ConfigurationManager.AppSettings["sslcert_password"];
+                    string path = AppDomain.CurrentDomain.BaseDirectory + ConfigurationManager.AppSettings["sslcert_path"];
                     X509Certificate2 cert = new X509Certificate2(path, ConfigurationManager.AppSettings["sslcert_password"]);
                     request.ClientCertificates.Add(cert);
                    

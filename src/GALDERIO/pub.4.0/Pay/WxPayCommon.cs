@@ -11,12 +11,14 @@ namespace pub.Pay
         private string strKey_ = null;
         private Map config = null;
         private Map data = null;
+        private string strApiRoot_ = null; //API根地址，config的apiRoot，默认微信支付
 
         public WxPayCommon(Map config)
         {
             this.config = config;
             this.strKey_ = config.get("key");
-            this.data = config.getWithClearKey("data");
+            this.data = config.getWithClearKey("data") ?? new Map();
+            this.strApiRoot_ = config.get("apiRoot") ?? "https://api.mch.weixin.qq.com/";
 
         }
         public string ToXml()
@@ -137,7 +139,7 @@ namespace pub.Pay
         }
         public Map AddOrder(Map dt = null)
         {
-            string url = "https://api.mch.weixin.qq.com/pay/unifiedorder"; //微信统一下单API路径
+            string url = strApiRoot_ + "pay/unifiedorder"; //微信统一下单API路径
             if (data == null || data.Count == 0)
             {
                 data = new Map();
@@ -196,7 +198,7 @@ namespace pub.Pay
             if (out_trade_no == null && trade_no == null)
                 return setLog.writeMapError("参数不能同时为空");
 
-            string url = "https://api.mch.weixin.qq.com/pay/orderquery"; //微信统一查询API的路径
+            string url = strApiRoot_ + "pay/orderquery"; //微信统一查询API的路径
             data = new Map();
             data.put("appid", config.get("appid"));
             data.put("mch_id", config.get("mchid"));   //商户号    
@@ -238,7 +240,7 @@ namespace pub.Pay
                 }
                 else
                 {
-                    return setLog.writeMapSuccess("交易查询失败");
+                    return setLog.writeMapError("交易查询失败", valueControler.GetJsonString(data));
                 }
             }
 
@@ -258,7 +260,7 @@ namespace pub.Pay
                 return setLog.writeMapError(string.Format("{0}商户订单号不合法", out_trade_no));
 
 
-            string url = "https://api.mch.weixin.qq.com/pay/closeorder"; //微信关闭订单的API路径
+            string url = strApiRoot_ + "pay/closeorder"; //微信关闭订单的API路径
             data = new Map();
             data.put("appid", config.get("appid"));
             data.put("mch_id", config.get("mchid"));
@@ -292,7 +294,7 @@ namespace pub.Pay
         public Map DownloadBill(object bill_date, string bill_type = "ALL")
         {
 
-            string url = "https://api.mch.weixin.qq.com/pay/downloadbill";//微信下载对账单API路径
+            string url = strApiRoot_ + "pay/downloadbill";//微信下载对账单API路径
             string cur_bill_date = null;
             if (bill_date.GetType() == typeof(string))
             {

@@ -7,7 +7,7 @@ namespace pub
 {
     public class winControl
     {
-        private static Assembly assembly = Assembly.LoadFile(@"C:\Windows\Microsoft.net\Framework\v4.0.30319\System.Windows.Forms.dll");
+        private static Assembly assembly = Assembly.Load("System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
         private static Hashtable ctrl = new Hashtable();
 
         public static object getWinField(string strname,string strvalue)
@@ -152,7 +152,7 @@ namespace pub
             Map tag=(Map)pub.getAttribute(obj, "Tag");
             if (tag.containKey(strName))
             {
-                obj = tag.get(strName);
+                obj = findControl(strName, obj);
             }
             else
             {

@@ -51,12 +51,12 @@ create table SysVouchNumber (
     constraint PK_SysVouchNumber primary key (strEntity, strRule)
 )
 go
--- 表 (DaoUid): a table named by uid, method getTableByUid
+-- 表 (DaoUid): a table named by uid, method getTableByUid; strCon '' for the default connection
 if object_id('SysTables') is null
 create table SysTables (
     uid uniqueidentifier not null primary key,
     tblName nvarchar(100) not null,
-    strCon nvarchar(500) null
+    strCon nvarchar(500) not null default ''
 )
 go
 -- 表的列 (pubDao.getTableColumns with uidSysTables): uid = connection + table + column

@@ -106,33 +106,29 @@ create temp view syscomments as select m.name || '.' || p.name id, '(' || p.dflt
         {
             string verb = s[0].Low;
             if (verb == "create" && s.Count > 1 && s[1].Is("table")) s = CreateTable(s);
-            using (SqliteCommand cmd = Command(Rewrite(s), prms))
+            List<Tok> t = Rewrite(s);
+            using (SqliteCommand cmd = Command(t, prms))
+            using (SqliteDataReader r = cmd.ExecuteReader())
             {
-                if (verb == "select")
+                if (r.FieldCount > 0)
                 {
-                    var res = new TSqlResult { Rows = new List<object[]>() };
-                    using (SqliteDataReader r = cmd.ExecuteReader())
+                    var res = new TSqlResult { Rows = new List<object[]>(), Names = new string[r.FieldCount], Types = new string[r.FieldCount] };
+                    for (int i = 0; i < r.FieldCount; i++) { res.Names[i] = r.GetName(i); res.Types[i] = r.GetDataTypeName(i); }
+                    while (r.Read())
                     {
-                        res.Names = new string[r.FieldCount];
-                        res.Types = new string[r.FieldCount];
-                        for (int i = 0; i < r.FieldCount; i++) { res.Names[i] = r.GetName(i); res.Types[i] = r.GetDataTypeName(i); }
-                        while (r.Read())
-                        {
-                            var row = new object[r.FieldCount];
-                            r.GetValues(row);
-                            res.Rows.Add(row);
-                        }
+                        var row = new object[r.FieldCount];
+                        for (int i = 0; i < row.Length; i++) row[i] = Raw(r, i, res.Types[i]);
+                        res.Rows.Add(row);
                     }
                     results.Add(res);
                     return;
                 }
-                int n = cmd.ExecuteNonQuery();
                 ushort code = (ushort)(verb == "insert" ? 0xC3 : verb == "delete" ? 0xC4 : verb == "update" ? 0xC5 : 0);
-                results.Add(new TSqlResult { Cmd = code, Count = code == 0 ? 0 : n });
+                results.Add(new TSqlResult { Cmd = code, Count = code == 0 ? 0 : r.RecordsAffected });
             }
             if (verb == "insert")// SCOPE_IDENTITY(): the new row's number when the table has an identity (INTEGER PRIMARY KEY)
             {
-                Tok table = s[1].Is("into") ? s[2] : s[1];
+                Tok table = t[1].Is("into") ? t[2] : t[1];
                 using (var cmd = new SqliteCommand("select case when sum(pk > 0) = 1 and sum(pk = 1 and lower(type) = 'integer') = 1 "
                     + "then last_insert_rowid() end from pragma_table_info(@t)", db))
                 {
@@ -141,6 +137,22 @@ create temp view syscomments as select m.name || '.' || p.name id, '(' || p.dflt
                     scopeIdentity = id is DBNull ? null : id;
                 }
             }
+        }
+
+        /// <summary>A value as SQLite stores it (integer, real, text, blob): the result column's type is applied to it
+        /// as SQL Server would (TdsColumn), not by Mono.Data.Sqlite's reading of the declared type.</summary>
+        static object Raw(SqliteDataReader r, int i, string decl)
+        {
+            if (r.IsDBNull(i)) return DBNull.Value;
+            var text = new Func<int, object>[] { r.GetString, n => r.GetInt64(n), n => r.GetDouble(n) };
+            var number = new Func<int, object>[] { n => r.GetInt64(n), n => r.GetDouble(n), r.GetString };
+            bool isText = System.Text.RegularExpressions.Regex.IsMatch(decl ?? "", "char|text|date|time|unique|sysname", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            foreach (Func<int, object> get in isText ? text : number)
+            {
+                try { return get(i); }
+                catch (InvalidCastException) { }
+            }
+            return r.GetValue(i);// a blob
         }
 
         static string Unquote(string name) { return name.StartsWith("\"") ? name.Substring(1, name.Length - 2).Replace("\"\"", "\"") : name; }

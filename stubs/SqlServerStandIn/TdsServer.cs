@@ -2,6 +2,7 @@
 // System.Data.SqlClient uses, on 127.0.0.1 only, and runs every request against a SQLite file through TSqlSession.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,7 +15,7 @@ namespace SqlServerStandIn
 {
     public class TdsServer
     {
-        static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        internal static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         readonly int port;
         readonly string dbFile;
         readonly List<TcpClient> clients = new List<TcpClient>();
@@ -311,18 +312,18 @@ namespace SqlServerStandIn
                 case "": break;
                 default: kind = 's'; break;
             }
-            if (kind == 0)// no declared type (an expression): from the values
+            if (kind == 0)// no declared type (an expression): from the values SQLite gives, integer, real, text or blob
             {
-                kind = 's';
                 foreach (object[] row in rows)
                 {
                     object v = row[index];
-                    if (v == null || v is DBNull) continue;
-                    char k = v is long || v is int ? 'i' : v is double ? 'f' : v is byte[] ? 'x' : v is bool ? 'b' : v is DateTime ? 't' : 's';
-                    if (kind != 's' && kind != k) { kind = 's'; break; }
-                    kind = k;
-                    if (k == 'i') size = Math.Max(size, Convert.ToInt64(v) >= int.MinValue && Convert.ToInt64(v) <= int.MaxValue ? 4 : 8);
+                    if (v is DBNull) continue;
+                    char k = v is long ? 'i' : v is double ? 'f' : v is byte[] ? 'x' : 's';
+                    if (k == 'i') size = Math.Max(size, (long)v >= int.MinValue && (long)v <= int.MaxValue ? 4 : 8);
+                    if (kind == 0 || kind == k || (kind == 'i' && k == 'f')) kind = k;
+                    else if (!(kind == 'f' && k == 'i')) { kind = 's'; break; }
                 }
+                if (kind == 0) kind = 's';
             }
             if (kind == 's' || kind == 'x')
                 foreach (object[] row in rows)
@@ -339,8 +340,8 @@ namespace SqlServerStandIn
         static string Text(object v)
         {
             if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss.fff");
-            if (v is double) return ((double)v).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
-            return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+            if (v is double) return ((double)v).ToString("R", CultureInfo.InvariantCulture);
+            return Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
         public void WriteInfo(TdsWriter w)
@@ -354,7 +355,7 @@ namespace SqlServerStandIn
                 case 'd': w.B(0x6A); w.B(17); w.B(38); w.B((byte)size); break;
                 case 't': w.B(0x6F); w.B(8); break;
                 case 'g': w.B(0x24); w.B(16); break;
-                case 's': w.B(0xE7); w.U16(max ? 0xFFFF : 8000); w.Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
+                case 's': w.B(0xE7); w.U16(max ? 0xFFFF : 8000); w.Bytes(TdsServer.collation); break;
                 default: w.B(0xA5); w.U16(max ? 0xFFFF : 8000); break;
             }
             w.BVarchar(name);
@@ -367,7 +368,7 @@ namespace SqlServerStandIn
             {
                 case 'b':
                     if (isNull) w.B(0);
-                    else { w.B(1); w.B((byte)(v is string ? (((string)v).ToLower() == "true" || (string)v == "1" ? 1 : 0) : Convert.ToInt64(v is bool ? ((bool)v ? 1 : 0) : v) != 0 ? 1 : 0)); }
+                    else { w.B(1); w.B((byte)(v is string ? (((string)v).Trim().ToLower() is "true" or "1" ? 1 : 0) : Convert.ToDouble(v) != 0 ? 1 : 0)); }
                     break;
                 case 'i':
                     if (isNull) { w.B(0); break; }
@@ -380,13 +381,13 @@ namespace SqlServerStandIn
                     break;
                 case 'd':
                     if (isNull) { w.B(0); break; }
-                    decimal d = decimal.Truncate(Math.Round(Convert.ToDecimal(v), size) * (decimal)Math.Pow(10, size));
+                    decimal d = decimal.Truncate(Math.Round(Convert.ToDecimal(v, CultureInfo.InvariantCulture), size, MidpointRounding.AwayFromZero) * (decimal)Math.Pow(10, size));
                     int[] bits = decimal.GetBits(d);
                     w.B(13); w.B((byte)(d < 0 ? 0 : 1)); w.I32(bits[0]); w.I32(bits[1]); w.I32(bits[2]);
                     break;
                 case 't':
                     if (isNull) { w.B(0); break; }
-                    DateTime t = v is DateTime ? (DateTime)v : DateTime.Parse(Convert.ToString(v), System.Globalization.CultureInfo.InvariantCulture);
+                    DateTime t = v is DateTime ? (DateTime)v : DateTime.Parse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                     long ticks = (long)Math.Round(t.TimeOfDay.TotalMilliseconds * 0.3);
                     w.B(8); w.I32((t.Date - new DateTime(1900, 1, 1)).Days); w.I32((int)ticks);
                     break;

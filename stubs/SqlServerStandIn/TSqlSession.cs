@@ -51,12 +51,10 @@ create temp view syscomments as select m.name || '.' || p.name id, '(' || p.dflt
         bool inTransaction;
         object scopeIdentity;
 
-        /// <summary>wal: put the file in WAL mode (kept in the file; done once, before clients connect).</summary>
-        public TSqlSession(string file, bool wal = false)
+        public TSqlSession(string file)
         {
-            db = new SqliteConnection("Data Source=" + file + ";Version=3");
+            db = new SqliteConnection("Data Source=" + file + ";Version=3;Journal Mode=WAL");// else Mono.Data.Sqlite sets DELETE
             db.Open();
-            if (wal) Exec("pragma journal_mode=wal");
             using (var cmd = new SqliteCommand(catalog, db)) cmd.ExecuteNonQuery();
         }
 

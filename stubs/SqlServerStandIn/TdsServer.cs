@@ -26,7 +26,6 @@ namespace SqlServerStandIn
         {
             this.port = port;
             this.dbFile = Path.GetFullPath(dbFile);
-            new TSqlSession(this.dbFile, true).Dispose();
         }
 
         /// <summary>mono SqlServerStandIn.exe [port=1433] [database file=pub.db] [script.sql ...]</summary>

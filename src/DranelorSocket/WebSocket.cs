@@ -243,7 +243,7 @@ namespace pub.DranelorSocket
                                     continue;
                                 }
 
-                                Map map1 = SocketCommon.Instance.SocketAjaxRequest(map);
+                                Map map1 = SocketCommon.Instance.SocketAjaxRequest(valueControler.ObjectToMap(strReceive));
 
                                 if (map.containKey("strMethod"))
                                 {

@@ -208,10 +208,10 @@ namespace pub.DranelorSocket
         internal byte[] PackHandShakeData(string secKeyAccept)
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("HTTP/1.1 101 Switching Protocols{0}", Environment.NewLine);
-            sb.AppendFormat("Upgrade: websocket{0}", Environment.NewLine);
-            sb.AppendFormat("Connection: Upgrade{0}", Environment.NewLine);
-            sb.AppendFormat("Sec-WebSocket-Accept: {0}{1}{2}", secKeyAccept, Environment.NewLine, Environment.NewLine);
+            sb.AppendFormat("HTTP/1.1 101 Switching Protocols{0}", "\r\n");
+            sb.AppendFormat("Upgrade: websocket{0}", "\r\n");
+            sb.AppendFormat("Connection: Upgrade{0}", "\r\n");
+            sb.AppendFormat("Sec-WebSocket-Accept: {0}{1}{2}", secKeyAccept, "\r\n", "\r\n");
             return encode.GetBytes(sb.ToString());
         }
         //分析websocket数据包

@@ -347,6 +347,7 @@ namespace pub.DranelorSocket
                 else
                     //连续事务情况下需要清除上一步事务全部内容
                 {
+                    (model as InfoModel).GCCollection();
                     (model as InfoModel).ArrayRecieveData.Clear();
                     (model as InfoModel).intSumDataLen = 0;
                     (model as InfoModel).intReadStatus = Convert.ToInt32(map.get("setSKStatus"));

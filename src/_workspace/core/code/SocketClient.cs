@@ -515,6 +515,7 @@ namespace pub.DranelorSocket
 
         public void SendFile(string strFileFullPath, Object param, Func<Object, Object> tbProcessCallBack)
         {
+            SendFile(strFileFullPath, null, null, param, tbProcessCallBack, null);
         }
 
         /// <summary>

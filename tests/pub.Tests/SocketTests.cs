@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using pub;
+using pub.DranelorSocket;
+using pub.NORVIVIASocket;
+using Xunit;
+
+namespace pub.Tests
+{
+    public class SocketTests
+    {
+        static readonly string strIP = ConfigurationManager.AppSettings["strSocketIP"];
+        static readonly int intPort = Convert.ToInt32(ConfigurationManager.AppSettings["intSocketPort"]);
+        static WMessageSocket server;
+        static readonly object lockStart = new object();
+
+        // WMessageSocket 与 WebSocket(端口+2) 每进程只启动一次；端口被别的进程占用时等它释放
+        static void Start()
+        {
+            lock (lockStart)
+            {
+                if (server != null) return;
+                for (int i = 0; i < 120 && (bBusy(intPort) || bBusy(intPort + 2)); i++) Thread.Sleep(1000);
+                server = new WMessageSocket(strIP, intPort);
+                server.ServiceStartListen();
+                new global::pub.DranelorSocket.WebSocket(strIP, intPort + 2).ServiceStartListen();
+            }
+        }
+
+        static bool bBusy(int port)
+        {
+            try { var l = new TcpListener(IPAddress.Parse(strIP), port); l.Start(); l.Stop(); return false; }
+            catch (SocketException) { return true; }
+        }
+
+        static SocketClient newClient(int port)
+        {
+            var c = new SocketClient(strIP, port);
+            c.CreateConnect();
+            return c;
+        }
+
+        static List<Map> listData(Map m)
+        {
+            return valueControler.objectToListMap(m.get("data"));
+        }
+
+        [Fact]
+        public void SocketClient_echo_ipList_bind_userList()
+        {
+            Start();
+            var c = newClient(intPort);
+            var r = c.SendMessage(new Map { { "strMsg", "你好" } }, null);
+            Assert.Equal("你好", valueControler.ObjectToMap(r.get("data")).get("strMsg"));
+            var ips = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>((string)c.SendMessage(new Map(), 1, null).get("data"));
+            Assert.NotEmpty(ips);
+            Assert.All(ips, ip => Assert.StartsWith(strIP + ":", ip));
+            r = c.BindUserInfo(new Map { { "strUser", "sockUser1" } });
+            Assert.Equal("绑定成功", r.get("msg"));
+            Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser1");
+            Assert.Contains((string)user.get("strIP"), ips);
+            Assert.False(string.IsNullOrEmpty((string)user.get("strToken")));
+            // 绑定之后普通消息照常回显
+            Assert.Equal("b", valueControler.ObjectToMap(c.SendMessage(new Map { { "a", "b" } }, null).get("data")).get("a"));
+        }
+
+        [Fact]
+        public void MSocketClient_heartbeat_bind_forward_AutoListen()
+        {
+            Start();
+            var b = new MSocketClient(strIP, intPort, true, 4000, 3000);
+            Map got = null;
+            var ev = new ManualResetEvent(false);
+            b.AutoSocketCallBackEvent += d => { got = (Map)d; ev.Set(); };
+            // 心跳(4)服务端不回应，连接照常可用
+            Map r = (Map)b.SendMessage<Map>(new Map { { "strMsg", "heart" } }, 4, 1000);
+            Assert.Equal("访问超时.207", r.get("errMsg"));
+            r = (Map)b.SendMessage<Map>(new Map { { "strUser", "sockUser2" } }, 2);
+            Assert.Equal("绑定成功", r.get("msg"));
+            // 其他客户端按用户列表里的 strIP 转发，MSocketClient 由 AutoListen 收到
+            var c = newClient(intPort);
+            Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser2");
+            c.SendMessage(new Map { { "strOtherClientIP", user.get("strIP") }, { "strMsg", "转发" } }, null);
+            Assert.True(ev.WaitOne(10000));
+            Assert.Equal("转发", valueControler.ObjectToMap(got.get("data")).get("strMsg"));
+        }
+
+        [Fact]
+        public void SocketClient_SendFile()
+        {
+            Start();
+            var c = newClient(intPort);
+            string strFile = Path.Combine(Path.GetTempPath(), "sockSendFile.txt");
+            File.WriteAllText(strFile, "file content");
+            // 文件信息先发，服务端应答后再发文件内容，返回服务端的应答
+            Map r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 12L }, { "setSKStatus", 1 } }, new Map(), null, null);
+            Assert.True(r.containKey("data") && !r.containKey("errMsg"));
+            r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 1L << 40 } }, new Map(), null, null);
+            Assert.StartsWith("文件不能超过", (string)r.get("errMsg"));
+            // 三参数重载与两参数重载一样转给六参数 SendFile
+            c.SendFile(strFile, new Map(), d => d);
+            Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map(), d => d)).Message);
+            Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map())).Message);
+            Assert.Equal("b", valueControler.ObjectToMap(c.SendMessage(new Map { { "a", "b" } }, null).get("data")).get("a"));
+        }
+
+        [Fact]
+        public void Stop_closes_clients()
+        {
+            // 独立端口(intSocketPort+1)上的服务，停掉不影响其它用例的服务端
+            var s = new WMessageSocket(strIP, intPort + 1);
+            s.ServiceStartListen();
+            var c = newClient(intPort + 1);
+            Assert.True(c.SendMessage(new Map { { "a", "b" } }, null).containKey("data"));
+            s.Stop();
+            Thread.Sleep(1000);
+            Assert.Equal("服务端已掉线", c.SendMessage(new Map { { "a", "b" } }, null).get("errMsg"));
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(strIP, intPort + 1));
+        }
+
+        static string wsSend(ClientWebSocket ws, string str)
+        {
+            ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(str)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+            var buf = new byte[65536];
+            var t = ws.ReceiveAsync(new ArraySegment<byte>(buf), new CancellationTokenSource(10000).Token);
+            t.Wait();
+            return Encoding.UTF8.GetString(buf, 0, t.Result.Count);
+        }
+
+        static ClientWebSocket wsConnect(string strPath)
+        {
+            Start();
+            var ws = new ClientWebSocket();
+            ws.ConnectAsync(new Uri("ws://" + strIP + ":" + (intPort + 2) + strPath), CancellationToken.None).Wait(10000);
+            return ws;
+        }
+
+        [Fact]
+        public void WebSocket_handshake_frames()
+        {
+            Assert.Equal("s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", SocketCommon.Instance.GetSecKeyAccetp("GET /ws HTTP/1.1\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n"));
+            using (var ws = wsConnect("/ws"))
+            {
+                Assert.Equal(WebSocketState.Open, ws.State);
+                Assert.Equal("无效信息", valueControler.ObjectToMap(wsSend(ws, "{}")).get("errMsg"));
+                // 超过125字节的帧(16位长度)
+                Assert.Equal("err", valueControler.ObjectToMap(wsSend(ws, new string('x', 300))).get("result"));
+            }
+            // 请求路径为空的连接被丢弃
+            using (var ws = wsConnect("/"))
+            {
+                var t = ws.ReceiveAsync(new ArraySegment<byte>(new byte[100]), new CancellationTokenSource(10000).Token);
+                Assert.True(Assert.ThrowsAny<Exception>(() => t.Wait()) != null);
+            }
+        }
+    }
+}

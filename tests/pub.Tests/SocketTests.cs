@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,6 +16,12 @@ using Xunit;
 
 namespace pub.Tests
 {
+    // SysInvokeMethod 行按 uid 指向的类方法
+    public class SocketInvokeTarget
+    {
+        public string getName(Map map) { return "name:" + map.get("strName"); }
+    }
+
     public class SocketTests
     {
         static readonly string strIP = ConfigurationManager.AppSettings["strSocketIP"];
@@ -51,6 +58,43 @@ namespace pub.Tests
         static List<Map> listData(Map m)
         {
             return valueControler.objectToListMap(m.get("data"));
+        }
+
+        // SysInvokeMethod 中的一行：bFromFile 时从 strApplicationCollection(为空时 strDLLPath + 命名空间.dll)加载
+        static string invokeRow(int bFromFile, string strFile)
+        {
+            string uid = Guid.NewGuid().ToString();
+            SqlServer.Exec(string.Format("insert into SysInvokeMethod (uid, bFromFile, strApplicationCollection, strNameSpace, strClassName, strMethod) "
+                + "values ('{0}', {1}, {2}, 'pub.Tests', 'SocketInvokeTarget', 'getName')", uid, bFromFile, strFile == null ? "null" : "'" + strFile + "'"));
+            return uid;
+        }
+
+        [Fact]
+        public void Requests_by_strMethod_and_uid()
+        {
+            string uid = invokeRow(0, null);
+            string uidFile = invokeRow(1, typeof(SocketInvokeTarget).Assembly.Location);
+            string uidDllPath = invokeRow(1, null);
+            Start();
+            var c = newClient(intPort);
+            Map r = c.SendMessage(new Map { { "strMethod", "getSysInvokeMethod" }, { "param", new Map { { "@uid", uid } } } }, null);
+            Assert.Equal("ok", r.get("result"));
+            Assert.Equal("SocketInvokeTarget", listData(r).Single().get("strClassName"));
+            Assert.Equal("找不到对应方法", c.SendMessage(new Map { { "strMethod", "noSuchSockMethod" } }, null).get("errMsg"));
+            Assert.Equal("name:甲", c.SendMessage(new Map { { "uid", uid }, { "strName", "甲" } }, null).get("data"));
+            Assert.Equal("name:乙", c.SendMessage(new Map { { "uid", uidFile }, { "strName", "乙" } }, null).get("data"));
+            Assert.Equal("name:丙", c.SendMessage(new Map { { "uid", uidDllPath }, { "strName", "丙" } }, null).get("data"));
+            Assert.Equal("主键不存在", c.SendMessage(new Map { { "uid", Guid.NewGuid().ToString() } }, null).get("errMsg"));
+        }
+
+        [Fact]
+        public void SingletonSocket_strSysCode_through_BizConfig()
+        {
+            string uid = invokeRow(0, null);
+            Start();
+            var dt = (DataTable)SingletonSocket.Singleton.Instance.SendMessage<DataTable>("getSysInvokeMethod", new Map { { "@uid", uid } });
+            Assert.Equal("getName", dt.Rows.Cast<DataRow>().Single()["strMethod"]);
+            Assert.Equal("请求异常", ((Map)SingletonSocket.Singleton.Instance.SendMessage<Map>("noSuchSysCode", null)).get("errMsg"));
         }
 
         [Fact]
@@ -153,6 +197,11 @@ namespace pub.Tests
                 Assert.Equal("无效信息", valueControler.ObjectToMap(wsSend(ws, "{}")).get("errMsg"));
                 // 超过125字节的帧(16位长度)
                 Assert.Equal("err", valueControler.ObjectToMap(wsSend(ws, new string('x', 300))).get("result"));
+                // JSON 请求经 SocketAjaxRequest 应答，带回 strMethod
+                string uid = invokeRow(0, null);
+                Map r = valueControler.ObjectToMap(wsSend(ws, "{\"strMethod\":\"getSysInvokeMethod\",\"param\":{\"@uid\":\"" + uid + "\"}}"));
+                Assert.Equal("getSysInvokeMethod", r.get("strMethod"));
+                Assert.Equal("getName", listData(r).Single().get("strMethod"));
             }
             // 请求路径为空的连接被丢弃
             using (var ws = wsConnect("/"))

@@ -299,6 +299,7 @@ namespace pub.Dao
 
             int iTemp = 0;
             string strID = null;
+            if (!_returnInsertID) mapID = null;//未要求累计ID时只返回本次保存的ID或影响行数
              if(string.IsNullOrEmpty(con))
                 con = _con;
             using (SqlConnection sqlCon = new SqlConnection(con))
@@ -553,6 +554,7 @@ namespace pub.Dao
         {
             CommittableTransaction tx = null;
             int result = 0;
+            List<SqlConnection> cons = new List<SqlConnection>();//连接在事务提交或回滚后才关闭(Mono)
             try
             {
                 tx = new CommittableTransaction();
@@ -560,7 +562,7 @@ namespace pub.Dao
                 while (enuConn.MoveNext())
                 {
                     string con = enuConn.Current;
-                    using (SqlConnection sqlCon = new SqlConnection(con))
+                    SqlConnection sqlCon = new SqlConnection(con); cons.Add(sqlCon);
                     {
                         sqlCon.Open();
                         sqlCon.EnlistTransaction(tx);
@@ -607,6 +609,7 @@ namespace pub.Dao
                     tx.Dispose();
                     tx = null;
                 }
+                foreach (SqlConnection c in cons) c.Dispose();
             }
             return result;
         }

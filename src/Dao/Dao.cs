@@ -409,6 +409,7 @@ namespace pub.Dao
                 }
                 if (Convert.ToBoolean(row["bPage"]))
                 {
+                    if (param == null) param = new Map();//未传参数时按默认行索引、页记录数分页
                     if (param.containKey("$rowIndex") && param.containKey("@rowIndex")) param.reMoveKey("$rowIndex");//如果存在对应的参数名
                     if (param.containKey("$pageRecord") && param.containKey("@pageRecord")) param.reMoveKey("$pageRecord");
                     if (param.containKey("$rowIndex") && Convert.ToString(param.@get("$rowIndex")) == "undefined") param.reMoveKey("$rowIndex");

@@ -83,8 +83,10 @@ namespace pub.Tests
         {
             var dao = New("create table d1_page (id int identity(1,1) primary key, strName nvarchar(10) not null, strKind nvarchar(5) null)"
                 + string.Concat(new[] { "'a','x'", "'b','y'", "'c','x'", "'d','x'", "'e','x'" }.Select(v => $" insert into d1_page (strName, strKind) values ({v})")));
-            Method("d1_page", "select row_number() over(order by id) rowNum, strName", "from d1_page", "bPage = 1", "strKind|=|@kind|0|");
-            var ds = (DataSet)dao.getDataSetByMethod(M("$kind", "x", "$rowIndex", 2, "$pageRecord", 2), "d1_page");
+            Method("d1_page", "select row_number() over(order by id) rowNum, strName", "from d1_page", "bPage = 1", "strKind|=|fix|0|'x'");
+            var ds = (DataSet)dao.getDataSetByMethod("d1_page");// first page of 15
+            Assert.Equal(new[] { "a", "c", "d", "e" }, Col(ds.Tables[0]));
+            ds = (DataSet)dao.getDataSetByMethod(M("$rowIndex", 2, "$pageRecord", 2), "d1_page");
             Assert.Equal(new[] { "d", "e" }, Col(ds.Tables[0]));
             Assert.Equal(4, Convert.ToInt32(ds.Tables[1].Rows[0][0]));
             Method("d1_info", "select 1", null, "bGetInfo = 1");
@@ -114,7 +116,7 @@ namespace pub.Tests
             Map r = dao.tbSave(T("d1_save", "strName,strKind", R("a", "x"), R("b", "x")));
             Assert.Equal("ok", r.get("result"));
             Assert.Equal("2", r.get("data"));// the new identity
-            r = dao.tbSave(T("d1_save", "id,strName", R("1", "c")));
+            r = dao.tbSave(T("x", "id,strName", R("1", "c")), "pub..d1_save");// DBConfig id .. table
             Assert.Equal("1", r.get("data"));// rows affected
             Assert.Equal(new[] { "b", "c" }, Col(dao.getDataTable("d1_save").get("msg")));
             // a uidVouch table: the voucher's rows are replaced

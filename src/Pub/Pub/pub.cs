@@ -31,6 +31,7 @@ namespace pub
 
         public static object tbSaveGridVouch(string tblName, DataTable dt)
         {
+            dt.TableName = tblName;
             return new global::pub.Dao.DaoGridVocher().tbSave(dt, tblName);
         }
 

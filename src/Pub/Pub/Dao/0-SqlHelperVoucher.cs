@@ -37,7 +37,7 @@ namespace pub.Dao
         /// </summary>
         public static string ConPoproty
         {
-            get { return _con; }
+            get { return string.IsNullOrEmpty(_con) ? SqlHelper.ConPoproty : _con; }
             set { _con = value; }
         }
 
@@ -109,7 +109,7 @@ namespace pub.Dao
         internal static object tbSave(string idVouch, string tblVouch, Map msql)
         {
 
-            int ir = 0;
+            int ir = 0, intCons = msql.Count;
             object obj = null;
             CommittableTransaction trans = null;
             try
@@ -119,13 +119,13 @@ namespace pub.Dao
                 while (ienums.MoveNext())
                 {
                     string consql = ienums.Current;
+                    Map map = msql.get(consql) as Map;
                     if (string.IsNullOrEmpty(consql)) consql = ConPoproty;
                     using (SqlConnection _con = new SqlConnection(consql))
                     {
                         _con.Open();
                         _con.EnlistTransaction(trans);//将连接到事务上
 
-                        Map map = msql.get(consql) as Map;
                         IEnumerator<string> ienu = map.getKeys();
                         while (ienu.MoveNext())
                         {
@@ -357,11 +357,10 @@ namespace pub.Dao
 
 
                         }
-
+                        if (--intCons == 0) trans.Commit();//连接关闭前提交 (Mono)
                     }
                 }
 
-                trans.Commit();
             }
             catch (Exception e)
             {

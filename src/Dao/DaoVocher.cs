@@ -108,7 +108,7 @@ namespace pub.Dao
                     break;
                 default:
                     {  
-                        result = this.tbSave(null, idVouch, tblVouch, data as IDictionary<string, DataTable>);
+                        result = this.tbSave(null, idVouch, tblVouch, data is DataSet ? ((DataSet)data).Tables.Cast<DataTable>().ToDictionary(t => t.TableName) : data as IDictionary<string, DataTable>);
                     }
                     break;
             }
@@ -126,7 +126,7 @@ namespace pub.Dao
 
             DataTable dtTbSave = dtSaveInfo as DataTable;
             IDictionary<string, DataTable> map = new Dictionary<string, DataTable>();
-            map.Add(dtTbSave.TableName, dtTbSave);
+            map.Add(string.IsNullOrEmpty(dtTbSave.TableName) ? tblVouch : dtTbSave.TableName, dtTbSave);
 
             return this.tbSave(null, idVouch, tblVouch, map);
 

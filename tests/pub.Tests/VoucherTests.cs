@@ -40,5 +40,74 @@ namespace pub.Tests
             Assert.Equal(new[] { id + "|a|m" }, rows("select id, strName, strMemo from d2_uid"));
             Assert.Equal(new[] { "id", "strMemo", "strName" }, rows("select strColName from SysTblColumn where uidSysTables = '" + uid + "' order by strColName"));
         }
+
+        [Fact]
+        public void D8_DaoVocher_master_and_details_in_one_transaction()
+        {
+            SqlServer.Exec("create table d2_vouch (id int identity(1,1) primary key, strCode nvarchar(10) not null, strMemo nvarchar(20) null)"
+                + " create table d2_vouchs (id int primary key, idVouch int not null, strItem nvarchar(10) not null)"
+                + " insert into d2_vouchs (id, idVouch, strItem) values (99, 99, 'other')");
+            var dao = new DaoVocher();
+            int id = Convert.ToInt32(dao.tbSave(table("d2_vouch", new[] { "strCode" }, new object[] { "V1" })).get("data"));
+            Func<string, object[][], Map> save = (memo, details) =>
+            {
+                var ds = new DataSet();
+                ds.Tables.Add(table("d2_vouch", new[] { "id", "strCode", "strMemo" }, new object[] { id, "V1", memo }));
+                ds.Tables.Add(table("d2_vouchs", new[] { "id", "idVouch", "strItem" }, details));
+                return dao.tbSave(new Map { { "idVouch", "idVouch" }, { "tblVouch", "d2_vouch" }, { "data", ds } });
+            };
+            Assert.Equal("ok", save("m", new[] { new object[] { 1, id, "a" }, new object[] { 2, id, "b" } }).get("result"));
+            Assert.Equal("ok", save("m", new[] { new object[] { 3, id, "c" } }).get("result"));
+            Assert.Equal(new[] { id + "|V1|m" }, rows("select id, strCode, strMemo from d2_vouch"));
+            Assert.Equal(new[] { "3|c", "99|other" }, rows("select id, strItem from d2_vouchs order by id"));
+
+            // a failing detail (same key twice) rolls back the master update and the deleted details
+            Assert.ThrowsAny<SqlException>(() => save("x", new[] { new object[] { 4, id, "d" }, new object[] { 4, id, "e" } }));
+            Assert.Equal(new[] { id + "|V1|m" }, rows("select id, strCode, strMemo from d2_vouch"));
+            Assert.Equal(new[] { "3|c", "99|other" }, rows("select id, strItem from d2_vouchs order by id"));
+
+            // deleteInsert: rows matching the key's columns replaced
+            Assert.Equal("ok", dao.deleteInsert(null, new Map { { "idVouch", id } }, table("d2_vouchs", new[] { "id", "idVouch", "strItem" }, new object[] { 5, id, "f" })).get("result"));
+            Assert.Equal(new[] { "5|f", "99|other" }, rows("select id, strItem from d2_vouchs order by id"));
+
+            // a table given by name in the map
+            Assert.Equal("ok", dao.tbSave(new Map { { "tblName", "d2_vouch" }, { "data", new List<Map> { new Map { { "strCode", "V2" } } } } }).get("result"));
+            Assert.Equal(new[] { "V1", "V2" }, rows("select strCode from d2_vouch order by strCode"));
+        }
+
+        [Fact]
+        public void D9_DaoGridVocher_tbSave_rows_by_rowState()
+        {
+            SqlServer.Exec("create table d2_grid (id int identity(1,1) primary key, strName nvarchar(10) not null)"
+                + " insert into d2_grid (strName) values ('a') insert into d2_grid (strName) values ('b')");
+            var dt = table("d2_grid", new[] { "id", "strName", "rowState" },
+                new object[] { 1, "a2", "M" }, new object[] { 2, "b", "D" }, new object[] { DBNull.Value, "c", "A" });
+            Map r = (Map)new DaoGridVocher().tbSave(dt);
+            Assert.Equal("ok", r.get("result"));
+            Assert.Equal(new[] { "1|a2", r.get("data") + "|c" }, rows("select id, strName from d2_grid order by id"));
+        }
+
+        [Fact]
+        public void D11_MapDao_tbSave_insert_or_update_by_key()
+        {
+            SqlServer.Exec("create table d2_map (strCode nvarchar(10) primary key, strName nvarchar(20) not null, strMemo nvarchar(20) null)"
+                + " create table d2_mapi (id int identity(1,1) primary key, strName nvarchar(20) not null)");
+            var dao = new MapDao();
+            dao.tbSave(new Map { { "d2_map", new List<Map> { new Map { { "strCode", "a" }, { "strName", "A" } }, new Map { { "strCode", "b" }, { "strName", "B" }, { "strMemo", "m" } } } },
+                { "d2_mapi", new Map { { "strName", "x" }, { "other", 1 } } } });
+            Assert.Equal(new[] { "a|A|", "b|B|m" }, rows("select strCode, strName, strMemo from d2_map order by strCode"));
+            Assert.Equal(new[] { "1|x" }, rows("select id, strName from d2_mapi"));
+
+            dao.tbSave("default", new Map { { "d2_map", new List<Map> { new Map { { "strCode", "a" }, { "strName", "A2" } },
+                new Map { { "strCode", "c" }, { "strName", "C" } }, new Map { { "strCode", "b" }, { "strName", "B2" } } } } });
+            Assert.Equal(new[] { "a|A2|", "b|B2|m", "c|C|" }, rows("select strCode, strName, strMemo from d2_map order by strCode"));
+
+            Func<string, Map, Map> dtc = (tbl, m) => (Map)dao.tbSaveDTC(new Map { { "default", new Map { { "data", new Map { { tbl, m } } } } } });
+            Assert.Contains("不能为空", dtc("d2_map", new Map { { "strCode", "d" }, { "strName", "" } }).get("errMsg"));
+            Assert.Contains("最大长度为20", dtc("d2_map", new Map { { "strCode", "d" }, { "strName", new string('n', 21) } }).get("errMsg"));
+            Assert.Contains("自增长", dtc("d2_mapi", new Map { { "id", 5 }, { "strName", "y" } }).get("errMsg"));
+            Assert.Equal(3, rows("select strCode from d2_map").Length);
+            Assert.Single(rows("select id from d2_mapi"));
+        }
     }
 }

@@ -125,6 +125,7 @@ namespace pub.Dao
                     {
                         _con.Open();
                         _con.EnlistTransaction(trans);//将连接到事务上
+                        try {
 
                         IEnumerator<string> ienu = map.getKeys();
                         while (ienu.MoveNext())
@@ -357,7 +358,8 @@ namespace pub.Dao
 
 
                         }
-                        if (--intCons == 0) trans.Commit();//连接关闭前提交 (Mono)
+                        if (--intCons == 0) trans.Commit();//连接关闭前提交、回滚 (Mono)
+                        } catch { trans.Rollback(); throw; }
                     }
                 }
 

@@ -39,6 +39,13 @@ namespace pub.Tests
             int id = Convert.ToInt32(r.get("data"));
             Assert.Equal(new[] { id + "|a|m" }, rows("select id, strName, strMemo from d2_uid"));
             Assert.Equal(new[] { "id", "strMemo", "strName" }, rows("select strColName from SysTblColumn where uidSysTables = '" + uid + "' order by strColName"));
+
+            // an existing key is updated; DaoUid's own checks: not-null, too long
+            Assert.Equal("ok", ((Map)dao.tbSave(table(uid, new[] { "id", "strName" }, new object[] { id, "b" }))).get("result"));
+            Assert.Equal(new[] { id + "|b|m" }, rows("select id, strName, strMemo from d2_uid"));
+            Assert.Contains("不能为空", ((Map)dao.tbSave(table(uid, new[] { "strName" }, new object[] { "" }))).get("errMsg"));
+            Assert.Contains("字段值过长", ((Map)dao.tbSave(table(uid, new[] { "strName" }, new object[] { "12345678901" }))).get("errMsg"));
+            Assert.Single(rows("select id from d2_uid"));
         }
 
         [Fact]

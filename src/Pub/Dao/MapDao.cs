@@ -149,7 +149,7 @@ namespace pub.Dao
                         DataRow dr = drs[0];
                         int isIdentity = Convert.ToInt32(dr["isIdentity"]);
                         object PDefaultVal = dr["colDefaultValue"];
-                        bool isNull = Convert.ToInt32(dr["bIsNull"])==1?true:false;
+                        bool isNull = Convert.ToInt32(dr["bIsNull"])==0?true:false;
                         dynamic mVal = val.get(fieldName);
                         if(isNull&&(mVal==null||mVal.ToString()==""))
                         {

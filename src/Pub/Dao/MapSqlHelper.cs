@@ -107,7 +107,7 @@ namespace pub.Dao
         /// <returns>int</returns>
         internal static int tbSave(Map param)
         {
-            int ret = 0;
+            int ret = 0, intCons = param.Count;
             CommittableTransaction selected_trans = null;
             System.Collections.Generic.IEnumerator<string> keys = param.getKeys();
             try
@@ -155,10 +155,10 @@ namespace pub.Dao
                                     }
                                 }
                             }
+                            if (--intCons == 0) selected_trans.Commit();//连接关闭前提交 (Mono)
                         }
 
                     }
-                    selected_trans.Commit();
                 }
 
             }

@@ -124,8 +124,8 @@ namespace pub.Tests
             Map got = null;
             var ev = new ManualResetEvent(false);
             b.AutoSocketCallBackEvent += d => { got = (Map)d; ev.Set(); };
-            // 心跳(4)服务端不回应，连接照常可用
-            Map r = (Map)b.SendMessage<Map>(new Map { { "strMsg", "heart" } }, 4, 1000);
+            // 心跳(4)服务端不回应，连接照常可用(请求等待长于接收循环，避免负载下中止线程)
+            Map r = (Map)b.SendMessage<Map>(new Map { { "strMsg", "heart" } }, 4, 6000);
             Assert.Equal("访问超时.207", r.get("errMsg"));
             r = (Map)b.SendMessage<Map>(new Map { { "strUser", "sockUser2" } }, 2);
             Assert.Equal("绑定成功", r.get("msg"));

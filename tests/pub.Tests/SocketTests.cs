@@ -88,6 +88,27 @@ namespace pub.Tests
         }
 
         [Fact]
+        public void Example_host_answers_on_its_configured_ports()
+        {
+            // 后端宿主 example.exe 照常由 mono 启动，配置改到 intSocketPort+4/+6，与本进程的服务端错开
+            string uid = invokeRow(0, null);
+            string exe = AppDomain.CurrentDomain.BaseDirectory + "/example.exe";
+            File.WriteAllText(exe + ".config", "<configuration><appSettings><add key=\"strSocketIP\" value=\"" + strIP + "\" /><add key=\"intSocketPort\" value=\""
+                + (intPort + 4) + "\" /><add key=\"KiyConfig\" value=\"Config/BizConfig.xml\" /></appSettings></configuration>");
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                Assert.Contains(":" + (intPort + 6), p.StandardOutput.ReadLine());
+                var c = newClient(intPort + 4);
+                Assert.Equal("getName", listData(c.SendMessage(new Map { { "strMethod", "getSysInvokeMethod" }, { "param", new Map { { "@uid", uid } } } }, null)).Single().get("strMethod"));
+                var ws = new ClientWebSocket();
+                ws.ConnectAsync(new Uri("ws://" + strIP + ":" + (intPort + 6) + "/ws"), CancellationToken.None).Wait(10000);
+                Assert.Equal(WebSocketState.Open, ws.State);
+            }
+            finally { p.Kill(); }
+        }
+
+        [Fact]
         public void SingletonSocket_strSysCode_through_BizConfig()
         {
             string uid = invokeRow(0, null);

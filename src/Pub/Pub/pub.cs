@@ -71,7 +71,7 @@ namespace pub
                 bool bBind = true;
                 for (int i = 0; i < ps.Length && bBind; i++)
                 {
-                    string key = args.containKey(ps[i].Name) && !used.Contains(ps[i].Name) && bFit(ps[i].ParameterType, args.get(ps[i].Name))
+                    string key = args.containKey(ps[i].Name) && !used.Contains(ps[i].Name) && bFit(ps[i].ParameterType, args[ps[i].Name])
                         ? ps[i].Name
                         : args.Keys.FirstOrDefault(k => !used.Contains(k) && args[k] != null && ps[i].ParameterType.IsInstanceOfType(args[k]));
                     if (key == null) bBind = false;

@@ -48,7 +48,7 @@ namespace pub.Dao
                 String[] tblNames = tblName.Split(new String[] { ".." }, StringSplitOptions.RemoveEmptyEntries);
                 Map connMap = valueControler.ObjectToMap(valueControler.getConnect().get(tblNames[0]));
 
-                return this.tbSave(connMap.get("con").ToString(), tblNames[1], dtSaveInfo);
+                return this.tbSave(connMap.get("con").ToString(), null, tblNames[1], new Dictionary<string, DataTable> { { tblNames[1], dtSaveInfo } });
             }
             else
             {                 
@@ -157,10 +157,11 @@ namespace pub.Dao
                     Map connMap = valueControler.ObjectToMap(valueControler.getConnect().get(tblNames[0]));
 
                     realCon = Convert.ToString(connMap.get("con"));
+                    realTblName = tblNames[1];
                 }
 
 
-                DataTable dt = dicSaveInfo[realTblName];
+                DataTable dt = dicSaveInfo[tblName];
                 dt.TableName = realTblName;
                 string strCommand = "update";
                 if ((dt == null || dt.Rows.Count == 0)) return setLog.writeMapError(String.Format("{0}表,数据无效", realTblName));

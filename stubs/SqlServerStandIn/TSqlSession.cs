@@ -339,7 +339,8 @@ create temp view syscomments as select m.name || '.' || p.name id, '(' || p.dflt
             o.Add(new Tok(")", 'o'));
         }
 
-        /// <summary>create table: "int identity(1,1)" becomes INTEGER (SQLite numbers such a primary key itself), (max)
+        /// <summary>create table: "int identity(1,1)" becomes INTEGER (SQLite numbers such a primary key itself;
+        /// AUTOINCREMENT where it is one, so that as in SQL Server a deleted row's number is not given again), (max)
         /// becomes (-1) as SQL Server's catalog shows it, text columns compare without case as SQL Server's default
         /// collation does, [non]clustered is dropped.</summary>
         static List<Tok> CreateTable(List<Tok> s)
@@ -363,6 +364,8 @@ create temp view syscomments as select m.name || '.' || p.name id, '(' || p.dflt
                             d.RemoveRange(id, (id + 1 < d.Count && d[id + 1].Text == "(" ? Match(d, id + 1) : id) - id + 1);
                             d.RemoveRange(1, typeEnd - 1);
                             d.Insert(1, new Tok("integer", 'w'));
+                            int key = d.FindIndex(t => t.Is("key"));
+                            if (key > 0) d.Insert(key + 1, new Tok("autoincrement", 'w'));
                         }
                         else if (stringTypes.Contains(d[1].Low)) d.InsertRange(typeEnd, new[] { new Tok("collate nocase", 'w') });
                     }

@@ -11,9 +11,10 @@ namespace pub.Tests
         [Fact]
         public void D13_getConnect_default_ids_and_decode()
         {
-            Map def = (Map)valueControler.getConnect().get("default");
+            Map connects = valueControler.getConnect();// 其他测试线程可能同时首次读取
+            Map def = (Map)connects.get("default");
             Assert.Equal("Data Source=127.0.0.1,1433;Initial Catalog=pub;User ID=sa;Password=pub", def.get("con"));
-            Assert.Same(def, valueControler.getConnect().get("pub"));
+            Assert.Same(def, connects.get("pub"));
 
             // a file of its own under another key: getConnect caches what it read per key
             string other = "Data Source=127.0.0.1,1433;Initial Catalog=other;User ID=sa;Password=pub";

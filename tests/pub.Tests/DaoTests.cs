@@ -57,7 +57,9 @@ namespace pub.Tests
             Map r = dao.exeReader("select strName from d1_read where id > @id", M("id", 1));
             Assert.Equal("ok", r.get("result"));
             Assert.Equal(new[] { "b" }, Col(r.get("msg")));
-            Assert.Equal("err", dao.exeReader("select nope from d1_read").get("result"));
+            Map e = dao.exeReader("select nope from d1_read");// 无参数的错误查询: SQL 的错误信息
+            Assert.Equal("err", e.get("result"));
+            Assert.Contains("nope", (string)e.get("sysError"));
         }
 
         [Fact]
@@ -119,6 +121,8 @@ namespace pub.Tests
             r = dao.tbSave(T("x", "id,strName", R("1", "c")), "pub..d1_save");// DBConfig id .. table
             Assert.Equal("1", r.get("data"));// rows affected
             Assert.Equal(new[] { "b", "c" }, Col(dao.getDataTable("d1_save").get("msg")));
+            dao.deleteControl("d1_save", "id", 2);
+            Assert.Equal("3", dao.tbSave(T("d1_save", "strName", R("d"))).get("data"));// a deleted identity is not given again
             // a uidVouch table: the voucher's rows are replaced
             string u = Guid.NewGuid().ToString();
             Assert.Equal("2", dao.tbSave(T("d1_detail", "uidVouch,strName", R(u, "a"), R(u, "b"))).get("data"));

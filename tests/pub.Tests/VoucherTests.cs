@@ -12,10 +12,10 @@ namespace pub.Tests
     {
         static string con => ((Map)valueControler.getConnect().get("default")).get("con").ToString();
 
-        static string[] rows(string sql)
+        static string[] rows(string sql, string c = null)
         {
             SqlServer.Start();
-            var dt = SqlHelper.getDataTable(con, sql, null);
+            var dt = SqlHelper.getDataTable(c ?? con, sql, null);
             return dt.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(Convert.ToString))).ToArray();
         }
 
@@ -80,6 +80,34 @@ namespace pub.Tests
             // a table given by name in the map
             Assert.Equal("ok", dao.tbSave(new Map { { "tblName", "d2_vouch" }, { "data", new List<Map> { new Map { { "strCode", "V2" } } } } }).get("result"));
             Assert.Equal(new[] { "V1", "V2" }, rows("select strCode from d2_vouch order by strCode"));
+
+            // returnInsertID: details without idVouch get the master's new id
+            SqlHelperVoucher.returnInsertID = true;
+            var ds2 = new DataSet();
+            ds2.Tables.Add(table("d2_vouch", new[] { "strCode" }, new object[] { "V3" }));
+            ds2.Tables.Add(table("d2_vouchs", new[] { "id", "idVouch", "strItem" }, new object[] { 6, "", "g" }));
+            object id3 = dao.tbSave(new Map { { "idVouch", "idVouch" }, { "tblVouch", "d2_vouch" }, { "data", ds2 } }).get("data");
+            Assert.Equal(Convert.ToString(id3), Convert.ToString(SqlHelperVoucher.getInsertMapID.get("d2_vouch")));
+            Assert.Equal(new[] { id3 + "|g" }, rows("select idVouch, strItem from d2_vouchs where id = 6"));
+            SqlHelperVoucher.returnInsertID = false;
+        }
+
+        [Fact]
+        public void D8_DaoVocher_db_table_saves_in_that_connection()
+        {
+            // a DBConfig id of its own database: a second SQL Server on 1434
+            var other = new SqlServerStandIn.TdsServer(1434, System.IO.Path.GetTempFileName());
+            other.Start();
+            string otherCon = "Data Source=127.0.0.1,1434;Initial Catalog=other;User ID=sa;Password=pub";
+            SqlServer.Exec("create table d2_db (id int primary key, strName nvarchar(10) not null)");
+            valueControler.getConnect().put("d2other", new Map { { "id", "d2other" }, { "con", otherCon } });
+            SqlHelper.tbUnusalSave(otherCon, "create table d2_db (id int primary key, strName nvarchar(10) not null)", null);
+            var dao = new DaoVocher();
+            Assert.Equal("ok", dao.tbSave("d2other..d2_db", table("x", new[] { "id", "strName" }, new object[] { 1, "a" })).get("result"));
+            Assert.Equal("ok", dao.tbSave(null, null, null, new Dictionary<string, DataTable> { { "d2other..d2_db", table("", new[] { "id", "strName" }, new object[] { 2, "b" }) } }).get("result"));
+            Assert.Equal(new[] { "1|a", "2|b" }, rows("select id, strName from d2_db order by id", otherCon));
+            Assert.Empty(rows("select id from d2_db"));
+            other.Stop();
         }
 
         [Fact]
@@ -110,7 +138,8 @@ namespace pub.Tests
             Assert.Equal(new[] { "a|A2|", "b|B2|m", "c|C|" }, rows("select strCode, strName, strMemo from d2_map order by strCode"));
 
             Func<string, Map, Map> dtc = (tbl, m) => (Map)dao.tbSaveDTC(new Map { { "default", new Map { { "data", new Map { { tbl, m } } } } } });
-            Assert.Contains("不能为空", dtc("d2_map", new Map { { "strCode", "d" }, { "strName", "" } }).get("errMsg"));
+            Assert.Contains("不能为空", (string)dao.tbSave(new Map { { "d2_map", new Map { { "strCode", "d" }, { "strName", "" } } } }).get("errMsg"));
+            Assert.Equal(1, dtc("d2_map", new Map { { "strCode", "c" }, { "strName", "C3" } }).get("data"));
             Assert.Contains("最大长度为20", dtc("d2_map", new Map { { "strCode", "d" }, { "strName", new string('n', 21) } }).get("errMsg"));
             Assert.Contains("自增长", dtc("d2_mapi", new Map { { "id", 5 }, { "strName", "y" } }).get("errMsg"));
             Assert.Equal(3, rows("select strCode from d2_map").Length);

@@ -45,6 +45,7 @@ namespace pub.Dao
                 param.put(con, pp);
 
                 dynamic oo = tbSaveDTC(param);
+                if (oo.get("result").ToString() == "err") return oo;
             }
             catch (Exception ex)
             {
@@ -251,7 +252,9 @@ namespace pub.Dao
             }
 
            int res1= MapSqlHelper.tbSave(tbsPara);
-           return null;
+           Map mapResult = setLog.writeMapSuccess("保存成功");
+           mapResult.put("data", res1);
+           return mapResult;
         }
         /// <summary>
         /// 获取组合的sql及参数

@@ -130,7 +130,7 @@ namespace pub.Dao
             }
             catch(Exception exp)
             {
-                setLog.Info("SqlHelper", "sql=" + sql + "\r\n value=" + valueControler.GetJsonString(sqlParams) + " \r\n Exception=" + exp.ToString());
+                setLog.Info("SqlHelper", "sql=" + sql + "\r\n value=" + (sqlParams == null ? "" : valueControler.GetJsonString(sqlParams)) + " \r\n Exception=" + exp.ToString());
                 throw exp;
             }
             

@@ -225,6 +225,7 @@ namespace pub.Dao
                                                 DataTable abl = new DataTable();
                                                 da.Fill(abl);
                                                 obj = abl.Rows[0][tname];
+                                                if (mapID != null) mapID.put(tblVouch, obj);
 
 
                                                 ir++;
@@ -329,6 +330,7 @@ namespace pub.Dao
                                                     DataTable abl = new DataTable();
                                                     da.Fill(abl);
                                                     obj = abl.Rows[0][tname];
+                                                    if (mapID != null) mapID.put(tblVouch, obj);
 
 
                                                     ir++;

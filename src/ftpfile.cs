@@ -184,7 +184,7 @@ namespace pub
         /// <param name="strServerFileName">远程服务器文件名</param>
         public Map ftpDownLoadFile(string strLocalPath, string strServerPath, string strServerFileName)
         {
-            string localFile = strLocalPath + strServerFileName + "xxx";
+            string localFile = strLocalPath + strServerFileName;
             #region 如果文件存在，那么先删除之
             if (System.IO.File.Exists(localFile))
             {

@@ -253,7 +253,7 @@ namespace pub.Tests
 
                 string local = Path.GetDirectoryName(f) + "/";
                 Assert.Equal("ok", ftp.ftpDownLoadFile(local, "docs/2024", "f2.txt").get("result"));
-                Assert.Equal("ftp 内容", File.ReadAllText(local + "f2.txtxxx"));
+                Assert.Equal("ftp 内容", File.ReadAllText(local + "f2.txt"));
 
                 Assert.Equal("删除成功", ftp.ftpDeleteFile("docs/2024", "f2.txt").get("f2.txt"));
                 Assert.False(File.Exists(Path.Combine(root, "docs", "2024", "f2.txt")));

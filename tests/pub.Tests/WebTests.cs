@@ -178,6 +178,10 @@ namespace pub.Tests
             re = new WxPayCommon(config()).AddOrder(order("NATIVE"));
             Assert.StartsWith("weixin://wxpay/bizpayurl", (string)re.get("code_url"));
             Assert.False(re.containKey("paySign"));
+            // order data as requests arrive (JSON): total_fee is a long
+            Map json = valueControler.ObjectToMap(valueControler.GetJsonString(order("NATIVE")));
+            Assert.IsType<long>(json.get("total_fee"));
+            Assert.Equal("SUCCESS", new WxPayCommon(config()).AddOrder(json).get("result_code"));
         }
 
         [Fact]

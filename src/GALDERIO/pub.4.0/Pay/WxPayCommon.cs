@@ -32,7 +32,7 @@ namespace pub.Pay
                 dynamic v = data.get(k);
                 xml.Append("<").Append(k).Append(">");
                 if (v == null) throw new Exception("WxPayData内部含有值为null的字段!");
-                if (v.GetType() == typeof(int) || v.GetType() == typeof(double) || v.GetType() == typeof(decimal))
+                if (v.GetType() == typeof(int) || v.GetType() == typeof(long) || v.GetType() == typeof(double) || v.GetType() == typeof(decimal))
                 {
                     xml.Append(Convert.ToInt32(v));
                 }

@@ -81,6 +81,7 @@ namespace pub.Tests
             Assert.Equal("y", (string)valueControler.objectToDynamic(new Map { { "x", "y" } }).x);
             Assert.Equal("v", valueControler.ObjectToSortedMap("{\"k\":\"v\"}").get("k"));
             Assert.Equal("q", valueControler.objectToObject(new Map { { "strName", "q" } }, typeof(UtilModel)).strName);
+            Assert.Equal(6, ((UtilModel)valueControler.objectToObject("{\"intAge\":6}", typeof(UtilModel))).intAge);
 
             XmlDocument doc = new XmlDocument();
             doc.LoadXml("<r a=\"1\"><c>t</c></r>");

@@ -289,7 +289,7 @@ namespace pub
             }
             else
             {
-                return JsonConvert.DeserializeObject(obj.ToString(), typeof(Map));
+                return JsonConvert.DeserializeObject(obj.ToString(), type);
             }
             
         }

@@ -9,6 +9,8 @@ namespace pub.Tests
     {
         public string join(string strA, int intB) { return strA + intB; }
         public object fail(Map map) { throw new InvalidOperationException("boom"); }
+        public DateTime? dtDate { get; set; }
+        public int? intCount { get; set; }
     }
 
     public class PubTests
@@ -23,6 +25,10 @@ namespace pub.Tests
             Map thrown = (Map)pub.ExecMethod(t, "fail", new Map { { "map", new Map() } });
             Assert.Equal("方法执行错误", thrown.get("errMsg"));
             Assert.Contains("boom", (string)thrown.get("sysError"));
+            // 可空属性按其基础类型转换
+            pub.setAttribute(t, "dtDate", "2024-05-06");
+            pub.setAttribute(t, "intCount", "7");
+            Assert.Equal(new object[] { new DateTime(2024, 5, 6), 7 }, new object[] { ((PubTarget)t).dtDate, ((PubTarget)t).intCount });
         }
 
         [Fact]

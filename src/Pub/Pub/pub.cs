@@ -113,7 +113,7 @@ namespace pub
         public static void setAttribute(object obj, string strName, object value)
         {
             PropertyInfo p = getProperty(obj.GetType(), strName);
-            Type type = p.PropertyType;
+            Type type = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
             if (value != null && !type.IsInstanceOfType(value))
                 value = type.IsEnum ? Enum.Parse(type, value.ToString()) : Convert.ChangeType(value, type);
             p.SetValue(obj, value, null);

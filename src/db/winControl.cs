@@ -78,7 +78,7 @@ namespace pub
             else
             {
                 object oParent = findControl(uidParent, form);
-                if (control == null)
+                if (oParent.GetType().Name == "Map")
                 {
                     throw new Exception("找不到对应控件");
                 }
@@ -114,13 +114,13 @@ namespace pub
             object obj= pub.getAttribute(ofrom, "Controls");
             Map m = new Map();
             m.put("string", strName);
-            m.put("bool",false);
+            m.put("bool",true);
             object oNames = pub.ExecMethod(obj, "Find",m);
             if (oNames.GetType().Name == "Map")
             {
                 Map m2 = new Map();
                 m2.put("string", strName);
-                m2.put("bool", false);
+                m2.put("bool", true);
                 oNames = pub.ExecMethod(obj, "Find", m2);
             }
             Map m1 = new Map();

@@ -55,6 +55,14 @@ namespace pub.Tests
             Assert.IsType<ToolStripSeparator>(ts.Items[1]);
 
             Assert.Same(btnSave, winControl.findControl("btnSave", form));
+            Assert.Same(btnOk, winControl.findControl("btnOk", form));
+            // 父控件嵌套：GroupBox 中的 Panel；找不到父控件时报错
+            winControl.initWinControl(cm("GroupBox", "wtGbx", "", "", "", ""), form, new Map { { "Name", "gbxMain" } });
+            Panel pnlIn = (Panel)winControl.initWinControl(cm("Panel", "wtIn", "gbxMain", "", "", ""), form, new Map { { "Name", "pnlIn" } });
+            Label lbl = (Label)winControl.initWinControl(cm("Label", "wtLbl", "pnlIn", "", "", ""), form, new Map { { "Name", "lblIn" } });
+            Assert.Same(pnlIn, lbl.Parent);
+            Assert.Equal("找不到对应控件", Assert.Throws<Exception>(() =>
+                winControl.initWinControl(cm("Label", "wtNone", "pnlNone", "", "", ""), form, new Map { { "Name", "lblNone" } })).Message);
             winControl.initProperty(btnSave, new Map { { "TabIndex", 7 } });
             Assert.Equal(7, btnSave.TabIndex);
 

@@ -178,6 +178,10 @@ namespace pub.Tests
             re = new WxPayCommon(config()).AddOrder(order("NATIVE"));
             Assert.StartsWith("weixin://wxpay/bizpayurl", (string)re.get("code_url"));
             Assert.False(re.containKey("paySign"));
+            // order data as requests arrive (JSON): total_fee is a long
+            Map json = valueControler.ObjectToMap(valueControler.GetJsonString(order("NATIVE")));
+            Assert.IsType<long>(json.get("total_fee"));
+            Assert.Equal("SUCCESS", new WxPayCommon(config()).AddOrder(json).get("result_code"));
         }
 
         [Fact]
@@ -253,7 +257,7 @@ namespace pub.Tests
 
                 string local = Path.GetDirectoryName(f) + "/";
                 Assert.Equal("ok", ftp.ftpDownLoadFile(local, "docs/2024", "f2.txt").get("result"));
-                Assert.Equal("ftp 内容", File.ReadAllText(local + "f2.txtxxx"));
+                Assert.Equal("ftp 内容", File.ReadAllText(local + "f2.txt"));
 
                 Assert.Equal("删除成功", ftp.ftpDeleteFile("docs/2024", "f2.txt").get("f2.txt"));
                 Assert.False(File.Exists(Path.Combine(root, "docs", "2024", "f2.txt")));

@@ -163,15 +163,34 @@ namespace pub.Tests
         {
             Start();
             var c = newClient(intPort);
-            string strFile = Path.Combine(Path.GetTempPath(), "sockSendFile.txt");
+            string strDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sockRecv" + Guid.NewGuid().ToString("N"))).FullName + "/";
+            string strFile = strDir + "sockSendFile.txt";
             File.WriteAllText(strFile, "file content");
-            // 文件信息先发，服务端应答后再发文件内容，返回服务端的应答
-            Map r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 12L }, { "setSKStatus", 1 } }, new Map(), null, null);
-            Assert.True(r.containKey("data") && !r.containKey("errMsg"));
+            var listProgress = new List<Map>();
+            Func<object, object> cb = d => { listProgress.Add((Map)d); return d; };
+            // 文件信息先发，服务端应答后再发文件内容，写入 strNewPath + strNewFileName，回传进度(3)，收满后应答文件名与大小
+            Map r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 12L }, { "setSKStatus", 1 }, { "strNewPath", strDir }, { "strNewFileName", "a.txt" } }, new Map(), cb, null);
+            Assert.Equal("ok", r.get("result"));
+            Assert.Equal(strDir + "a.txt", valueControler.ObjectToMap(r.get("msg")).get("strFileName"));
+            Assert.Equal(12L, Convert.ToInt64(valueControler.ObjectToMap(r.get("msg")).get("intFileSize")));
+            Assert.Equal("file content", File.ReadAllText(strDir + "a.txt"));
+            Assert.Equal(12L, Convert.ToInt64(listProgress.Last().get("intSumDataLen")));
             r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 1L << 40 } }, new Map(), null, null);
             Assert.StartsWith("文件不能超过", (string)r.get("errMsg"));
-            // 三参数重载与两参数重载一样转给六参数 SendFile
-            c.SendFile(strFile, new Map(), d => d);
+            // 六参数重载；三参数、两参数重载存到 socketFolder + 日期 + "\\" + 原文件名
+            byte[] tbFile = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes(strFile, tbFile);
+            listProgress.Clear();
+            c.SendFile(strFile, strDir + "b/", "b.bin", new Map(), cb, null);
+            Assert.Equal(tbFile, File.ReadAllBytes(strDir + "b/b.bin"));
+            Assert.Equal(300000L, Convert.ToInt64(listProgress.Last().get("intSumDataLen")));
+            string strDefault = ConfigurationManager.AppSettings["socketFolder"] + DateTime.Now.ToString("yyyy-MM-dd") + "\\sockSendFile.txt";
+            File.Delete(strDefault);
+            c.SendFile(strFile, new Map(), cb);
+            Assert.Equal(tbFile, File.ReadAllBytes(strDefault));
+            File.Delete(strDefault);
+            c.SendFile(strFile, new Map());
+            Assert.Equal(tbFile, File.ReadAllBytes(strDefault));
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map(), d => d)).Message);
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map())).Message);
             Assert.Equal("b", valueControler.ObjectToMap(c.SendMessage(new Map { { "a", "b" } }, null).get("data")).get("a"));

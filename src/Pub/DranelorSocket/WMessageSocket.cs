@@ -240,6 +240,22 @@ namespace pub.DranelorSocket
                                         SocketCommon.Instance.SendMessage((model as InfoModel), mapData);
                                         break;
                                     case 1:
+                                        if ((model as InfoModel).fStream != null)
+                                        {//接收文件：写入收到的字节，回传进度(3)，收满 intFileSize 后关闭文件并应答
+                                            int intWrite = (int)Math.Min(rDatas.Count, (model as InfoModel).intDataLen - (model as InfoModel).intSumDataLen);
+                                            (model as InfoModel).fStream.Write(rDatas.ToArray(), 0, intWrite);
+                                            (model as InfoModel).intSumDataLen += intWrite;
+                                            mapData.put("intSumDataLen", (model as InfoModel).intSumDataLen);
+                                            mapData.put("intFileSize", (model as InfoModel).intDataLen);
+                                            SocketCommon.Instance.SendMessage((model as InfoModel), mapData, 3);
+                                            if ((model as InfoModel).intSumDataLen < (model as InfoModel).intDataLen)
+                                                break;
+                                            Map mapFile = setLog.writeMapSuccess(new Map { { "strFileName", (model as InfoModel).fStream.Name }, { "intFileSize", (model as InfoModel).fStream.Length } });
+                                            (model as InfoModel).GCCollection();
+                                            Thread.Sleep(100);//进度与应答分开到达
+                                            SocketCommon.Instance.SendMessage((model as InfoModel), mapFile);
+                                            break;
+                                        }
                                         //请求全量IP
                                         List<string> listIP = SocketCommon.Instance.getIPList();
                                         mapData.put("data", valueControler.GetJsonString(listIP));
@@ -351,6 +367,12 @@ namespace pub.DranelorSocket
                     (model as InfoModel).ArrayRecieveData.Clear();
                     (model as InfoModel).intSumDataLen = 0;
                     (model as InfoModel).intReadStatus = Convert.ToInt32(map.get("setSKStatus"));
+                    if ((model as InfoModel).intReadStatus == 1)
+                    {//文件：之后的字节写入 strNewPath + strNewFileName
+                        System.IO.Directory.CreateDirectory(map.get("strNewPath"));
+                        (model as InfoModel).fStream = new System.IO.FileStream(map.get("strNewPath") + map.get("strNewFileName"), System.IO.FileMode.Create);
+                        (model as InfoModel).intDataLen = Convert.ToInt64(map.get("intFileSize"));
+                    }
                 }
 
                 //判断此对象是否是当前ip链接的model

@@ -153,7 +153,8 @@ namespace pub.Tests
             // 其他客户端按用户列表里的 strIP 转发，MSocketClient 由 AutoListen 收到
             var c = newClient(intPort);
             Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser2");
-            c.SendMessage(new Map { { "strOtherClientIP", user.get("strIP") }, { "strMsg", "转发" } }, null);
+            // 发送方收到服务端的 success 应答
+            Assert.Equal("success", c.SendMessage(new Map { { "strOtherClientIP", user.get("strIP") }, { "strMsg", "转发" } }, null).get("msg"));
             Assert.True(ev.WaitOne(10000));
             Assert.Equal("转发", valueControler.ObjectToMap(got.get("data")).get("strMsg"));
         }

@@ -197,9 +197,9 @@ namespace pub.DranelorSocket
                             }
                             string strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(tb2.ToArray())));
                             Msg(strJson);
-                            if (model.intReadStatus == 9)//队列中的消息报异常
+                            if (model.intReadStatus == 9)//转发完毕：服务端的应答
                             {
-                                message.Clear();
+                                message.Add(valueControler.ObjectToMap(strJson));
                                 ato.Set();
                             }
                             else

@@ -90,17 +90,21 @@ namespace pub.Tests
         [Fact]
         public void Example_host_answers_on_its_configured_ports()
         {
-            // 后端宿主 example.exe 照常由 mono 启动，配置改到 intSocketPort+4/+6，与本进程的服务端错开
+            // 后端宿主 example.exe 照常由 mono 启动，它的配置只把端口改到 intSocketPort+4/+6，与本进程的服务端错开
             string uid = invokeRow(0, null);
+            string uidDll = invokeRow(1, null);
             string exe = AppDomain.CurrentDomain.BaseDirectory + "/example.exe";
-            File.WriteAllText(exe + ".config", "<configuration><appSettings><add key=\"strSocketIP\" value=\"" + strIP + "\" /><add key=\"intSocketPort\" value=\""
-                + (intPort + 4) + "\" /><add key=\"KiyConfig\" value=\"Config/BizConfig.xml\" /></appSettings></configuration>");
+            File.WriteAllText(exe + ".config", System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(exe + ".config"), "(\"intSocketPort\" value=\")\\d+", "${1}" + (intPort + 4)));
+            // strDLLPath(DLL/)：程序目录下 DLL 文件夹里的 命名空间.dll
+            Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "/DLL");
+            File.Copy(typeof(SocketInvokeTarget).Assembly.Location, AppDomain.CurrentDomain.BaseDirectory + "/DLL/pub.Tests.dll", true);
             var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 Assert.Contains(":" + (intPort + 6), p.StandardOutput.ReadLine());
                 var c = newClient(intPort + 4);
                 Assert.Equal("getName", listData(c.SendMessage(new Map { { "strMethod", "getSysInvokeMethod" }, { "param", new Map { { "@uid", uid } } } }, null)).Single().get("strMethod"));
+                Assert.Equal("name:丁", c.SendMessage(new Map { { "uid", uidDll }, { "strName", "丁" } }, null).get("data"));
                 var ws = new ClientWebSocket();
                 ws.ConnectAsync(new Uri("ws://" + strIP + ":" + (intPort + 6) + "/ws"), CancellationToken.None).Wait(10000);
                 Assert.Equal(WebSocketState.Open, ws.State);

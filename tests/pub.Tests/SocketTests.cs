@@ -90,17 +90,21 @@ namespace pub.Tests
         [Fact]
         public void Example_host_answers_on_its_configured_ports()
         {
-            // 后端宿主 example.exe 照常由 mono 启动，配置改到 intSocketPort+4/+6，与本进程的服务端错开
+            // 后端宿主 example.exe 照常由 mono 启动，它的配置只把端口改到 intSocketPort+4/+6，与本进程的服务端错开
             string uid = invokeRow(0, null);
+            string uidDll = invokeRow(1, null);
             string exe = AppDomain.CurrentDomain.BaseDirectory + "/example.exe";
-            File.WriteAllText(exe + ".config", "<configuration><appSettings><add key=\"strSocketIP\" value=\"" + strIP + "\" /><add key=\"intSocketPort\" value=\""
-                + (intPort + 4) + "\" /><add key=\"KiyConfig\" value=\"Config/BizConfig.xml\" /></appSettings></configuration>");
+            File.WriteAllText(exe + ".config", System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(exe + ".config"), "(\"intSocketPort\" value=\")\\d+", "${1}" + (intPort + 4)));
+            // strDLLPath(DLL/)：程序目录下 DLL 文件夹里的 命名空间.dll
+            Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "/DLL");
+            File.Copy(typeof(SocketInvokeTarget).Assembly.Location, AppDomain.CurrentDomain.BaseDirectory + "/DLL/pub.Tests.dll", true);
             var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 Assert.Contains(":" + (intPort + 6), p.StandardOutput.ReadLine());
                 var c = newClient(intPort + 4);
                 Assert.Equal("getName", listData(c.SendMessage(new Map { { "strMethod", "getSysInvokeMethod" }, { "param", new Map { { "@uid", uid } } } }, null)).Single().get("strMethod"));
+                Assert.Equal("name:丁", c.SendMessage(new Map { { "uid", uidDll }, { "strName", "丁" } }, null).get("data"));
                 var ws = new ClientWebSocket();
                 ws.ConnectAsync(new Uri("ws://" + strIP + ":" + (intPort + 6) + "/ws"), CancellationToken.None).Wait(10000);
                 Assert.Equal(WebSocketState.Open, ws.State);
@@ -153,7 +157,8 @@ namespace pub.Tests
             // 其他客户端按用户列表里的 strIP 转发，MSocketClient 由 AutoListen 收到
             var c = newClient(intPort);
             Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser2");
-            c.SendMessage(new Map { { "strOtherClientIP", user.get("strIP") }, { "strMsg", "转发" } }, null);
+            // 发送方收到服务端的 success 应答
+            Assert.Equal("success", c.SendMessage(new Map { { "strOtherClientIP", user.get("strIP") }, { "strMsg", "转发" } }, null).get("msg"));
             Assert.True(ev.WaitOne(10000));
             Assert.Equal("转发", valueControler.ObjectToMap(got.get("data")).get("strMsg"));
         }
@@ -163,15 +168,34 @@ namespace pub.Tests
         {
             Start();
             var c = newClient(intPort);
-            string strFile = Path.Combine(Path.GetTempPath(), "sockSendFile.txt");
+            string strDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sockRecv" + Guid.NewGuid().ToString("N"))).FullName + "/";
+            string strFile = strDir + "sockSendFile.txt";
             File.WriteAllText(strFile, "file content");
-            // 文件信息先发，服务端应答后再发文件内容，返回服务端的应答
-            Map r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 12L }, { "setSKStatus", 1 } }, new Map(), null, null);
-            Assert.True(r.containKey("data") && !r.containKey("errMsg"));
+            var listProgress = new List<Map>();
+            Func<object, object> cb = d => { listProgress.Add((Map)d); return d; };
+            // 文件信息先发，服务端应答后再发文件内容，写入 strNewPath + strNewFileName，回传进度(3)，收满后应答文件名与大小
+            Map r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 12L }, { "setSKStatus", 1 }, { "strNewPath", strDir }, { "strNewFileName", "a.txt" } }, new Map(), cb, null);
+            Assert.Equal("ok", r.get("result"));
+            Assert.Equal(strDir + "a.txt", valueControler.ObjectToMap(r.get("msg")).get("strFileName"));
+            Assert.Equal(12L, Convert.ToInt64(valueControler.ObjectToMap(r.get("msg")).get("intFileSize")));
+            Assert.Equal("file content", File.ReadAllText(strDir + "a.txt"));
+            Assert.Equal(12L, Convert.ToInt64(listProgress.Last().get("intSumDataLen")));
             r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 1L << 40 } }, new Map(), null, null);
             Assert.StartsWith("文件不能超过", (string)r.get("errMsg"));
-            // 三参数重载与两参数重载一样转给六参数 SendFile
-            c.SendFile(strFile, new Map(), d => d);
+            // 六参数重载；三参数、两参数重载存到 socketFolder + 日期 + "\\" + 原文件名
+            byte[] tbFile = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes(strFile, tbFile);
+            listProgress.Clear();
+            c.SendFile(strFile, strDir + "b/", "b.bin", new Map(), cb, null);
+            Assert.Equal(tbFile, File.ReadAllBytes(strDir + "b/b.bin"));
+            Assert.Equal(300000L, Convert.ToInt64(listProgress.Last().get("intSumDataLen")));
+            string strDefault = ConfigurationManager.AppSettings["socketFolder"] + DateTime.Now.ToString("yyyy-MM-dd") + "\\sockSendFile.txt";
+            File.Delete(strDefault);
+            c.SendFile(strFile, new Map(), cb);
+            Assert.Equal(tbFile, File.ReadAllBytes(strDefault));
+            File.Delete(strDefault);
+            c.SendFile(strFile, new Map());
+            Assert.Equal(tbFile, File.ReadAllBytes(strDefault));
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map(), d => d)).Message);
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map())).Message);
             Assert.Equal("b", valueControler.ObjectToMap(c.SendMessage(new Map { { "a", "b" } }, null).get("data")).get("a"));

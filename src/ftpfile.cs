@@ -507,6 +507,7 @@ namespace pub
         {
             System.Collections.IEnumerator subdir = folder.TrimEnd('/').Split('/').GetEnumerator(); 
             string uri = "FTP://" + strHostName + "/";
+            string strLast = uri + folder.TrimEnd('/');
 
             FtpWebRequest req = null;
             Map dd = new Map(); 
@@ -518,8 +519,12 @@ namespace pub
                     uri += subdir.Current.ToString();
                     req = CreateRequest(uri, strUserName, strPassword);
                     req.Method = "MKD";
-                    FtpWebResponse resp = (FtpWebResponse)req.GetResponse();
-                    resp.Close();
+                    try
+                    {
+                        FtpWebResponse resp = (FtpWebResponse)req.GetResponse();
+                        resp.Close();
+                    }
+                    catch (WebException ex) when (uri != strLast && ex.Response is FtpWebResponse && ((FtpWebResponse)ex.Response).StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable) { } //上级文件夹已存在
                     dd.put("result","ok");
                     uri += "/";
                  

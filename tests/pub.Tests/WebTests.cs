@@ -242,6 +242,8 @@ namespace pub.Tests
                 ftp.ftpUploadEventCallBack += m => cb = m;
                 Assert.Equal("ok", ftp.CreateDirectory("docs/2024").get("result"));
                 Assert.True(Directory.Exists(Path.Combine(root, "docs", "2024")));
+                Assert.Equal("ok", ftp.CreateDirectory("docs/2025/a").get("result"));
+                Assert.True(Directory.Exists(Path.Combine(root, "docs", "2025", "a")));
 
                 string f = WebTests.tempFile("f1.txt", "ftp 内容");
                 Map re = ftp.ftpUploadFile(f, "docs/2024");

@@ -213,7 +213,7 @@ namespace pub
                 req = CreateRequest(strUri);
                 req.Method = "RETR";
                 req.UseBinary = true;
-                req.UsePassive = false;
+                req.UsePassive = UsePassive;
                 resp = (FtpWebResponse)req.GetResponse();
                 if (resp.StatusCode != FtpStatusCode.FileActionOK)
                 {

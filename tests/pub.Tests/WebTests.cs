@@ -227,7 +227,8 @@ namespace pub.Tests
             var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
             var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3",
-                $"-m pyftpdlib -i 127.0.0.1 -p {port} -w -d \"{root}\" -u pub -P pubpass") { UseShellExecute = false, RedirectStandardError = true });
+                // passive data connections only (PORT/EPRT refused), as through a firewall or address translation
+                $"-c \"from pyftpdlib import handlers, __main__ as m; [handlers.FTPHandler.proto_cmds.pop(c) for c in ('PORT', 'EPRT')]; m.main()\" -i 127.0.0.1 -p {port} -w -d \"{root}\" -u pub -P pubpass") { UseShellExecute = false, RedirectStandardError = true });
             p.ErrorDataReceived += (s, e) => { };
             p.BeginErrorReadLine();
             try

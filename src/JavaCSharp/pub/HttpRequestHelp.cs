@@ -291,7 +291,10 @@ namespace pub
                 }
             }
 
-            return Request(nodeConnStr.Attributes["value"].Value, json);
+            if (nodeConnStr == null)
+                return valueControler.GetJsonString(setLog.writeMapError("请求地址未配置"));
+
+            return Request((nodeConnStr.Attributes["connectionString"] ?? nodeConnStr.Attributes["value"]).Value, json);
 
         }
 

@@ -240,7 +240,7 @@ namespace pub
                 }
                 else
                 {
-                    dd.put("resutlt","failed");
+                    dd.put("result","failed");
                     dd.put("errMsg","下载失败");
                 }
                 resp.Close();
@@ -463,6 +463,7 @@ namespace pub
         /// 获取FTP对象返回的结果
         /// </summary>
         /// <param name="ftp">FTP请求对象</param>
+        /// <returns>失败时返回null</returns>
         public string GetStringResponse(FtpWebRequest ftp)
         {
             String result = "";
@@ -484,6 +485,7 @@ namespace pub
                 response.Close();
             }
             catch (Exception) {
+                result = null;
             }
             finally
             {

@@ -60,7 +60,7 @@ namespace pub
                 request.Method = "POST";
                 request.ContentType = string.Format("multipart/form-data; boundary={0}", boundary);
                 string formdataTemplate = string.Format("Content-Disposition: form-data; name=\"media\"; filename=\"{1}\"\r\n" +
-                    " Content-Type: application/octet-stream\r\n\r\n", files.Name, files.Name);
+                    "Content-Type: application/octet-stream\r\n\r\n", files.Name, files.Name);
 
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formdataTemplate);
                 postData = request.GetRequestStream();
@@ -74,8 +74,7 @@ namespace pub
                     postData.Write(buffer, 0, size);
                 }
 
-                string noFilepostdataTemplate = string.Format("\r\n--{0}\r\n" +
-                        "Content-Disposition: form-data; name=\"media\"\r\n\r\n{2}\r\n", boundary, "", "");
+                string noFilepostdataTemplate = "\r\n"; //文件内容结束，只发media一个字段
 
 
                 byte[] noFilepostdataTemplatebyte = System.Text.Encoding.UTF8.GetBytes(noFilepostdataTemplate);

@@ -34,7 +34,7 @@ namespace pub.Pay
                 if (v == null) throw new Exception("WxPayData内部含有值为null的字段!");
                 if (v.GetType() == typeof(int) || v.GetType() == typeof(long) || v.GetType() == typeof(double) || v.GetType() == typeof(decimal))
                 {
-                    xml.Append(Convert.ToInt32(v));
+                    xml.Append(v);
                 }
                 else if (v.GetType() == typeof(string))
                     xml.Append("<![CDATA[").Append(v).Append("]]>");
@@ -140,7 +140,7 @@ namespace pub.Pay
         public Map AddOrder(Map dt = null)
         {
             string url = strApiRoot_ + "pay/unifiedorder"; //微信统一下单API路径
-            if (data == null || data.Count == 0)
+            if (dt != null)
             {
                 data = new Map();
                 data.putAll(dt);
@@ -236,7 +236,7 @@ namespace pub.Pay
 
 
 
-                    return data;
+                    return setLog.writeMapError("交易查询失败", valueControler.GetJsonString(data));
                 }
                 else
                 {
@@ -322,7 +322,7 @@ namespace pub.Pay
             //调用HTTP通信接口提交数据
             string response = HttpRequestHelp.Request(url, xml, false, "POST", "application/x-www-form-urlencoded");
 
-
+            if (response.StartsWith("<xml>")) return setLog.writeMapError("对账单下载失败", response); //无账单等出错时回xml
 
             return setLog.writeMapSuccess(response);
 

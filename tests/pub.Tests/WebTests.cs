@@ -214,6 +214,14 @@ namespace pub.Tests
             Assert.Contains("`" + no + ",", bill);
             Assert.DoesNotContain(no2, bill);
         }
+
+        [Fact]
+        public void W1_pay_service_unreachable_is_an_error()
+        {
+            Map c = config(); c.put("apiRoot", "http://127.0.0.1:1/");
+            Assert.StartsWith("内部错误", (string)new WxPayCommon(c).AddOrder(order()).get("errMsg"));
+            Assert.Equal("err", new WxPayCommon(c).DownloadBill(DateTime.Now).get("result"));
+        }
     }
 
     /// <summary>ftpFileController (F1) against Debian's python3-pyftpdlib</summary>

@@ -50,6 +50,7 @@ namespace pub.Pay
         public Map FromXml(string xml)
         {
             if (String.IsNullOrEmpty(xml)) return setLog.writeMapError("将空的xml串转换为WxPayData不合法!");
+            if (xml.StartsWith("{")) return valueControler.ObjectToMap(xml); //通信失败时Request回json错误
             data.Clear();
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
@@ -322,7 +323,7 @@ namespace pub.Pay
             //调用HTTP通信接口提交数据
             string response = HttpRequestHelp.Request(url, xml, false, "POST", "application/x-www-form-urlencoded");
 
-            if (response.StartsWith("<xml>")) return setLog.writeMapError("对账单下载失败", response); //无账单等出错时回xml
+            if (response.StartsWith("<xml>") || response.StartsWith("{")) return setLog.writeMapError("对账单下载失败", response); //无账单等出错时回xml，通信失败时回json
 
             return setLog.writeMapSuccess(response);
 

@@ -168,7 +168,7 @@ namespace pub.Tests
         {
             Start();
             var c = newClient(intPort);
-            string strDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sockRecv" + Guid.NewGuid().ToString("N"))).FullName + "/";
+            string strDir = Directory.CreateDirectory(ConfigurationManager.AppSettings["socketFolder"] + "sockRecv" + Guid.NewGuid().ToString("N")).FullName + "/";
             string strFile = strDir + "sockSendFile.txt";
             File.WriteAllText(strFile, "file content");
             var listProgress = new List<Map>();
@@ -198,6 +198,11 @@ namespace pub.Tests
             Assert.Equal(tbFile, File.ReadAllBytes(strDefault));
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map(), d => d)).Message);
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map())).Message);
+            // 服务端只存到 socketFolder(未设置时为当前目录)之内
+            string strOut = Path.Combine(Path.GetTempPath(), "sockRecv" + Guid.NewGuid().ToString("N")) + "/";
+            r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 300000L }, { "setSKStatus", 1 }, { "strNewPath", strOut }, { "strNewFileName", "a.txt" } }, new Map(), null, null);
+            Assert.Equal("保存路径不在socketFolder内", r.get("errMsg"));
+            Assert.False(File.Exists(strOut + "a.txt"));
             Assert.Equal("b", valueControler.ObjectToMap(c.SendMessage(new Map { { "a", "b" } }, null).get("data")).get("a"));
         }
 

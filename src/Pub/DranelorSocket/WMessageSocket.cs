@@ -368,7 +368,10 @@ namespace pub.DranelorSocket
                     (model as InfoModel).intSumDataLen = 0;
                     (model as InfoModel).intReadStatus = Convert.ToInt32(map.get("setSKStatus"));
                     if ((model as InfoModel).intReadStatus == 1)
-                    {//文件：之后的字节写入 strNewPath + strNewFileName
+                    {//文件：之后的字节写入 strNewPath + strNewFileName，须在服务端 socketFolder 文件夹内(未设置时为当前目录)
+                        string strFolder = System.IO.Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["socketFolder"] + ".").TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar;
+                        if (!(System.IO.Path.GetFullPath(map.get("strNewPath") + ".") + System.IO.Path.DirectorySeparatorChar).StartsWith(strFolder) || !System.IO.Path.GetFullPath(map.get("strNewPath") + map.get("strNewFileName")).StartsWith(strFolder))
+                            throw new Exception("保存路径不在socketFolder内");
                         System.IO.Directory.CreateDirectory(map.get("strNewPath"));
                         (model as InfoModel).fStream = new System.IO.FileStream(map.get("strNewPath") + map.get("strNewFileName"), System.IO.FileMode.Create);
                         (model as InfoModel).intDataLen = Convert.ToInt64(map.get("intFileSize"));

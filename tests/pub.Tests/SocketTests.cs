@@ -132,6 +132,7 @@ namespace pub.Tests
             var ips = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>((string)c.SendMessage(new Map(), 1, null).get("data"));
             Assert.NotEmpty(ips);
             Assert.All(ips, ip => Assert.StartsWith(strIP + ":", ip));
+            Assert.Equal("未绑定用户", c.SendMessage(new Map(), 3, null).get("errMsg"));
             r = c.BindUserInfo(new Map { { "strUser", "sockUser1" } });
             Assert.Equal("绑定成功", r.get("msg"));
             Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser1");
@@ -156,6 +157,7 @@ namespace pub.Tests
             Assert.Equal("绑定成功", r.get("msg"));
             // 其他客户端按用户列表里的 strIP 转发，MSocketClient 由 AutoListen 收到
             var c = newClient(intPort);
+            c.BindUserInfo(new Map { { "strUser", "sockUser3" } });
             Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser2");
             // 发送方收到服务端的 success 应答
             Assert.Equal("success", c.SendMessage(new Map { { "strOtherClientIP", user.get("strIP") }, { "strMsg", "转发" } }, null).get("msg"));

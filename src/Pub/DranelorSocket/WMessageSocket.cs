@@ -233,8 +233,11 @@ namespace pub.DranelorSocket
                                     case 4:
                                         break;
                                     case 3:
-                                        //请求全量用户
-                                        mapData.put("data", valueControler.GetJsonString(SocketCommon.Instance.getUserList()));
+                                        //请求全量用户：只给已绑定(op 2)的客户端
+                                        if ((model as InfoModel).mUserInfo == null)
+                                            mapData = setLog.writeMapError("未绑定用户");
+                                        else
+                                            mapData.put("data", valueControler.GetJsonString(SocketCommon.Instance.getUserList()));
                                         (model as InfoModel).ArrayRecieveData.Clear();
                                         (model as InfoModel).intReadStatus = -1;
                                         SocketCommon.Instance.SendMessage((model as InfoModel), mapData);

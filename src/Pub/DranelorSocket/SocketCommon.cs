@@ -80,7 +80,7 @@ namespace pub.DranelorSocket
                 throw ex;
             }
             finally {
-                Monitor.Exit(map);
+                if (Monitor.IsEntered(map)) Monitor.Exit(map);
             }
         }
         
@@ -171,7 +171,7 @@ namespace pub.DranelorSocket
                 else {
                     doc.Load(path);
                 }
-                XmlNode oCNode = doc.SelectSingleNode("ThirdPlatforms/" + map.getWithClearKey("strAuthor") + "/" + strCode);
+                XmlNode oCNode = doc.SelectSingleNode("ThirdPlatforms")[Convert.ToString(map.getWithClearKey("strAuthor"))][strCode];
                 XmlAttribute strMethod = oCNode.Attributes["strMethod"];
                 XmlAttribute uid = oCNode.Attributes["uid"];
                 StringBuilder mapS = new StringBuilder("{");
@@ -236,18 +236,22 @@ namespace pub.DranelorSocket
                 byte[] payload_data;
 
                 if (payload_len == 126) {
+                    if (recByteLength < 8 || recByteLength < 8 + (recBytes[2] << 8 | recBytes[3])) { return string.Empty; }// 帧未收全暂不处理
                     Array.Copy(recBytes, 4, masks, 0, 4);
                     payload_len = (UInt16)(recBytes[2] << 8 | recBytes[3]);
                     payload_data = new byte[payload_len];
                     Array.Copy(recBytes, 8, payload_data, 0, payload_len);
                 }
                 else if (payload_len == 127) {
+                    if (recByteLength < 14) { return string.Empty; }
                     Array.Copy(recBytes, 10, masks, 0, 4);
                     byte[] uInt64Bytes = new byte[8];
                     for (int i = 0; i < 8; i++) {
                         uInt64Bytes[i] = recBytes[9 - i];
                     }
                     UInt64 len = BitConverter.ToUInt64(uInt64Bytes, 0);
+                    if (len > (UInt64)(recByteLength - 14)) { return string.Empty; }
+                    payload_len = (int)len;
 
                     payload_data = new byte[len];
                     for (UInt64 i = 0; i < len; i++) {
@@ -255,6 +259,7 @@ namespace pub.DranelorSocket
                     }
                 }
                 else {
+                    if (recByteLength < 6 + payload_len) { return string.Empty; }
                     Array.Copy(recBytes, 2, masks, 0, 4);
                     payload_data = new byte[payload_len];
                     Array.Copy(recBytes, 6, payload_data, 0, payload_len);
@@ -350,7 +355,7 @@ namespace pub.DranelorSocket
                     foreach (String key in new ArrayList(clients.Keys)) {
                          Socket socket = ((InfoModel)clients[key]).sSocket;
                         if (socket != null && socket.Connected) {
-                            socket.Send(new byte[] { 8 });
+                            try { socket.Send(new byte[] { 8 }); } catch (SocketException ex) { setLog.Info("StopException", ex.ToString()); }
                         }
                         Thread.Sleep(100);
                         RemoveModel(key);
@@ -410,7 +415,7 @@ namespace pub.DranelorSocket
                     throw ex;
                 }
                 finally {
-                    Monitor.Exit(clients);
+                    if (Monitor.IsEntered(clients)) Monitor.Exit(clients);
                 }
 
             }

@@ -164,7 +164,7 @@ namespace pub.DranelorSocket
             {
                 if (sSocket != null)
                 {
-                    if (sSocket.Connected) sSocket.Shutdown(SocketShutdown.Both);
+                    try { if (sSocket.Connected) sSocket.Shutdown(SocketShutdown.Both); } catch (SocketException e) { setLog.Info("removeSocketError", e.ToString()); }
                     sSocket.Close();
                     sSocket.Dispose();
                     sSocket = null;
@@ -200,7 +200,7 @@ namespace pub.DranelorSocket
             foreach (var prop in _primitiveFields)
             {
                 string c = prop.Name.Replace("_", "");
-                dd.Add(c, prop.Value);
+                info.AddValue(c, prop.Value);
             }
         }
     }

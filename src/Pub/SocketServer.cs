@@ -41,20 +41,11 @@ namespace pub.NORVIVIASocket
             //WebScoket 透传请求
             
 
-            Socket client = null;
-            while ((client = PCServer.Accept()) !=null)//通过Accept()方法来产生交互用的Client
-            {
-                
-                    CreateClientSocket(client,0);
-                
-                
-            }
-
             var t = new Thread(() => {
                Socket webServer=null;
                 while ((webServer = WebServer.AcceptSocket()) != null)
                 {
-                    CreateClientSocket(client, 1);
+                    CreateClientSocket(webServer, 1);
                 }
 
             });
@@ -63,6 +54,14 @@ namespace pub.NORVIVIASocket
             threads.Add(t);
             t.Start();
 
+            Socket client = null;
+            while ((client = PCServer.Accept()) !=null)//通过Accept()方法来产生交互用的Client
+            {
+                
+                    CreateClientSocket(client,0);
+                
+                
+            }
 
         }
         
@@ -112,6 +111,7 @@ namespace pub.NORVIVIASocket
                             setLog.Info("锁定超时", model.intSocketType);
                             break;
                         }
+                        break;//取得锁后进入下面的通用监听
                     }
                     catch (Exception)
                     {
@@ -119,7 +119,7 @@ namespace pub.NORVIVIASocket
                     }
                     finally
                     {
-                        Monitor.Exit(model);
+                        if (Monitor.IsEntered(model)) Monitor.Exit(model);
                     }
 
                 }
@@ -174,7 +174,7 @@ namespace pub.NORVIVIASocket
                 finally
                 {
                     
-                    Monitor.Exit(model);
+                    if (Monitor.IsEntered(model)) Monitor.Exit(model);
                 }
             }
            

@@ -81,7 +81,7 @@ namespace pub.DranelorSocket
                     catch (Exception we)
                     {
                     }
-                    threads.Add(Thread.CurrentThread);
+                    lock (readObj) threads.Add(Thread.CurrentThread);
                 });
                 thread1.IsBackground = true;
                 thread1.Name = "MessageMain";
@@ -119,7 +119,7 @@ namespace pub.DranelorSocket
                         }
                         finally
                         {
-                            Monitor.Exit(readObj);
+                            if (Monitor.IsEntered(readObj)) Monitor.Exit(readObj);
                             ato.Set();
                         }
                     }
@@ -155,7 +155,7 @@ namespace pub.DranelorSocket
                         {
                             setLog.Info("Exception", "链接超时ExecListener");
                             SocketCommon.Instance.RemoveModel(model.strIP);
-                            threads.Add(Thread.CurrentThread);
+                            lock (readObj) threads.Add(Thread.CurrentThread);
                             return;
                         }
                         if (_sSocket.Available > 0)
@@ -168,7 +168,7 @@ namespace pub.DranelorSocket
                             if (!strReceive.Contains("Sec-WebSocket-Key"))
                             {
                                 SocketCommon.Instance.RemoveModel(model.strIP);
-                                threads.Add(Thread.CurrentThread);
+                                lock (readObj) threads.Add(Thread.CurrentThread);
                                 return;
                             }
                             _sSocket.Send(SocketCommon.Instance.PackHandShakeData(SocketCommon.Instance.GetSecKeyAccetp(strReceive)));
@@ -177,7 +177,7 @@ namespace pub.DranelorSocket
                             if (string.IsNullOrEmpty(SocketAjaxRequest))
                             {
                                 SocketCommon.Instance.RemoveModel(model.strIP);
-                                threads.Add(Thread.CurrentThread);
+                                lock (readObj) threads.Add(Thread.CurrentThread);
                                 return;
                             }
                             break;
@@ -189,12 +189,12 @@ namespace pub.DranelorSocket
             {
                 Msg("Connect Exception ip=" + model.strIP + " result1=" + result1 + " Exception" + e.Message);
                 SocketCommon.Instance.RemoveModel(model.strIP);
-                threads.Add(Thread.CurrentThread);
+                lock (readObj) threads.Add(Thread.CurrentThread);
                 return;
             }
             finally
             {
-                Monitor.Exit(model);
+                if (Monitor.IsEntered(model)) Monitor.Exit(model);
             }
             while (true)
             {
@@ -212,7 +212,7 @@ namespace pub.DranelorSocket
                         if (!_sSocket.Connected)
                         {
                             SocketCommon.Instance.RemoveModel(model.strIP);
-                            if (!threads.Contains(Thread.CurrentThread)) threads.Add(Thread.CurrentThread);
+                            lock (readObj) if (!threads.Contains(Thread.CurrentThread)) threads.Add(Thread.CurrentThread);
                             break;
                         }
 
@@ -272,7 +272,7 @@ namespace pub.DranelorSocket
                             case "远程主机强迫关闭了一个现有的连接。":
                             case "您的主机中的软件中止了一个已建立的连接。":
                                 SocketCommon.Instance.RemoveModel(model.strIP);
-                                threads.Add(Thread.CurrentThread);
+                                lock (readObj) threads.Add(Thread.CurrentThread);
                                 return;
                             default:
                                 SocketCommon.Instance.SendMessage(model, setLog.writeMapError(e.Message));
@@ -286,7 +286,7 @@ namespace pub.DranelorSocket
                 }
                 finally
                 {
-                    Monitor.Exit(model);
+                    if (Monitor.IsEntered(model)) Monitor.Exit(model);
                 }
             }
             SocketCommon.Instance.RemoveModel(model.strIP);

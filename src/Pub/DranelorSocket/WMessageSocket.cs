@@ -99,7 +99,7 @@ namespace pub.DranelorSocket
                     {
                     }
                     //结束监听线程
-                    threads.Add(Thread.CurrentThread);
+                    lock (readObj) threads.Add(Thread.CurrentThread);
                 });
                 // 后台线程
                 thread1.IsBackground = true;
@@ -137,7 +137,7 @@ namespace pub.DranelorSocket
                         finally
                         {
                             //释放
-                            Monitor.Exit(readObj);
+                            if (Monitor.IsEntered(readObj)) Monitor.Exit(readObj);
                         }
                     }
                     bListenRun = true;
@@ -313,7 +313,7 @@ namespace pub.DranelorSocket
                             case "您的主机中的软件中止了一个已建立的连接。":
                                 //需要断开的异常处理
                                 SocketCommon.Instance.RemoveModel((model as InfoModel).strIP);
-                                threads.Add(Thread.CurrentThread);
+                                lock (readObj) threads.Add(Thread.CurrentThread);
                                 return;
                             default:
                                 SocketCommon.Instance.SendMessage((model as InfoModel), setLog.writeMapError(ep.Message));
@@ -327,7 +327,7 @@ namespace pub.DranelorSocket
                 }
                 finally
                 {
-                    Monitor.Exit(model);
+                    if (Monitor.IsEntered(model)) Monitor.Exit(model);
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace pub.DranelorSocket
                 {
                     if (SingletonSocket_ == null)
                     {
-                        if (Monitor.TryEnter(readObj, 2000))
+                        if (Monitor.TryEnter(readObj, Timeout.Infinite))//等先到的线程建好连接
                         {
                             try
                             {

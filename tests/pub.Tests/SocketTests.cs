@@ -216,6 +216,12 @@ namespace pub.Tests
             s.ServiceStartListen();
             var c = newClient(intPort + 1);
             Assert.True(c.SendMessage(new Map { { "a", "b" } }, null).containKey("data"));
+            // 已被对方重置的连接：发关闭字节出错也照常关掉其余连接与监听
+            var reset = new TcpClient(strIP, intPort + 1);
+            Thread.Sleep(500);
+            reset.LingerState = new LingerOption(true, 0);
+            reset.Close();
+            Thread.Sleep(300);
             s.Stop();
             Thread.Sleep(1000);
             Assert.Equal("服务端已掉线", c.SendMessage(new Map { { "a", "b" } }, null).get("errMsg"));
@@ -261,6 +267,54 @@ namespace pub.Tests
                 var t = ws.ReceiveAsync(new ArraySegment<byte>(new byte[100]), new CancellationTokenSource(10000).Token);
                 Assert.True(Assert.ThrowsAny<Exception>(() => t.Wait()) != null);
             }
+        }
+
+        [Fact]
+        public void WebSocket_frame_not_fully_received()
+        {
+            // 300 字节的帧只收到前 108 字节
+            byte[] frame = new byte[] { 0x81, 0x80 | 126, 1, 44, 1, 2, 3, 4 }.Concat(new byte[100]).ToArray();
+            var analytic = typeof(SocketCommon).GetMethod("AnalyticData", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.Equal("", analytic.Invoke(SocketCommon.Instance, new object[] { frame, frame.Length }));
+        }
+
+        [Fact]
+        public void RemoveModel_lock_timeout_returns_false()
+        {
+            var m = new InfoModel { strIP = "lockTest" };
+            SocketCommon.Instance.PutModel(m.strIP, m);
+            var held = new ManualResetEvent(false);
+            var t = new Thread(() => { lock (SocketCommon.Instance.clients) { held.Set(); Thread.Sleep(8000); } });
+            t.Start();
+            held.WaitOne();
+            Assert.False(SocketCommon.Instance.RemoveModel(m.strIP));
+            t.Join();
+            Assert.True(SocketCommon.Instance.RemoveModel(m.strIP));
+        }
+
+        [Fact]
+        public void InfoModel_GetObjectData_writes_fields()
+        {
+            var info = new System.Runtime.Serialization.SerializationInfo(typeof(InfoModel), new System.Runtime.Serialization.FormatterConverter());
+            new InfoModel { strIP = "127.0.0.1:1", intReadStatus = 2 }.GetObjectData(info, new System.Runtime.Serialization.StreamingContext());
+            Assert.Equal("127.0.0.1:1", info.GetString("strIP"));
+            Assert.Equal(2, info.GetInt32("intReadStatus"));
+        }
+
+        [Fact]
+        public void SocketServer_accepts_web_clients()
+        {
+            var l = new TcpListener(IPAddress.Parse(strIP), 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            var s = new SocketServer();
+            s.CreateServer(strIP, port);
+            new Thread(() => s.StartListen()) { IsBackground = true }.Start();
+            var w = new TcpClient(strIP, port + 2);
+            var clients = (System.Collections.Hashtable)typeof(SocketServer).GetField("clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(s);
+            for (int i = 0; i < 50 && clients.Count == 0; i++) Thread.Sleep(100);
+            Assert.True(clients.ContainsKey(w.Client.LocalEndPoint.ToString() + "1"));
         }
     }
 }

@@ -132,6 +132,7 @@ namespace pub.Tests
             var ips = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>((string)c.SendMessage(new Map(), 1, null).get("data"));
             Assert.NotEmpty(ips);
             Assert.All(ips, ip => Assert.StartsWith(strIP + ":", ip));
+            Assert.Equal("未绑定用户", c.SendMessage(new Map(), 3, null).get("errMsg"));
             r = c.BindUserInfo(new Map { { "strUser", "sockUser1" } });
             Assert.Equal("绑定成功", r.get("msg"));
             Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser1");
@@ -156,6 +157,7 @@ namespace pub.Tests
             Assert.Equal("绑定成功", r.get("msg"));
             // 其他客户端按用户列表里的 strIP 转发，MSocketClient 由 AutoListen 收到
             var c = newClient(intPort);
+            c.BindUserInfo(new Map { { "strUser", "sockUser3" } });
             Map user = listData(c.SendMessage(new Map(), 3, null)).Single(m => (string)m.get("strUser") == "sockUser2");
             // 发送方收到服务端的 success 应答
             Assert.Equal("success", c.SendMessage(new Map { { "strOtherClientIP", user.get("strIP") }, { "strMsg", "转发" } }, null).get("msg"));
@@ -168,7 +170,7 @@ namespace pub.Tests
         {
             Start();
             var c = newClient(intPort);
-            string strDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sockRecv" + Guid.NewGuid().ToString("N"))).FullName + "/";
+            string strDir = Directory.CreateDirectory(ConfigurationManager.AppSettings["socketFolder"] + "sockRecv" + Guid.NewGuid().ToString("N")).FullName + "/";
             string strFile = strDir + "sockSendFile.txt";
             File.WriteAllText(strFile, "file content");
             var listProgress = new List<Map>();
@@ -198,6 +200,11 @@ namespace pub.Tests
             Assert.Equal(tbFile, File.ReadAllBytes(strDefault));
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map(), d => d)).Message);
             Assert.Equal("文件不存在", Assert.Throws<Exception>(() => c.SendFile(strFile + ".none", new Map())).Message);
+            // 服务端只存到 socketFolder(未设置时为当前目录)之内
+            string strOut = Path.Combine(Path.GetTempPath(), "sockRecv" + Guid.NewGuid().ToString("N")) + "/";
+            r = c.SendFile(new Map { { "strFileFullPath", strFile }, { "intFileSize", 300000L }, { "setSKStatus", 1 }, { "strNewPath", strOut }, { "strNewFileName", "a.txt" } }, new Map(), null, null);
+            Assert.Equal("保存路径不在socketFolder内", r.get("errMsg"));
+            Assert.False(File.Exists(strOut + "a.txt"));
             Assert.Equal("b", valueControler.ObjectToMap(c.SendMessage(new Map { { "a", "b" } }, null).get("data")).get("a"));
         }
 
@@ -209,6 +216,12 @@ namespace pub.Tests
             s.ServiceStartListen();
             var c = newClient(intPort + 1);
             Assert.True(c.SendMessage(new Map { { "a", "b" } }, null).containKey("data"));
+            // 已被对方重置的连接：发关闭字节出错也照常关掉其余连接与监听
+            var reset = new TcpClient(strIP, intPort + 1);
+            Thread.Sleep(500);
+            reset.LingerState = new LingerOption(true, 0);
+            reset.Close();
+            Thread.Sleep(300);
             s.Stop();
             Thread.Sleep(1000);
             Assert.Equal("服务端已掉线", c.SendMessage(new Map { { "a", "b" } }, null).get("errMsg"));
@@ -254,6 +267,54 @@ namespace pub.Tests
                 var t = ws.ReceiveAsync(new ArraySegment<byte>(new byte[100]), new CancellationTokenSource(10000).Token);
                 Assert.True(Assert.ThrowsAny<Exception>(() => t.Wait()) != null);
             }
+        }
+
+        [Fact]
+        public void WebSocket_frame_not_fully_received()
+        {
+            // 300 字节的帧只收到前 108 字节
+            byte[] frame = new byte[] { 0x81, 0x80 | 126, 1, 44, 1, 2, 3, 4 }.Concat(new byte[100]).ToArray();
+            var analytic = typeof(SocketCommon).GetMethod("AnalyticData", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.Equal("", analytic.Invoke(SocketCommon.Instance, new object[] { frame, frame.Length }));
+        }
+
+        [Fact]
+        public void RemoveModel_lock_timeout_returns_false()
+        {
+            var m = new InfoModel { strIP = "lockTest" };
+            SocketCommon.Instance.PutModel(m.strIP, m);
+            var held = new ManualResetEvent(false);
+            var t = new Thread(() => { lock (SocketCommon.Instance.clients) { held.Set(); Thread.Sleep(8000); } });
+            t.Start();
+            held.WaitOne();
+            Assert.False(SocketCommon.Instance.RemoveModel(m.strIP));
+            t.Join();
+            Assert.True(SocketCommon.Instance.RemoveModel(m.strIP));
+        }
+
+        [Fact]
+        public void InfoModel_GetObjectData_writes_fields()
+        {
+            var info = new System.Runtime.Serialization.SerializationInfo(typeof(InfoModel), new System.Runtime.Serialization.FormatterConverter());
+            new InfoModel { strIP = "127.0.0.1:1", intReadStatus = 2 }.GetObjectData(info, new System.Runtime.Serialization.StreamingContext());
+            Assert.Equal("127.0.0.1:1", info.GetString("strIP"));
+            Assert.Equal(2, info.GetInt32("intReadStatus"));
+        }
+
+        [Fact]
+        public void SocketServer_accepts_web_clients()
+        {
+            var l = new TcpListener(IPAddress.Parse(strIP), 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            var s = new SocketServer();
+            s.CreateServer(strIP, port);
+            new Thread(() => s.StartListen()) { IsBackground = true }.Start();
+            var w = new TcpClient(strIP, port + 2);
+            var clients = (System.Collections.Hashtable)typeof(SocketServer).GetField("clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(s);
+            for (int i = 0; i < 50 && clients.Count == 0; i++) Thread.Sleep(100);
+            Assert.True(clients.ContainsKey(w.Client.LocalEndPoint.ToString() + "1"));
         }
     }
 }

@@ -99,7 +99,7 @@ namespace pub.DranelorSocket
                     {
                     }
                     //结束监听线程
-                    threads.Add(Thread.CurrentThread);
+                    lock (readObj) threads.Add(Thread.CurrentThread);
                 });
                 // 后台线程
                 thread1.IsBackground = true;
@@ -137,7 +137,7 @@ namespace pub.DranelorSocket
                         finally
                         {
                             //释放
-                            Monitor.Exit(readObj);
+                            if (Monitor.IsEntered(readObj)) Monitor.Exit(readObj);
                         }
                     }
                     bListenRun = true;
@@ -233,8 +233,11 @@ namespace pub.DranelorSocket
                                     case 4:
                                         break;
                                     case 3:
-                                        //请求全量用户
-                                        mapData.put("data", valueControler.GetJsonString(SocketCommon.Instance.getUserList()));
+                                        //请求全量用户：只给已绑定(op 2)的客户端
+                                        if ((model as InfoModel).mUserInfo == null)
+                                            mapData = setLog.writeMapError("未绑定用户");
+                                        else
+                                            mapData.put("data", valueControler.GetJsonString(SocketCommon.Instance.getUserList()));
                                         (model as InfoModel).ArrayRecieveData.Clear();
                                         (model as InfoModel).intReadStatus = -1;
                                         SocketCommon.Instance.SendMessage((model as InfoModel), mapData);
@@ -310,7 +313,7 @@ namespace pub.DranelorSocket
                             case "您的主机中的软件中止了一个已建立的连接。":
                                 //需要断开的异常处理
                                 SocketCommon.Instance.RemoveModel((model as InfoModel).strIP);
-                                threads.Add(Thread.CurrentThread);
+                                lock (readObj) threads.Add(Thread.CurrentThread);
                                 return;
                             default:
                                 SocketCommon.Instance.SendMessage((model as InfoModel), setLog.writeMapError(ep.Message));
@@ -324,7 +327,7 @@ namespace pub.DranelorSocket
                 }
                 finally
                 {
-                    Monitor.Exit(model);
+                    if (Monitor.IsEntered(model)) Monitor.Exit(model);
                 }
             }
         }
@@ -368,7 +371,10 @@ namespace pub.DranelorSocket
                     (model as InfoModel).intSumDataLen = 0;
                     (model as InfoModel).intReadStatus = Convert.ToInt32(map.get("setSKStatus"));
                     if ((model as InfoModel).intReadStatus == 1)
-                    {//文件：之后的字节写入 strNewPath + strNewFileName
+                    {//文件：之后的字节写入 strNewPath + strNewFileName，须在服务端 socketFolder 文件夹内(未设置时为当前目录)
+                        string strFolder = System.IO.Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["socketFolder"] + ".").TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar;
+                        if (!(System.IO.Path.GetFullPath(map.get("strNewPath") + ".") + System.IO.Path.DirectorySeparatorChar).StartsWith(strFolder) || !System.IO.Path.GetFullPath(map.get("strNewPath") + map.get("strNewFileName")).StartsWith(strFolder))
+                            throw new Exception("保存路径不在socketFolder内");
                         System.IO.Directory.CreateDirectory(map.get("strNewPath"));
                         (model as InfoModel).fStream = new System.IO.FileStream(map.get("strNewPath") + map.get("strNewFileName"), System.IO.FileMode.Create);
                         (model as InfoModel).intDataLen = Convert.ToInt64(map.get("intFileSize"));

@@ -187,5 +187,43 @@ namespace pub.Tests
             Assert.Equal(42, result);
             Assert.NotEqual(intThread, intWorker);
         }
+
+        [Fact]
+        public void execBackground_reports_a_failed_worker()
+        {
+            execBackground exec = new execBackground();
+            ManualResetEvent done = new ManualResetEvent(false);
+            object result = null;
+            exec.Execute += o => { throw new InvalidOperationException("坏了"); };
+            exec.FinishEvent += o => { result = o; done.Set(); };
+            exec.execDo(1);
+            Assert.True(done.WaitOne(5000));
+            Assert.Equal("坏了", ((Map)result).get("errMsg"));
+        }
+
+        [Fact]
+        public void valueControler_reads_numbers_lists_and_repeated_xml()
+        {
+            Assert.Equal(1000, valueControler.getFloat("1e3"));
+            Assert.Equal(5, valueControler.getFloat(" 5 "));
+            Assert.Equal("{\"a\":[\"x\",\"y\"],\"n\":[1,2]}", valueControler.GetJsonString(new Map { { "a", new List<string> { "x", "y" } }, { "n", new List<int> { 1, 2 } } }));
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<r><c>1</c><c>2</c><c>3</c><d>4</d></r>");
+            List<Map> cs = valueControler.XmlNodeToMap(doc.DocumentElement).get("c");
+            Assert.Equal(new[] { "1", "2", "3" }, cs.ConvertAll(c => (string)c.get("#text").get("InnerText")));
+        }
+
+        [Fact]
+        public void SignData_with_a_new_private_key_keeps_the_default_public_key()
+        {
+            SecurityEncrypt.SignData("订单1");
+            string strPublic = AppDomain.CurrentDomain.BaseDirectory + "NORVIVIAPublicKey.pem", strOld = File.ReadAllText(strPublic);
+            string strPrivate = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "Private.pem");
+            string sign2 = SecurityEncrypt.SignData("订单2", strPrivate);
+            Assert.Equal(strOld, File.ReadAllText(strPublic));
+            Assert.True(SecurityEncrypt.VerifyData("订单2", strPrivate + ".pub", sign2));
+            File.Delete(strPrivate);
+            File.Delete(strPrivate + ".pub");
+        }
     }
 }

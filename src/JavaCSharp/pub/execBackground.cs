@@ -61,7 +61,7 @@ namespace pub
                 }
             }
             catch (Exception ex) {
-                throw ex;
+                e.Result = setLog.writeMapError(ex.Message, ex.ToString());
              }
         }
 

@@ -269,6 +269,8 @@ namespace pub
         public static string SignData(string str, string strPrivateFilePath, string halg = "SHA1")
         {
             string strPublicFilePath = AppDomain.CurrentDomain.BaseDirectory + "NORVIVIAPublicKey.pem";
+            //自定义私钥的公钥放在私钥旁(私钥路径 + .pub),不覆盖默认公钥
+            if (strPrivateFilePath != AppDomain.CurrentDomain.BaseDirectory + "NORVIVIAPrivateKey.pem") strPublicFilePath = strPrivateFilePath + ".pub";
             if (!File.Exists(strPrivateFilePath)) CreateKey(strPrivateFilePath, strPublicFilePath);
             string privateKey = string.Format("{0}Private", strPublicFilePath);
             RSACryptoServiceProvider rsa = CacheInfo.getCache(privateKey);

@@ -41,8 +41,7 @@ namespace pub
         public static Double getFloat(object obj) {
             if (bDouble(obj.ToString()))
             {
-                String RegexStr = @"^(-?\d+)(\.\d+)?$";
-                return System.Convert.ToDouble(Regex.Match(obj.ToString(), RegexStr).Value);
+                return System.Convert.ToDouble(obj.ToString());
             }
             else
                 return 0;
@@ -203,7 +202,11 @@ namespace pub
                 while (objIE.MoveNext())
                 {
                     XmlNode tmpMap = (XmlNode)objIE.Current;
-                    retuMap.put(tmpMap.Name, XmlNodeToMap(tmpMap));
+                    object tmpOld = retuMap.get(tmpMap.Name);
+                    //同名子节点收集成 List<Map>
+                    if (tmpOld is Map) retuMap.put(tmpMap.Name, new List<Map> { (Map)tmpOld, XmlNodeToMap(tmpMap) });
+                    else if (tmpOld is List<Map>) ((List<Map>)tmpOld).Add(XmlNodeToMap(tmpMap));
+                    else retuMap.put(tmpMap.Name, XmlNodeToMap(tmpMap));
                 }
             }
             return retuMap;
@@ -352,6 +355,7 @@ namespace pub
                 switch (tmpObjType)
                 {
                     case "List`1":
+                        if (!(tmpObj is List<Map>)) { result.put(tmpKey, tmpObj); break; } //字符串、数字等列表原样序列化
                         JArray valueList = new JArray();
                         IEnumerator<Map> objIEList = ((List<Map>)tmpObj).GetEnumerator();
                         while (objIEList.MoveNext())

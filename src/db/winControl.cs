@@ -2,13 +2,15 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace pub
 {
     public class winControl
     {
         private static Assembly assembly = Assembly.Load("System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
-        private static Hashtable ctrl = new Hashtable();
+        //每个窗体各自缓存控件,窗体被回收后随之释放
+        private static ConditionalWeakTable<object, Hashtable> formCtrl = new ConditionalWeakTable<object, Hashtable>();
 
         public static object getWinField(string strname,string strvalue)
         {
@@ -23,6 +25,7 @@ namespace pub
             string name=(property.get("Name")).ToString();
             string uidButton = (cm.get("uidButton")).ToString();
             object control = null;
+            Hashtable ctrl = formCtrl.GetValue(form, f => new Hashtable());
             if (!ctrl.ContainsKey(uidButton))
             {
                 Type type1 = assembly.GetType("System.Windows.Forms." + strName);
@@ -122,6 +125,7 @@ namespace pub
                 m2.put("string", strName);
                 m2.put("bool", true);
                 oNames = pub.ExecMethod(obj, "Find", m2);
+                if (oNames.GetType().Name == "Map") return oNames;
             }
             Map m1 = new Map();
             m1.put("index", 0);

@@ -86,5 +86,21 @@ namespace pub.Tests
             Assert.Equal("保存", btnSave.AccessibleName);
             form.Close();
         }
+
+        [Fact]
+        public void initWinControl_on_a_second_form_builds_its_own_control()
+        {
+            WinTestForm form1 = new WinTestForm(), form2 = new WinTestForm();
+            form1.Show();
+            form2.Show();
+            Button btn1 = (Button)winControl.initWinControl(cm("Button", "wtTwice", "", "Click", "", "btnSave_Click"), form1, new Map { { "Name", "btnTwice" } });
+            Button btn2 = (Button)winControl.initWinControl(cm("Button", "wtTwice", "", "Click", "", "btnSave_Click"), form2, new Map { { "Name", "btnTwice" } });
+            Assert.Same(form1, btn1.Parent);
+            Assert.Same(form2, btn2.Parent);
+            btn2.PerformClick();
+            Assert.Equal(new[] { 0, 1 }, new[] { form1.intClicks, form2.intClicks });
+            form1.Close();
+            form2.Close();
+        }
     }
 }

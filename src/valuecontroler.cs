@@ -57,7 +57,8 @@ namespace pub
         /// <param name="index"></param>
         public static void clearCache(int index)
         {
-            clearCache(MemoryCache.Default.ElementAt(0).Key);
+            var item = MemoryCache.Default.FirstOrDefault();
+            if (item.Key != null) clearCache(item.Key);
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace pub
         private static Encoding _encoding = null;
         public static Encoding attrEncode
         {
-            get { return Encoding.UTF8; }
+            get { return _encoding ?? Encoding.UTF8; }
             set { SecurityEncrypt._encoding = value; }
         }
 

@@ -43,6 +43,7 @@ namespace pub
             Type type = string.IsNullOrEmpty(strFile)
                 ? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(strClass)).FirstOrDefault(t => t != null)
                 : Assembly.LoadFrom(strFile).GetType(strClass);
+            if (type == null) return setLog.writeMapError(string.Format("找不到类{0}", strClass));
             return Activator.CreateInstance(type);
         }
 

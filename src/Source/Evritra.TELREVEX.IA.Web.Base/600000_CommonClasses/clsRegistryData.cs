@@ -13,7 +13,7 @@ namespace Evritra.TELREVEX.IA.Pub
             try
             {
                 RegistryKey rLocalMachine = Registry.LocalMachine;
-                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, false);
                 string str = OpenKey.GetValue(name).ToString();
                 return str;
             }
@@ -124,7 +124,7 @@ namespace Evritra.TELREVEX.IA.Pub
             {
                 bool findFlag = false;
                 RegistryKey rLocalMachine = Registry.LocalMachine;
-                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, false);
                 String[] subkeyNames;
                 subkeyNames = OpenKey.GetSubKeyNames();
                 foreach (string subkeyName in subkeyNames)

@@ -237,7 +237,8 @@ namespace Evritra.TELREVEX.IA.Pub
                         }
                         else if (strNodeName.ToUpper() == METADATA_NODE_NAME_SECTION && nType == XmlNodeType.Element)
                         {
-                            reader.Skip();
+                            //跳到本节点的结束处,下一次 Read 才是紧随其后的兄弟节点
+                            reader.MoveToElement(); if (!reader.IsEmptyElement) { int intDepth = reader.Depth; while (reader.Read() && reader.Depth > intDepth) ; }
                         }
 
                     }
@@ -256,7 +257,7 @@ namespace Evritra.TELREVEX.IA.Pub
                             }
                             else if (strNodeName.ToUpper() == METADATA_NODE_NAME_TABLE && nType == XmlNodeType.Element)
                             {
-                                reader.Skip();
+                                reader.MoveToElement(); if (!reader.IsEmptyElement) { int intDepth = reader.Depth; while (reader.Read() && reader.Depth > intDepth) ; }
                             }
                         }
                     }

@@ -72,7 +72,8 @@ namespace pub.NORVIVIASocket
             }
             else
             {
-                bReady = true;
+                bSend = true;
+                lock (this) bReady = true;//等自动监听正在进行的读取结束，之后的应答不再被它取走
 
                 Map res = null;
 
@@ -110,7 +111,7 @@ namespace pub.NORVIVIASocket
 
                         ato.Set();
 
-                        GCCollection();
+                        model.GCCollection(true);//只释放连接，等待中的调用方还要用 ato
                     }
                 });
                 msgThread.IsBackground = true;
@@ -175,10 +176,11 @@ namespace pub.NORVIVIASocket
                         {
                             if (model.sSocket != null && model.sSocket.Connected)
                             {
-                                res = loopListener(intRecieveTimeOut - 3000);
+                                lock (this) if (!bReady) res = loopListener(intRecieveTimeOut - 3000);
 
                                 Thread.Sleep(2000);
                             }
+                            else Thread.Sleep(2000);//连接已释放：等重新连接，不空转
                         }
                         catch (Exception ex)
                         {
@@ -206,15 +208,15 @@ namespace pub.NORVIVIASocket
 
                 Thread.Sleep(10);
                 int availableByteCount = model.sSocket.Available;
-                if (availableByteCount == 0) return null;
+                if (availableByteCount == 0 && !Encoding.UTF8.GetString(model.ArrayRecieveData.ToArray()).Contains("<intDataLen>")) return null;
 
                 DateTime tm2 = DateTime.Now;
                 byte[] availableBytes = new byte[availableByteCount];
-                int iBytesRec = model.sSocket.Receive(availableBytes);
+                int iBytesRec = availableByteCount == 0 ? 0 : model.sSocket.Receive(availableBytes);
 
                 if (iBytesRec == 1 && availableBytes[0] == 0x08)
                 {
-                    GCCollection();
+                    model.GCCollection(true);//只释放连接，等待中的调用方还要用 ato
 
                     Msg(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + ",服务器主动关闭");
 
@@ -223,7 +225,8 @@ namespace pub.NORVIVIASocket
                     return map1;
                 }
 
-                List<byte> allBuffer = availableBytes.ToList();
+                List<byte> allBuffer = model.ArrayRecieveData.Concat(availableBytes).ToList();//上次多收的下一条消息在前
+                model.ArrayRecieveData.Clear();
 
                 string strLog = Encoding.UTF8.GetString(allBuffer.ToArray());
 
@@ -251,7 +254,7 @@ namespace pub.NORVIVIASocket
                     allBuffer.RemoveRange(0, intHeadLen);
                 }
 
-                while (allBuffer.Count != model.intDataLen)
+                while (allBuffer.Count < model.intDataLen)
                 {
                     if (model.intDataLen < 0 || allBuffer.Count > model.intDataLen)
                         return setLog.writeMapError("数据长度无效");
@@ -268,6 +271,9 @@ namespace pub.NORVIVIASocket
                     }
                     Thread.Sleep(10);
                 }
+                //同一次收到的下一条消息留到下次读取
+                model.ArrayRecieveData.AddRange(allBuffer.Skip((int)model.intDataLen));
+                allBuffer.RemoveRange((int)model.intDataLen, allBuffer.Count - (int)model.intDataLen);
 
                 string tbResponse = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(allBuffer.ToArray())));
 

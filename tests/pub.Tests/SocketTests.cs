@@ -186,8 +186,10 @@ namespace pub.Tests
             byte[] tbFile = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes(strFile, tbFile);
             listProgress.Clear();
-            c.SendFile(strFile, strDir + "b/", "b.bin", new Map(), cb, null);
+            Map rFile = null;
+            c.SendFile(strFile, strDir + "b/", "b.bin", new Map(), cb, d => rFile = (Map)d);
             Assert.Equal(tbFile, File.ReadAllBytes(strDir + "b/b.bin"));
+            Assert.Equal("ok", rFile.get("result"));
             Assert.Equal(300000L, Convert.ToInt64(listProgress.Last().get("intSumDataLen")));
             string strDefault = ConfigurationManager.AppSettings["socketFolder"] + DateTime.Now.ToString("yyyy-MM-dd") + "\\sockSendFile.txt";
             File.Delete(strDefault);
@@ -254,6 +256,55 @@ namespace pub.Tests
                 var t = ws.ReceiveAsync(new ArraySegment<byte>(new byte[100]), new CancellationTokenSource(10000).Token);
                 Assert.True(Assert.ThrowsAny<Exception>(() => t.Wait()) != null);
             }
+        }
+
+        // 与服务端同样的报文：操作字节 + 长度<intDataLen> + 压缩的加密 JSON
+        static byte[] pack(byte intOper, string strMsg)
+        {
+            byte[] tb = valueControler.tbCompressData(Encoding.UTF8.GetBytes(SecurityEncrypt.Encode(valueControler.GetJsonString(new Map { { "msg", strMsg } }))));
+            return new[] { intOper }.Concat(Encoding.UTF8.GetBytes(tb.Length + "<intDataLen>")).Concat(tb).ToArray();
+        }
+
+        // 临时端口上的假服务端：每收到一个请求，把对应的各段字节分次写出(每段前停 1 秒)
+        static int fakeServer(params byte[][][] tbReplies)
+        {
+            var l = new TcpListener(IPAddress.Parse(strIP), 0);
+            l.Start();
+            new Thread(() => { var s = l.AcceptSocket(); foreach (var parts in tbReplies) { s.Receive(new byte[65536]); foreach (var tb in parts) { Thread.Sleep(1000); s.Send(tb); } } }) { IsBackground = true }.Start();
+            return ((IPEndPoint)l.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void SocketClient_split_and_coalesced_replies()
+        {
+            byte[] tb9 = pack(9, "一");
+            var c = newClient(fakeServer(new[] { tb9.Take(20).ToArray(), tb9.Skip(20).ToArray() }, new[] { pack(0, "二").Concat(pack(0, "三")).ToArray() }));
+            // 分两次到达的应答(9)收齐再解
+            Assert.Equal("一", c.SendMessage(new Map(), null).get("msg"));
+            // 应答与下一条消息一起到达
+            Assert.Equal("二", c.SendMessage(new Map(), null).get("msg"));
+        }
+
+        [Fact]
+        public void MSocketClient_coalesced_reply_busy_close()
+        {
+            var b = new MSocketClient(strIP, fakeServer(new[] { pack(0, "一").Concat(pack(0, "二")).ToArray() }, new[] { new byte[] { 8 } }), false, 4000, 4000);
+            Map got = null;
+            var ev = new ManualResetEvent(false);
+            b.AutoSocketCallBackEvent += d => { got = (Map)d; ev.Set(); };
+            b.CreateConnect();
+            // 应答与推送一起到达：应答返回，推送交给 AutoListen
+            Assert.Equal("一", ((Map)b.SendMessage<Map>(new Map())).get("msg"));
+            Assert.True(ev.WaitOne(5000));
+            Assert.Equal("二", got.get("msg"));
+            // 等待应答时再发请求：系统正忙；服务端发关闭字节：等待中的请求得到"服务器主动关闭"
+            Map r = null;
+            var t = new Thread(() => r = (Map)b.SendMessage<Map>(new Map()));
+            t.Start();
+            Thread.Sleep(300);
+            Assert.Equal("系统正忙...请稍后", ((Map)b.SendMessage<Map>(new Map())).get("errMsg"));
+            t.Join();
+            Assert.Equal("服务器主动关闭", r.get("errMsg"));
         }
     }
 }

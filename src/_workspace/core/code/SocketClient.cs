@@ -74,7 +74,7 @@ namespace pub.DranelorSocket
                 {
                     Msg(e_.Message);
                     GCCollection();//连接出现异常可能是客户端掉线，释放资源 
-                    message.Add(setLog.writeMapError(e_.Message, e_.ToString()));
+                    lock (message) message.Add(setLog.writeMapError(e_.Message, e_.ToString()));
                 }
                 finally
                 {
@@ -93,6 +93,7 @@ namespace pub.DranelorSocket
         private void SocketListener()
         {
             DateTime dt = DateTime.Now;
+            List<byte> tbRest = new List<byte>();//同一次收到的下一条消息
             while (true)
             {
                 Thread.Sleep(10);
@@ -117,7 +118,7 @@ namespace pub.DranelorSocket
                         continue;//服务端掉线，下次循环时关闭监听线程
                     }
 
-                    if (model.sSocket.Available == 0)
+                    if (model.sSocket.Available == 0 && !Encoding.UTF8.GetString(tbRest.ToArray()).Contains("<intDataLen>"))
                     {
                         if ((DateTime.Now - dt).TotalMinutes >= 10)
                         {
@@ -129,15 +130,16 @@ namespace pub.DranelorSocket
                     }
 
                     dt = DateTime.Now;
-                    byte[] tb = new byte[model.sSocket.Available];
-                    int intLen = model.sSocket.Receive(tb);//接收服务端发送的数据 
+                    byte[] tb = new byte[model.intDataLen > model.intSumDataLen ? Math.Min(model.sSocket.Available, model.intDataLen - model.intSumDataLen) : model.sSocket.Available];//包未收完时只收到包尾
+                    int intLen = tb.Length == 0 ? 0 : model.sSocket.Receive(tb);//接收服务端发送的数据 
                     if (intLen == 1 && tb[0] == 8)
                     {
                         GCCollection();
                         Msg(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + ",服务器主动关闭");
                         return;//服务端主动关闭
                     }
-                    List<byte> tb2 = tb.ToList();//transfer to list
+                    List<byte> tb2 = tbRest.Concat(tb).ToList();//transfer to list
+                    tbRest.Clear();
                     string strTest = Encoding.UTF8.GetString(tb2.ToArray());
 
                     if (model.intReadStatus == -1) //代表第一次收到消息
@@ -168,6 +170,8 @@ namespace pub.DranelorSocket
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
                                 tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
+                            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));//多收的下一条消息留到下次
+                            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
 
                             model.intSumDataLen += tb2.Count;
                             model.ArrayRecieveData.AddRange(tb2.ToArray());
@@ -183,7 +187,7 @@ namespace pub.DranelorSocket
                                 Map maps = valueControler.ObjectToMap(model.strRecieveData);
 
                                 model.GCCollection();
-                                message.Add(maps);
+                                lock (message) message.Add(maps);
                                 ato.Set();
                                 Thread.Sleep(100);
                             }
@@ -195,17 +199,24 @@ namespace pub.DranelorSocket
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
                                 tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            string strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(tb2.ToArray())));
+                            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));//多收的下一条消息留到下次
+                            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
+                            model.intSumDataLen += tb2.Count;
+                            model.ArrayRecieveData.AddRange(tb2.ToArray());
+                            if (model.intSumDataLen < model.intDataLen)
+                                break;//分段到达：收完整包再解压
+                            string strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(model.ArrayRecieveData.ToArray())));
                             Msg(strJson);
                             if (model.intReadStatus == 9)//转发完毕：服务端的应答
                             {
-                                message.Add(valueControler.ObjectToMap(strJson));
+                                lock (message) message.Add(valueControler.ObjectToMap(strJson));
                                 ato.Set();
                             }
                             else
                             {
                                 ProcessCallBack?.Invoke(valueControler.ObjectToMap(strJson));
                             }
+                            model.GCCollection();
                             break;
                         case 4://通讯发生异常,发送Map 
                             if (strTest.Contains("<intDataLen>"))
@@ -213,8 +224,15 @@ namespace pub.DranelorSocket
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
                                 tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(tb2.ToArray())));
+                            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));//多收的下一条消息留到下次
+                            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
+                            model.intSumDataLen += tb2.Count;
+                            model.ArrayRecieveData.AddRange(tb2.ToArray());
+                            if (model.intSumDataLen < model.intDataLen)
+                                break;//分段到达：收完整包再解压
+                            strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(model.ArrayRecieveData.ToArray())));
                             Msg(strJson);
+                            model.GCCollection();
                             ato.Set();
                             break;
                         default:
@@ -228,10 +246,10 @@ namespace pub.DranelorSocket
                 }
                 finally
                 {
-                    Monitor.Exit(SynObject);
+                    if (Monitor.IsEntered(SynObject)) Monitor.Exit(SynObject);
                 }
             }
-            ato.Set();//socket非正常状态下 释放主线程
+            ato?.Set();//socket非正常状态下 释放主线程(清理时已释放过则为null)
         }
 
 
@@ -250,7 +268,7 @@ namespace pub.DranelorSocket
             {
                 if (model.sSocket == null || !model.sSocket.Connected)
                 {
-                    message.Clear();
+                    lock (message) message.Clear();
                     if (bAutoConnect)
                     {
                         CreateConnect();
@@ -265,7 +283,7 @@ namespace pub.DranelorSocket
                 if (map == null)
                     map = new Map();
 
-                message.Add(map);
+                lock (message) message.Add(map);
 
                 List<byte> arrayCollector = new List<byte>();
                 arrayCollector.Add(intOper);//发送状态
@@ -293,7 +311,7 @@ namespace pub.DranelorSocket
 
                 Msg("返回结果,耗时=" + (DateTime.Now - dtBegin).TotalSeconds);
 
-                switch (message.Count)
+                lock (message) switch (message.Count)
                 {
                     case 0:
                         mRst = setLog.writeMapError("数据异常");
@@ -349,7 +367,7 @@ namespace pub.DranelorSocket
             }
             finally
             {
-                message.Clear();
+                lock (message) message.Clear();
             }
             return mRst; 
         }
@@ -446,7 +464,7 @@ namespace pub.DranelorSocket
                             lMaxSize = lMaxSize / 1024;
                         }
 
-                        message.Clear();
+                        lock (message) message.Clear();
                         return setLog.writeMapError("文件不能超过" + lMaxSize + strNewSize);
                     }
 
@@ -479,7 +497,7 @@ namespace pub.DranelorSocket
                             return setLog.writeMapError("客户端已掉线");
                         
                         //其他的Message都不对,因为接收文件成功之后,还需要客户端返回所需的数据,即2条数据
-                        switch (message.Count)
+                        lock (message) switch (message.Count)
                         {
                             case 0:
                                 mOut = setLog.writeMapError("数据异常");
@@ -503,7 +521,7 @@ namespace pub.DranelorSocket
                 }
                 finally
                 {
-                    message.Clear();//确保每次都清空
+                    lock (message) message.Clear();//确保每次都清空
                 }
             }
         }
@@ -548,7 +566,8 @@ namespace pub.DranelorSocket
             mapParam.put("strNewFileName", strNewFileName);//新名字
             mapParam.put("intFileSize", fi.Length);//文件大小
             //发送表参数
-            SendFile(mapParam, param, tbProccessCallBack, tbCallBack);//发送文件 
+            Map mRst = SendFile(mapParam, param, tbProccessCallBack, tbCallBack);//发送文件 
+            tbCallBack?.Invoke(mRst);//结果交给返回值回调
         }
 
         
@@ -565,7 +584,7 @@ namespace pub.DranelorSocket
             {
                 if (model.sSocket == null)
                 {
-                    message.Clear();
+                    lock (message) message.Clear();
                     return true;
                 }
                 if (!model.sSocket.Connected)
@@ -577,7 +596,7 @@ namespace pub.DranelorSocket
                 double dTotalSeconds = (DateTime.Now - dt).TotalHours;
                 if (dTotalSeconds > 1.00 && message.Count > 0)//1小时还没得到处理
                 {
-                    message.Clear();
+                    lock (message) message.Clear();
                 }
             }
             catch (Exception e)
@@ -595,12 +614,13 @@ namespace pub.DranelorSocket
         {
             try
             {
-                message.Clear();//下次重置 
+                lock (message) message.Clear();//下次重置 
                 if (model != null)
                 {
                     model.GCCollection(true);
                     if (ato != null)
                     {
+                        ato.Set();//先放开等待中的调用方
                         ato.Close();
                         ato.Dispose();
                         ato = null;

@@ -68,13 +68,14 @@ namespace pub.Dao
             ParameterizedThreadStart parameter = new ParameterizedThreadStart(ThreadStart);
             Thread thread = new Thread(parameter);
             thread.Name = type;
-            if(!dic.ContainsKey(type))dic.Add(type,thread);
+            lock (this) if(!dic.ContainsKey(type))dic.Add(type,thread);//dic 与工作线程共用，同一把锁
             thread.Start(dc);
         }
         public void ThreadStart(Object obj)
         {
             IDictionary<String,IDictionary<String,Object>> dc = (IDictionary<String,IDictionary<String,Object>>)obj;
             IEnumerator<String> enums = dc.Keys.GetEnumerator();
+            lock (this)
             while (enums.MoveNext())
             {
                 String key = enums.Current;
@@ -119,7 +120,7 @@ namespace pub.Dao
             }
             catch (Exception ex)
             {
-                throw ex;
+                setLog.Info("DaoException", "ThreadConnection=" + ex);//工作线程上不再抛出，否则结束进程
             }
         }
 
@@ -349,7 +350,7 @@ namespace pub.Dao
                         continue;
                     }
                     var bIsNotNull = Convert.ToBoolean(drFliters["bIsNotNull"]);
-                    if (param == null || (bIsNotNull && !param.containKey(strFliterParam) && !param.containKey(strFliterParam.Replace("@", "$")))) return setLog.writeMapError(String.Format("关键参数{0}必填", strFliterParam));//如果关键参数比存
+                    if (bIsNotNull && (param == null || (!param.containKey(strFliterParam) && !param.containKey(strFliterParam.Replace("@", "$"))))) return setLog.writeMapError(String.Format("关键参数{0}必填", strFliterParam));//如果关键参数比存
                     if (param != null && (param.containKey(strFliterParam)||param.containKey(strFliterParam.Replace("@","$"))))
                     {
                         if (param.containKey(strFliterParam) && Convert.ToString(param.@get(strFliterParam)) == "undefined") 
@@ -568,12 +569,12 @@ namespace pub.Dao
         public Map tbSave(String tblName, System.Data.DataTable dtSaveInfo, System.Data.DataTable dtCondition)
         {
             System.Collections.Generic.IDictionary<string, DataTable> dic = new System.Collections.Generic.Dictionary<string, DataTable>();
-            dic.Add(dtSaveInfo.TableName,dtSaveInfo);
+            dic.Add(tblName,dtSaveInfo);
             System.Collections.Generic.IDictionary<string, DataTable> dicCondition = null;
             if (dtCondition != null)
             {
                 dicCondition = new System.Collections.Generic.Dictionary<string, DataTable>();
-                dicCondition.Add(dtSaveInfo.TableName, dtCondition);
+                dicCondition.Add(tblName, dtCondition);
             }
             return tbSave(dic, dicCondition);
         }
@@ -814,14 +815,14 @@ namespace pub.Dao
         public Object checkColumnLegal(string colName, object value, DataRow col)//check列的合法性，colName仅用于提示语句
         {
             Boolean isNull = Convert.ToInt32(col["bIsNull"]) == 1 ? true : false;
-            if (isNull && (value == null || value.ToString() == "")) return setLog.writeMapError("表名:[" + col.Table.TableName + "],字段名:{" + colName + "}值不能为空");
+            if (!isNull && (value == null || value.ToString() == "")) return setLog.writeMapError("表名:[" + col.Table.TableName + "],字段名:{" + colName + "}值不能为空");
             String dataType = col["dataType"].ToString();
             if (dataType != "text")
             {
                     Int32 maxLenth = 0;
                     if (dataType == "uniqueidentifier") maxLenth = 36;
                     else maxLenth = Convert.ToInt32(col["maxLength"]);
-                    if (col[colName]!=null&&col[colName].ToString().Length > maxLenth) return setLog.writeMapError("表名:[" + col.Table.TableName + "],字段名:{" + colName + "}字段最大长度为{" + maxLenth + "}");
+                    if (value!=null&&value.ToString().Length > maxLenth) return setLog.writeMapError("表名:[" + col.Table.TableName + "],字段名:{" + colName + "}字段最大长度为{" + maxLenth + "}");
             }
             return true;
         }
@@ -836,6 +837,7 @@ namespace pub.Dao
                     if (!bExistColumn(column, dtColumns)) return setLog.writeMapError("表名:[" + dtColumns.TableName + "],字段名:{" + column + "}不存在");
                     foreach (System.Data.DataRow col in dtColumns.Rows)
                     {
+                        if (col["colName"].ToString().ToLower() != column.ToLower()) continue;//只按本列的规则检查
                         var objChk = this.checkColumnLegal(column, map.get(column), col);
                         if (objChk.GetType().Name != "Boolean") return objChk;
                     }
@@ -873,6 +875,7 @@ namespace pub.Dao
                     DataTable tblColumns = pubDao.getTableColumns(pair.Key);//获取表架构
                     if (tblColumns.Rows.Count == 0) return setLog.writeMapError("表名[" + pair.Key + "]不存在");
                     Object objDelCheck = this.checkColumnLegal(map, tblColumns);
+                    if (objDelCheck.GetType().Name != "Boolean") return (Map)objDelCheck;
                     System.Collections.Generic.IEnumerator<String> enums = map.getKeys();
                     System.Text.StringBuilder using_delete_conditon_strarr = new System.Text.StringBuilder();
                     while (enums.MoveNext())
@@ -918,6 +921,7 @@ namespace pub.Dao
                     DataTable dt = (DataTable)result.get("msg");
                     if (dt == null || dt.Rows.Count == 0) return setLog.writeMapError("找不到对应方法");
                     int rows = (int)SqlHelper.tbUnusalSave(con,dt.Rows[0]["strMethod"].ToString(), map);
+                    if (map == null) map = new Map();//未传参数时结果另建
                     map.put("result", "ok");
                     if (rows == 0) map.put("msg","无记录影响");
                     else

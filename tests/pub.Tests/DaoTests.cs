@@ -195,5 +195,46 @@ namespace pub.Tests
             Assert.Equal(new[] { "b", "q" }, Col(ds.Tables[0]));
             Assert.Equal(3, Convert.ToInt32(ds.Tables[1].Rows[0][0]));
         }
+
+        [Fact]
+        public void D6_deleteControl_checks_each_value_by_its_column()
+        {
+            var dao = New("create table d1_chk (id int primary key, strName nvarchar(5) null, code nvarchar(3) not null) insert into d1_chk values (1, 'abcd', 'abc')");
+            Assert.Equal("表名:[d1_chk],字段名:{code}字段最大长度为{3}", Err(dao.deleteControl("d1_chk", "code", "toolong")));
+            Assert.Equal("表名:[d1_chk],字段名:{code}值不能为空", Err(dao.deleteControl("d1_chk", "code", "")));
+            Assert.Equal("数据不存在", dao.deleteControl("d1_chk", "strName", "").get("msg"));
+            Assert.Equal("操作成功，1行受影响", dao.deleteControl("d1_chk", "strName", "abcd").get("msg"));
+        }
+
+        [Fact]
+        public void D3_D4_methods_called_without_parameters()
+        {
+            var dao = New("create table d1_opt (id int primary key, strName nvarchar(5)) insert into d1_opt values (1, 'a')");
+            Method("d1_opt", "select strName", "from d1_opt", null, "strName|like|@n|0|");
+            Assert.Equal(new[] { "a" }, Col(dao.getDataTableByMethod("d1_opt")));// 只有可选参数
+            Method("d1_opt_upd", "update d1_opt set id = id + 1", null, null);
+            Assert.Equal("保存成功", ((Map)dao.tbUnusalSave("d1_opt_upd", null)).get("msg"));
+        }
+
+        [Fact]
+        public void D5_tbSave_by_name_given_with_condition()
+        {
+            var dao = New("create table d1_named (code nvarchar(5) primary key, strName nvarchar(5) null) insert into d1_named values ('k1', 'a')");
+            Assert.Equal("1", dao.tbSave("d1_named", T("", "code,strName", R("k1", "b")), T("", "code", R("k1"))).get("data"));
+        }
+
+        [Fact]
+        public void Dao_query_threads_started_at_once()
+        {
+            int n = 0;
+            UnhandledExceptionEventHandler h = (o, e) => { if (e.ExceptionObject.ToString().Contains("pub.Dao.Dao.Thread")) n++; };
+            AppDomain.CurrentDomain.UnhandledException += h;
+            var dao = new PDao();
+            var dc = Enumerable.Range(0, 50).ToDictionary(i => "k" + i, i => (IDictionary<string, object>)new Dictionary<string, object>());
+            for (int i = 0; i < 4; i++) dao.StartQueryThread(dc);
+            System.Threading.Thread.Sleep(500);
+            AppDomain.CurrentDomain.UnhandledException -= h;
+            Assert.Equal(0, n);// 工作线程上没有未处理的异常
+        }
     }
 }

@@ -126,7 +126,7 @@ namespace pub.Dao
 
             DataTable dtTbSave = dtSaveInfo as DataTable;
             IDictionary<string, DataTable> map = new Dictionary<string, DataTable>();
-            map.Add(string.IsNullOrEmpty(dtTbSave.TableName) ? tblVouch : dtTbSave.TableName, dtTbSave);
+            map.Add(string.IsNullOrEmpty(tblVouch) ? dtTbSave.TableName : tblVouch, dtTbSave);
 
             return this.tbSave(null, idVouch, tblVouch, map);
 

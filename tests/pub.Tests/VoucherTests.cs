@@ -145,5 +145,17 @@ namespace pub.Tests
             Assert.Equal(3, rows("select strCode from d2_map").Length);
             Assert.Single(rows("select id from d2_mapi"));
         }
+
+        [Fact]
+        public void D8_D9_tables_saved_by_the_names_given()
+        {
+            SqlServer.Exec("create table d2_named (id int identity(1,1) primary key, strName nvarchar(10) not null)"
+                + " create table d2_namedd (id int identity(1,1) primary key, strName nvarchar(10) not null)"
+                + " insert into d2_namedd (strName) values ('x') insert into d2_namedd (strName) values ('x')");
+            Assert.Equal("ok", new DaoVocher().tbSave("d2_named", table("x", new[] { "strName" }, new object[] { "a" })).get("result"));
+            var r = (Map)new DaoGridVocher().tbSave(null, "d2_named", new Dictionary<string, DataTable> {
+                { "d2_named", table("", new[] { "strName" }, new object[] { "b" }) }, { "pub..d2_namedd", table("", new[] { "strName" }, new object[] { "y" }) } });
+            Assert.Equal(rows("select id from d2_named where strName = 'b'"), new[] { Convert.ToString(r.get("data")) });// 主表的新编号
+        }
     }
 }

@@ -102,7 +102,7 @@ namespace pub.Dao
                         strCon = Convert.ToString(con.get("con"));
 
                         tblName = strStemp[1];
-                        tblVouch = strStemp[1];
+                        if (tblVouch == iDicSaveInfo.Current) tblVouch = strStemp[1];//只有主表本身带库名时
                     }
                 }
 

@@ -205,6 +205,7 @@ namespace pub.Dao
                 }
 
                 //新数据
+                if (dtSaveInfo.Columns.Contains("rowState") && dr["rowState"].ToString() == "D") continue;//要删除的行库中不存在时不插入
                 if (insertCols == "")
                 {
                     newDataTable3 = new DataTable(tblName);

@@ -685,7 +685,7 @@ namespace pub.Dao
                         if (!(Convert.ToInt32(dpks[0]["isIdentity"]) == 1 && cmd == "insert"))
                         {
                             var pk = dpks[0]["colName"].ToString();
-                            if (dtSaveInfo.Rows[0][pk] != null && dtSaveInfo.Rows[0][pk].ToString() != "")//在update或没有自增长字段下
+                            if (dtSaveInfo.Columns.Contains(pk) && dtSaveInfo.Rows[0][pk] != null && dtSaveInfo.Rows[0][pk].ToString() != "")//在update或没有自增长字段下
                             {
                                 Dictionary<string, Object> dicPks = new System.Collections.Generic.Dictionary<String, Object>();
                                 dicPks.Add(pk, dtSaveInfo.Rows[0][pk]);

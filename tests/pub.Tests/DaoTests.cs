@@ -221,6 +221,7 @@ namespace pub.Tests
         {
             var dao = New("create table d1_named (code nvarchar(5) primary key, strName nvarchar(5) null) insert into d1_named values ('k1', 'a')");
             Assert.Equal("1", dao.tbSave("d1_named", T("", "code,strName", R("k1", "b")), T("", "code", R("k1"))).get("data"));
+            Assert.Equal("操作失败,表:d1_named 字段:code 主键或外键值丢失", Err(dao.tbSave(T("d1_named", "strName", R("c")))));
         }
 
         [Fact]

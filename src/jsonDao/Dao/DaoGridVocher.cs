@@ -13,7 +13,7 @@ namespace pub.Dao
         }
         public DataTable getTableColumns(string con, String tableName, String condition)
         {
-            String strKey = con + tableName;
+            String strKey = con + tableName + condition;
             object oTbColumnsInfo = CacheInfo.getCache(strKey);
             if (oTbColumnsInfo == null)
             {
@@ -46,7 +46,7 @@ namespace pub.Dao
             if (tableName.Contains(".."))
                 sql.Append(" use [").Append(tableName.Substring(0, tableName.IndexOf("..")).Replace("]", "]]")).Append("]");
 
-            sql.Append(" select distinct col.name colName, case when  col.prec=-1 then 4000 else col.prec end maxLength,col.isnullable bIsNull, \n");
+            sql.Append(" select distinct col.name colName, col.prec maxLength,col.isnullable bIsNull, \n");
             sql.Append("case when exists(SELECT 1 FROM sysobjects where xtype='PK' and parent_obj=col.id and name in ( SELECT name FROM sysindexes WHERE indid in(  SELECT indid FROM sysindexkeys WHERE id = col.id AND colid=col.colid))) then 1 else 0 end isPrimary, \n");
             sql.Append("COLUMNPROPERTY(col.id,col.name,'isIdentity') isIdentity, \n");
             sql.Append("case when ty.name='sysname' then 'nvarchar' else ty.name end dataType,es.text colDefaultValue/*,p.value colDescript*/ \n");

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Runtime.Caching;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 
 namespace pub.Dao
@@ -48,7 +49,7 @@ namespace pub.Dao
         /// <returns></returns>
         internal static DataTable getTableColumns(string con, string tableName, string condition,string uidSysTables)
         {
-            string key = string.Format("{0}{1}", con, tableName);
+            string key = string.Format("{0}{1}{2}", con, tableName, condition);
             object cacheObj = CacheInfo.getCache(key);
             if (cacheObj == null)
             {
@@ -62,7 +63,7 @@ namespace pub.Dao
                     CacheInfo.setCache(key, dt);
                 else
                 {
-                    string uid = key.Replace("Data Source=", "").Replace("Initial Catalog=", "").Replace("Persist Security Info=True;User ID=", "").Replace("Password=", "");
+                    string uid = string.Format("{0}{1}", Regex.Replace(Convert.ToString(con), "(User ID|UID|Password|PWD)=[^;]*;?", "", RegexOptions.IgnoreCase), tableName).Replace("Data Source=", "").Replace("Initial Catalog=", "").Replace("Persist Security Info=True;", "");//不含用户名、密码
                     List<Map> ddl = dt.objectToListMap();
                     ddl.ForEach(delegate(Map tmp) {
                         tmp.put("uid", string.Format("{0}{1}", uid, tmp.get("colName")));
@@ -87,7 +88,7 @@ namespace pub.Dao
         }
         private static string getTableColumnsSql(string tableName, string condition)
         {
-            StringBuilder SQL = new StringBuilder(" select distinct col.name colName, case when  col.prec=-1 then 4000 else col.prec end maxLength,col.isnullable bIsNull, \n");
+            StringBuilder SQL = new StringBuilder(" select distinct col.name colName, col.prec maxLength,col.isnullable bIsNull, \n");
             SQL.Append("case when exists(SELECT 1 FROM sysobjects where xtype='PK' and parent_obj=col.id and name in ( SELECT name FROM sysindexes WHERE indid in(  SELECT indid FROM sysindexkeys WHERE id = col.id AND colid=col.colid))) then 1 else 0 end isPrimary, \n");
             SQL.Append("COLUMNPROPERTY(col.id,col.name,'isIdentity') isIdentity, \n");
             SQL.Append("case when ty.name='sysname' then 'nvarchar' else ty.name end dataType,es.text colDefaultValue,p.value colDescript  \n");
@@ -95,7 +96,7 @@ namespace pub.Dao
             SQL.Append("  left join syscolumns   col on tbl.id = col.id   \n");
             SQL.Append(" left join systypes ty on  col.xtype = ty.xtype  and col.xusertype=ty.xusertype \n");
             SQL.Append("  left join syscomments  es on col.cdefault =es.id \n");
-            SQL.Append("  left join sys.extended_properties p on p.major_id = col.id \n");
+            SQL.Append("  left join sys.extended_properties p on p.major_id = col.id and p.minor_id = col.colid \n");
             SQL.Append(" where tbl.name = @tableName \n");
             if (condition != null)
                 SQL.Append(condition);
@@ -117,7 +118,7 @@ namespace pub.Dao
             for (int i = 0; i < dtSaveInfo.Rows.Count; i++)
             {
                 DataRow drsave = dtSaveInfo.Rows[i];
-                string strValue = Convert.ToString(drsave[colName.ColumnName]);
+                string strValue = Convert.IsDBNull(drsave[colName.ColumnName]) ? null : Convert.ToString(drsave[colName.ColumnName]);
                 if (!bIsNull)
                 {
                     if (Convert.ToInt32(col["isIdentity"]) != 1 && strValue == null)

@@ -106,7 +106,7 @@ namespace pub.Dao
                             }
                             ie2.Reset();
                         }
-                        if (conditionMap.Count >= 0)
+                        if (conditionMap.Count > 0)
                         {
                             tbValue.put("condition", conditionMap);
                             tbValue.put("mutil", true);
@@ -164,7 +164,7 @@ namespace pub.Dao
                             if (dataTypeStr == "uniqueidentifier") maxLength = 36;
                             else
                                 maxLength = Convert.ToInt32(dr["maxLength"]);
-                            if (fvVal!=null&&fvVal.ToString().Length > maxLength) return setLog.writeMapError(string.Format("表名:[{0}],字段名:{1}字段最大长度为{2}", tbName, fieldName, maxLength));
+                            if (fvVal!=null&&fvVal.ToString().Length > maxLength&&maxLength!=-1) return setLog.writeMapError(string.Format("表名:[{0}],字段名:{1}字段最大长度为{2}", tbName, fieldName, maxLength));
                         }
 
                         if (primary == fieldName)
@@ -216,7 +216,7 @@ namespace pub.Dao
                 string tbs = ie.Current;
 
                 dynamic connectStr = connects.get(tbs);
-                if (Convert.ToString(connectStr) == "") connectStr = connects.get("default");
+                if (string.IsNullOrEmpty(Convert.ToString(connectStr))) connectStr = connects.get("default");
 
                 string connectConfig = Convert.ToString(valueControler.ObjectToMap(connectStr).get("con"));
                 Map ms = valueControler.ObjectToMap(connectStr);
@@ -248,7 +248,8 @@ namespace pub.Dao
 
                 dynamic res = getSqlInfo(tbOper);
 
-                tbsPara.put(connect, res);
+                if (tbsPara.containKey(connect)) ((Map)tbsPara.get(connect)).putAll(res);//同一连接的数据集合并
+                else tbsPara.put(connect, res);
             }
 
            int res1= MapSqlHelper.tbSave(tbsPara);

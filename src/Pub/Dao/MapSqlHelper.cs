@@ -112,7 +112,7 @@ namespace pub.Dao
             System.Collections.Generic.IEnumerator<string> keys = param.getKeys();
             try
             {
-                using (selected_trans = new CommittableTransaction())
+                selected_trans = new CommittableTransaction();//出错时由 catch 回滚并释放
                 {
                     while (keys.MoveNext())
                     {
@@ -121,6 +121,7 @@ namespace pub.Dao
                         {
                             con.Open();
                             con.EnlistTransaction(selected_trans);
+                            try {
                             Map tbSqls = valueControler.ObjectToMap(param.get(tbCon));
                             System.Collections.Generic.IEnumerator<string> ss = tbSqls.getKeys();
                             using (SqlCommand cmd = con.CreateCommand())
@@ -155,7 +156,8 @@ namespace pub.Dao
                                     }
                                 }
                             }
-                            if (--intCons == 0) selected_trans.Commit();//连接关闭前提交 (Mono)
+                            if (--intCons == 0) selected_trans.Commit();//连接关闭前提交、回滚 (Mono)
+                            } catch { selected_trans.Rollback(); throw; }
                         }
 
                     }
@@ -174,6 +176,7 @@ namespace pub.Dao
                 throw ee;
             }
 
+            selected_trans.Dispose();
             return ret;
         }
         #endregion

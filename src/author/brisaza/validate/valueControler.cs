@@ -352,6 +352,7 @@ namespace pub
                 switch (tmpObjType)
                 {
                     case "List`1":
+                        if (!(tmpObj is List<Map>)) { result.put(tmpKey, tmpObj); break; }//非Map列表(如SqlParameter[])原样序列化
                         JArray valueList = new JArray();
                         IEnumerator<Map> objIEList = ((List<Map>)tmpObj).GetEnumerator();
                         while (objIEList.MoveNext())

@@ -109,7 +109,7 @@ namespace pub.Dao
                             cmd.Parameters.AddRange(parameters);
                         }
                         cmd.CommandText = sql;
-                        cmd.CommandTimeout = 600000;
+                        cmd.CommandTimeout = 600;
                         SqlDataAdapter ad = new SqlDataAdapter(cmd);
                         if (type.ToLower().Contains("table"))
                         {
@@ -259,7 +259,7 @@ namespace pub.Dao
                     while (masterColumn.MoveNext())
                     {
                         DataColumn column = (DataColumn)masterColumn.Current;
-                        if (column.ColumnName.Contains("uidVouch") && (row[column.ColumnName] == null || Convert.ToString(row[column.ColumnName]) == ""))
+                        if (column.ColumnName.Contains("uidVouch") && mapID != null && (row[column.ColumnName] == null || Convert.ToString(row[column.ColumnName]) == ""))
                         {
                             row[column.ColumnName] = mapID.get(0);
                         }
@@ -299,7 +299,7 @@ namespace pub.Dao
 
             int iTemp = 0;
             string strID = null;
-            if (!_returnInsertID) mapID = null;//未要求累计ID时只返回本次保存的ID或影响行数
+            Map mapID = _returnInsertID ? SqlHelper.mapID : null;//未要求累计ID时只返回本次保存的ID或影响行数,不与同时进行的保存共用
              if(string.IsNullOrEmpty(con))
                 con = _con;
             using (SqlConnection sqlCon = new SqlConnection(con))
@@ -327,7 +327,7 @@ namespace pub.Dao
                             if (dats[0].Columns.Contains("uidVouch") && dats[0].Rows[0]["uidVouch"] != null && dats[0].Rows[0]["uidVouch"].ToString() != "")
                             {
                                 sqlcmd.CommandText = string.Format("delete from {0} where uidVouch=@uidVouch", dats[0].TableName);
-                                sqlcmd.CommandTimeout = 300000;
+                                sqlcmd.CommandTimeout = 300;
                                 sqlcmd.Parameters.Clear();
                                 sqlcmd.Parameters.Add(new SqlParameter("@uidVouch", dats[0].Rows[0]["uidVouch"].ToString()));
                                 sqlcmd.ExecuteNonQuery();
@@ -456,7 +456,7 @@ namespace pub.Dao
                     using(SqlCommand cmd = sqlCon.CreateCommand())
                     {
                         SqlTransaction sqlTran =   sqlCon.BeginTransaction();
-                        cmd.CommandTimeout =1800000;
+                        cmd.CommandTimeout =1800;
                         cmd.Transaction = sqlTran;
                         try
                         {

@@ -154,7 +154,7 @@ namespace pub.Dao
                                 sqlComm.Parameters.Clear();
                                 sqlComm.CommandText = sql;
 
-                                sqlComm.CommandTimeout = 3600000;
+                                sqlComm.CommandTimeout = 3600;
 
                                 if (dt.Columns.Contains(idVouch))
                                 {
@@ -184,6 +184,7 @@ namespace pub.Dao
                                         string cacheKey = string.Format("SysVouchRuleTbl{0}", dt.TableName);
                                         if (CacheInfo.getCache(cacheKey) != null)
                                         {
+                                            dtCodeRule = CacheInfo.getCache(cacheKey) as DataTable;
                                             flag = true;
                                         }
                                         else
@@ -192,14 +193,14 @@ namespace pub.Dao
                                             dtCodeRule = SqlHelper.getDataTable(consql, string.Format(" if not object_id('SysVouchRule') is null " +
                                 " select  strProject ,strRule ,intRuleLength ,strCodeName from SysVouchRule where strEntity='{0}' order by intOrderBy", dt.TableName.Replace("'", "''")), null);
 
-                                            if (dtCodeRule != null && dtCodeRule.Rows.Count == 0)
+                                            if (dtCodeRule != null && dtCodeRule.Rows.Count > 0)
                                             {
-                                                if (dtCodeRule.Rows.Count >= 1 && !dt.Columns.Contains(Convert.ToString(dtCodeRule.Rows[0]["strCodeName"])))
+                                                if (dtCodeRule.Rows.Count >= 1 && dt.Columns.Contains(Convert.ToString(dtCodeRule.Rows[0]["strCodeName"])))
                                                 {
-                                                    // 没有单据编号规则,标记这个实体不设置自动单据编号
+                                                    // 有单据编号规则且数据含编号列,标记这个实体自动设置单据编号并缓存规则
                                                     flag = true;
 
-                                                    CacheInfo.setCache(cacheKey, true);
+                                                    CacheInfo.setCache(cacheKey, dtCodeRule);
                                                 }
                                             }
                                         }
@@ -290,9 +291,9 @@ namespace pub.Dao
                                             DataRow drRow = (DataRow)ienumRows.Current;
                                             {
                                                 ienumCols.Reset();
-                                                DataTable dtMAX = SqlHelper.getDataTable(consql, strSQLMAX.ToString(), null);
+                                                sqlComm.CommandText = strSQLMAX.ToString();//在本事务中取,读到本次已更新的流水号
 
-                                                string intMaxId = dtMAX.Rows[0][0].ToString();
+                                                string intMaxId = Convert.ToString(sqlComm.ExecuteScalar());
                                                 if (intMaxId == "1")
                                                     sqlComm.CommandText = string.Format("insert into SysVouchNumber (intMaxId ,strEntity,strRule ) values({0},'{1}','{2}') ", intMaxId, dt.TableName.Replace("'", "''"), columnValue);
                                                 else
@@ -303,6 +304,7 @@ namespace pub.Dao
                                                 sqlComm.ExecuteNonQuery();
                                                 sqlComm.CommandText = sql;
                                                 drRow[CodeName] = columnValue.ToString().Trim();
+                                                columnValue.Length -= intMaxId.Length;//下一行仍以规则前缀开始
 
                                                 int j = 0;
                                                 SqlParameter[] aa = new SqlParameter[dt.Columns.Count];

@@ -195,5 +195,32 @@ namespace pub.Tests
             Assert.Equal(new[] { "b", "q" }, Col(ds.Tables[0]));
             Assert.Equal(3, Convert.ToInt32(ds.Tables[1].Rows[0][0]));
         }
+
+        [Fact]
+        public void D5_tbSave_max_column_and_concurrent_inserts()
+        {
+            var dao = New("create table d1_max (id int identity(1,1) primary key, strText nvarchar(max) null)");
+            Assert.Equal("ok", dao.tbSave(T("d1_max", "strText", R(new string('t', 5000)))).get("result"));
+            Assert.Null(new global::pub.Dao.MapDao().tbSave(new Map { { "d1_max", new Map { { "strText", new string('m', 5000) } } } }).get("errMsg"));
+            // saves at once: each gets its own new id
+            var ids = Enumerable.Range(0, 16).AsParallel().WithDegreeOfParallelism(4)
+                .Select(i => new { i, id = new PDao().tbSave(T("d1_max", "strText", R("p" + i))).get("data") }).ToList();
+            foreach (var x in ids)
+                Assert.Equal(new[] { "p" + x.i }, Col(SqlHelper.getDataTable(null, "select strText from d1_max where id = " + x.id, null), "strText"));
+        }
+
+        [Fact]
+        public void D10_getTableColumns_by_condition()
+        {
+            New("create table d1_cols (id int primary key, strName nvarchar(5), strKind nvarchar(5))");
+            var get = typeof(PDao).Assembly.GetType("pub.Dao.pubDao").GetMethod("getTableColumns", System.Reflection.BindingFlags.NonPublic
+                | System.Reflection.BindingFlags.Static, null, new[] { typeof(string), typeof(string), typeof(string) }, null);
+            Func<string, object> cols = cond => get.Invoke(null, new object[] { null, "d1_cols", cond });
+            Assert.Equal(3, ((DataTable)cols(null)).Rows.Count);
+            Assert.Equal(new[] { "strKind" }, Col(cols(" and col.name = 'strKind'"), "colName"));
+            var grid = new global::pub.Dao.DaoGridVocher();
+            Assert.Equal(3, grid.getTableColumns(null, "d1_cols", null).Rows.Count);
+            Assert.Equal(new[] { "strName" }, Col(grid.getTableColumns(null, "d1_cols", " and col.name = 'strName'"), "colName"));
+        }
     }
 }

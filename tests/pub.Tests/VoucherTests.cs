@@ -145,5 +145,60 @@ namespace pub.Tests
             Assert.Equal(3, rows("select strCode from d2_map").Length);
             Assert.Single(rows("select id from d2_mapi"));
         }
+
+        [Fact]
+        public void D10_DaoUid_column_records_one_per_column_without_credentials()
+        {
+            string uid = "D2000000-0000-0000-0000-000000000035";
+            string c = con.Replace("User ID=sa;Password=pub", "Application Name=d2desc;User ID=d2user;Password=d2secret");
+            SqlServer.Exec("create table d2_desc (id int identity(1,1) primary key, strName nvarchar(10) null)"
+                + " insert into SysTables (uid, tblName, strCon) values ('" + uid + "', 'd2_desc', '" + c + "')");
+            using (var sc = new SqlConnection(c))// the descriptions of this connection's session
+            {
+                sc.Open();
+                new SqlCommand("insert into sys.extended_properties values ('d2_desc', 1, 'MS_Description', 'key')"
+                    + " insert into sys.extended_properties values ('d2_desc', 2, 'MS_Description', 'name')", sc).ExecuteNonQuery();
+            }
+            Assert.Equal("ok", ((Map)new DaoUid().tbSave(table(uid, new[] { "strName" }, new object[] { "a" }))).get("result"));
+            Assert.Equal(new[] { "id|key", "strName|name" }, rows("select strColName, colDescript from SysTblColumn where uidSysTables = '" + uid + "' order by strColName"));
+            Assert.Empty(rows("select uid from SysTblColumn where uid like '%d2user%' or uid like '%d2secret%'"));
+        }
+
+        [Fact]
+        public void D8_DaoVocher_numbers_by_SysVouchRule()
+        {
+            SqlServer.Exec("create table d2_code (id int identity(1,1) primary key, strCode nvarchar(20) null, strName nvarchar(10) null)"
+                + " insert into SysVouchRule (uid, strEntity, strProject, strRule, strCodeName, intOrderBy) values ('" + Guid.NewGuid() + "', 'd2_code', 'mySelf', 'PO', 'strCode', 1)");
+            var dao = new DaoVocher();
+            for (int i = 0; i < 2; i++)// the second save finds the rule in the cache
+                Assert.Equal("ok", dao.tbSave(table("d2_code", new[] { "strCode", "strName" }, new object[] { "", "a" }, new object[] { "", "b" })).get("result"));
+            Assert.Equal(new[] { "PO1|a", "PO2|b", "PO3|a", "PO4|b" }, rows("select strCode, strName from d2_code order by id"));
+            Assert.Equal(new[] { "PO|4" }, rows("select strRule, intMaxId from SysVouchNumber where strEntity = 'd2_code'"));
+        }
+
+        [Fact]
+        public void D11_MapDao_tbSaveDTC_sets_of_one_connection_and_a_failing_row()
+        {
+            SqlServer.Exec("create table d2_dtc1 (id int primary key, strName nvarchar(10) not null) create table d2_dtc2 (id int primary key, strName nvarchar(10) not null)");
+            var dao = new MapDao();
+            Func<string, object, Map> set = (tbl, data) => new Map { { "data", new Map { { tbl, data } } } };
+            // two data sets that both fall back to the default connection
+            Assert.Equal(2, (int)dao.tbSaveDTC(new Map { { "a", set("d2_dtc1", new Map { { "id", 1 }, { "strName", "a" } }) },
+                { "b", set("d2_dtc2", new Map { { "id", 1 }, { "strName", "b" } }) } }).get("data"));
+            Assert.Equal(new[] { "1|a" }, rows("select id, strName from d2_dtc1"));
+            Assert.Equal(new[] { "1|b" }, rows("select id, strName from d2_dtc2"));
+            // the same new key twice: the database's error, nothing saved
+            Assert.ThrowsAny<SqlException>(() => dao.tbSaveDTC(new Map { { "default", set("d2_dtc1", new List<Map> {
+                new Map { { "id", 2 }, { "strName", "x" } }, new Map { { "id", 2 }, { "strName", "y" } } }) } }));
+            Assert.Equal(new[] { "1|a" }, rows("select id, strName from d2_dtc1"));
+        }
+
+        [Fact]
+        public void D9_DaoGridVocher_not_null_column_without_value()
+        {
+            SqlServer.Exec("create table d2_gridn (id int identity(1,1) primary key, strName nvarchar(10) not null)");
+            Map r = (Map)new DaoGridVocher().tbSave(table("d2_gridn", new[] { "strName", "rowState" }, new object[] { DBNull.Value, "A" }));
+            Assert.Contains("[strName]不能为空", (string)r.get("errMsg"));
+        }
     }
 }

@@ -90,6 +90,18 @@ namespace pub.DranelorSocket
         /// <summary>
         /// 监听消息 
         /// </summary>
+        /// <summary>
+        /// 本条消息的字节收入 ArrayRecieveData，同一次多收的下一条消息留在 tbRest；整包收完时返回 true
+        /// </summary>
+        private bool addToMessage(List<byte> tb2, List<byte> tbRest)
+        {
+            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));
+            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
+            model.intSumDataLen += tb2.Count;
+            model.ArrayRecieveData.AddRange(tb2.ToArray());
+            return model.intSumDataLen == model.intDataLen;
+        }
+
         private void SocketListener()
         {
             DateTime dt = DateTime.Now;
@@ -170,12 +182,7 @@ namespace pub.DranelorSocket
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
                                 tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));//多收的下一条消息留到下次
-                            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
-
-                            model.intSumDataLen += tb2.Count;
-                            model.ArrayRecieveData.AddRange(tb2.ToArray());
-                            if (model.intSumDataLen == model.intDataLen)//收完整包
+                            if (addToMessage(tb2, tbRest))//收完整包
                             {
                                 byte[] tb3 = valueControler.tbDecompressData(model.ArrayRecieveData.ToArray());
                                 //解压 
@@ -199,11 +206,7 @@ namespace pub.DranelorSocket
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
                                 tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));//多收的下一条消息留到下次
-                            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
-                            model.intSumDataLen += tb2.Count;
-                            model.ArrayRecieveData.AddRange(tb2.ToArray());
-                            if (model.intSumDataLen < model.intDataLen)
+                            if (!addToMessage(tb2, tbRest))
                                 break;//分段到达：收完整包再解压
                             string strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(model.ArrayRecieveData.ToArray())));
                             Msg(strJson);
@@ -224,11 +227,7 @@ namespace pub.DranelorSocket
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
                                 tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));//多收的下一条消息留到下次
-                            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
-                            model.intSumDataLen += tb2.Count;
-                            model.ArrayRecieveData.AddRange(tb2.ToArray());
-                            if (model.intSumDataLen < model.intDataLen)
+                            if (!addToMessage(tb2, tbRest))
                                 break;//分段到达：收完整包再解压
                             strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(model.ArrayRecieveData.ToArray())));
                             Msg(strJson);

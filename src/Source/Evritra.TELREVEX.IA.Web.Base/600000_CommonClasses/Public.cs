@@ -237,8 +237,7 @@ namespace Evritra.TELREVEX.IA.Pub
                         }
                         else if (strNodeName.ToUpper() == METADATA_NODE_NAME_SECTION && nType == XmlNodeType.Element)
                         {
-                            //跳到本节点的结束处,下一次 Read 才是紧随其后的兄弟节点
-                            reader.MoveToElement(); if (!reader.IsEmptyElement) { int intDepth = reader.Depth; while (reader.Read() && reader.Depth > intDepth) ; }
+                            SkipToEndElement(reader);
                         }
 
                     }
@@ -257,7 +256,7 @@ namespace Evritra.TELREVEX.IA.Pub
                             }
                             else if (strNodeName.ToUpper() == METADATA_NODE_NAME_TABLE && nType == XmlNodeType.Element)
                             {
-                                reader.MoveToElement(); if (!reader.IsEmptyElement) { int intDepth = reader.Depth; while (reader.Read() && reader.Depth > intDepth) ; }
+                                SkipToEndElement(reader);
                             }
                         }
                     }
@@ -294,6 +293,17 @@ namespace Evritra.TELREVEX.IA.Pub
             }
 
             return "";
+        }
+
+        /// <summary>
+        /// 跳到当前节点的结束处,下一次 Read 才是紧随其后的兄弟节点
+        /// </summary>
+        private static void SkipToEndElement(XmlReader reader)
+        {
+            reader.MoveToElement();
+            if (reader.IsEmptyElement) return;
+            int intDepth = reader.Depth;
+            while (reader.Read() && reader.Depth > intDepth) ;
         }
 
         private static System.Resources.ResourceManager GetResource()

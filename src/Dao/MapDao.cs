@@ -183,7 +183,7 @@ namespace pub.Dao
                     bool bIsExist = MapSqlHelper.bExistData(con,string.Format(" select top 1 1 from {0} where {1}=@{1}", tbName, primary), primary, mVal1);
                     if (bIsExist)
                     {
-                        val.put("@", new a<string, dynamic>(primary, mVal1));
+                        val.put("@", new { primary, obj = mVal1 });
                         upd.Add(val);
                     }
                     else

@@ -91,7 +91,7 @@ namespace pub.NORVIVIASocket
                     Msg("准备执行");
                     try
                     {
-                        int intL = model.sSocket.Send(allBuffer.ToArray());
+                        model.sSocket.Send(allBuffer.ToArray());
 
                         Msg("等待请求");
 

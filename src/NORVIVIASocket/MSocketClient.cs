@@ -95,9 +95,9 @@ namespace pub.NORVIVIASocket
 
                         Msg("等待请求");
 
-                        DateTime tm1 = DateTime.Now;
+                        DateTime tmSend = DateTime.Now;
 
-                        while (res == null && (tm1.AddMilliseconds(intRecieveTimeOut) - DateTime.Now).TotalSeconds > 0 ) {
+                        while (res == null && (tmSend.AddMilliseconds(intRecieveTimeOut) - DateTime.Now).TotalSeconds > 0 ) {
                             res = loopListener(intRequestTimeout - 3000);
                         }
 
@@ -204,13 +204,13 @@ namespace pub.NORVIVIASocket
         {
             lock (this)
             {
-                DateTime tm1 = DateTime.Now;
+                DateTime tmStart = DateTime.Now;
 
                 Thread.Sleep(10);
                 int availableByteCount = model.sSocket.Available;
                 if (availableByteCount == 0 && !Encoding.UTF8.GetString(model.ArrayRecieveData.ToArray()).Contains("<intDataLen>")) return null;
 
-                DateTime tm2 = DateTime.Now;
+                DateTime tmReceive = DateTime.Now;
                 byte[] availableBytes = new byte[availableByteCount];
                 int iBytesRec = availableByteCount == 0 ? 0 : model.sSocket.Receive(availableBytes);
 
@@ -220,31 +220,31 @@ namespace pub.NORVIVIASocket
 
                     Msg(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + ",服务器主动关闭");
 
-                    dynamic map1 = setLog.writeMapError("服务器主动关闭");
-                    map1.put("bStop", true);
-                    return map1;
+                    dynamic mapStop = setLog.writeMapError("服务器主动关闭");
+                    mapStop.put("bStop", true);
+                    return mapStop;
                 }
 
                 List<byte> allBuffer = model.ArrayRecieveData.Concat(availableBytes).ToList();//上次多收的下一条消息在前
                 model.ArrayRecieveData.Clear();
 
-                string strLog = Encoding.UTF8.GetString(allBuffer.ToArray());
+                string strReceived = Encoding.UTF8.GetString(allBuffer.ToArray());
 
-                if ((model.intReadStatus == -1) || (model.intReadStatus != -1 && strLog.Contains("<intDataLen>")))
+                if ((model.intReadStatus == -1) || (model.intReadStatus != -1 && strReceived.Contains("<intDataLen>")))
                 {
                     Msg("开始接收" + model.strIP);
 
                     model.GCCollection();
 
-                    strLog = strLog.Remove(0, 1);
+                    strReceived = strReceived.Remove(0, 1);
 
                     model.intReadStatus = System.Convert.ToInt32(allBuffer[0]);
                     allBuffer.RemoveAt(0);
                 }
 
-                if (strLog.Contains("<intDataLen>"))
+                if (strReceived.Contains("<intDataLen>"))
                 {
-                    model.intDataLen = System.Convert.ToInt32(strLog.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
+                    model.intDataLen = System.Convert.ToInt32(strReceived.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
 
                     int intHeadLen = model.intDataLen.ToString().Length + model.intWithLen;
                     if (model.intDataLen < 0 || intHeadLen < 0 || intHeadLen > allBuffer.Count)
@@ -260,7 +260,7 @@ namespace pub.NORVIVIASocket
                         return setLog.writeMapError("数据长度无效");
 
                     availableByteCount = model.sSocket.Available;
-                    if ((DateTime.Now - tm1.AddMilliseconds(intRequestTimeout)).TotalSeconds > 0)
+                    if ((DateTime.Now - tmStart.AddMilliseconds(intRequestTimeout)).TotalSeconds > 0)
                         return setLog.writeMapError("请求超时");
 
                     if (availableByteCount > 0)
@@ -280,7 +280,7 @@ namespace pub.NORVIVIASocket
                 Msg("strRecieveData =" + tbResponse);
 
                 dynamic map = valueControler.ObjectToMap(tbResponse);
-                map.put("intWaitTime", (DateTime.Now - tm2).TotalSeconds);
+                map.put("intWaitTime", (DateTime.Now - tmReceive).TotalSeconds);
 
                 return map;
             }

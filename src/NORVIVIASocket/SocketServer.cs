@@ -42,10 +42,10 @@ namespace pub.NORVIVIASocket
             
 
             var t = new Thread(() => {
-               Socket webServer=null;
-                while ((webServer = WebServer.AcceptSocket()) != null)
+               Socket webClient=null;
+                while ((webClient = WebServer.AcceptSocket()) != null)
                 {
-                    CreateClientSocket(webServer, 1);
+                    CreateClientSocket(webClient, 1);
                 }
 
             });
@@ -78,17 +78,17 @@ namespace pub.NORVIVIASocket
 
                 //以IP和类型为KEY;
                 //消息发送 ,添加消息
-                InfoModel map = new InfoModel();
-                map.sSocket = client;
-                map.intSocketType = intSocketType;
-                map.strIP = IP;
-                clients.Add(IP, map);
+                InfoModel model = new InfoModel();
+                model.sSocket = client;
+                model.intSocketType = intSocketType;
+                model.strIP = IP;
+                clients.Add(IP, model);
                 ParameterizedThreadStart pts = new ParameterizedThreadStart(startListen);
                 Thread th = new Thread(pts);
                 th.IsBackground = true;
                 th.Name = IP;
                 threads.Add(th);
-                th.Start(map);//启动listen方法 
+                th.Start(model);//启动listen方法 
             }
         }
         

@@ -45,7 +45,6 @@ namespace pub
             FileStream upload = null;
             Stream postData = null;
 
-            string strServerUrl = strUrl;
             try
             {
                 if (string.IsNullOrEmpty(strFilePath))
@@ -54,7 +53,7 @@ namespace pub
                 }
                 FileInfo files = new FileInfo(strFilePath);
                 upload = new FileStream(strFilePath, FileMode.Open, FileAccess.Read);
-                request = WebRequest.Create(strServerUrl) as HttpWebRequest;
+                request = WebRequest.Create(strUrl) as HttpWebRequest;
                 var boundary = "---------------" + DateTime.Now.Ticks.ToString("x");
                 byte[] endbytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "\r\n");
                 request.Method = "POST";
@@ -263,9 +262,7 @@ namespace pub
                 }
                 string strJsonrequest = valueControler.GetJsonString(json);
 
-                string result = Request(strJsonrequest);
-
-                return result;
+                return Request(strJsonrequest);
             }
         }
         #endregion
@@ -351,8 +348,7 @@ namespace pub
             catch (ThreadAbortException) { Thread.ResetAbort(); }
             catch (Exception ex)
             {
-                Map dd = setLog.writeMapError("内部错误:" + ex.Message);
-                result = valueControler.GetJsonString(dd);
+                result = valueControler.GetJsonString(setLog.writeMapError("内部错误:" + ex.Message));
 
             }
             finally
@@ -416,10 +412,7 @@ namespace pub
                 StringBuilder p_result = new StringBuilder();
                 p_result.Append("{\"data\":\"").Append(SecurityEncrypt.StringEncode(valueControler.GetJsonString(par))).Append("\"}");
 
-                string requestResult = HttpRequestHelp.Request(requestIp + "api/Mobile/getMobileWebPOSTData", p_result.ToString(),false);
-
-
-                return requestResult;
+                return HttpRequestHelp.Request(requestIp + "api/Mobile/getMobileWebPOSTData", p_result.ToString(),false);
             }
 
         }

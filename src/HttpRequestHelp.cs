@@ -55,7 +55,7 @@ namespace pub
                 upload = new FileStream(strFilePath, FileMode.Open, FileAccess.Read);
                 request = WebRequest.Create(strUrl) as HttpWebRequest;
                 var boundary = "---------------" + DateTime.Now.Ticks.ToString("x");
-                byte[] endbytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "\r\n");
+                byte[] boundarybytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "\r\n");
                 request.Method = "POST";
                 request.ContentType = string.Format("multipart/form-data; boundary={0}", boundary);
                 string formdataTemplate = string.Format("Content-Disposition: form-data; name=\"media\"; filename=\"{1}\"\r\n" +
@@ -63,7 +63,7 @@ namespace pub
 
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formdataTemplate);
                 postData = request.GetRequestStream();
-                postData.Write(endbytes, 0, endbytes.Length);
+                postData.Write(boundarybytes, 0, boundarybytes.Length);
                 postData.Write(formitembytes, 0, formitembytes.Length);
                 byte[] buffer = new byte[1024 * 10];
 
@@ -79,9 +79,9 @@ namespace pub
                 byte[] noFilepostdataTemplatebyte = System.Text.Encoding.UTF8.GetBytes(noFilepostdataTemplate);
 
                 postData.Write(noFilepostdataTemplatebyte, 0, noFilepostdataTemplatebyte.Length);
-                byte[] end_endbytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
+                byte[] closebytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
 
-                postData.Write(end_endbytes, 0, end_endbytes.Length);
+                postData.Write(closebytes, 0, closebytes.Length);
                 reponse = request.GetResponse() as HttpWebResponse;
 
                 using (StreamReader reader = new StreamReader(reponse.GetResponseStream(), System.Text.Encoding.GetEncoding("utf-8")))
@@ -119,13 +119,13 @@ namespace pub
                 }
                 else
                 {
-                    Map map_key_outsider = valueControler.getConnect("fileInfos", ConfigurationManager.AppSettings["strSysDBPath"]);
+                    Map map_info = valueControler.getConnect("fileInfos", ConfigurationManager.AppSettings["strSysDBPath"]);
 
-                    if (!map_key_outsider.containKey(strUrl))
+                    if (!map_info.containKey(strUrl))
                     {
                         return setLog.writeMapError("请求失败，请求地址非正确地址");
                     }
-                    strServerUrl = ((Map)map_key_outsider.get(strUrl)).get("con").ToString();
+                    strServerUrl = ((Map)map_info.get(strUrl)).get("con").ToString();
                 }
             }
             else
@@ -147,7 +147,7 @@ namespace pub
                 request = WebRequest.Create(strServerUrl) as HttpWebRequest;
 
                 var boundary = "---------------" + DateTime.Now.Ticks.ToString("x");
-                byte[] endbytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "\r\n");
+                byte[] boundarybytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "\r\n");
                 request.Method = "POST";
                 request.ContentType = string.Format("multipart/form-data; boundary={0}", boundary);
 
@@ -157,7 +157,7 @@ namespace pub
 
                 postData = request.GetRequestStream();
 
-                postData.Write(endbytes, 0, endbytes.Length);
+                postData.Write(boundarybytes, 0, boundarybytes.Length);
                 postData.Write(formitembytes, 0, formitembytes.Length);
 
                 byte[] buffer = new byte[1024 * 10];
@@ -177,9 +177,9 @@ namespace pub
 
                 postData.Write(noFilepostdataTemplatebyte, 0, noFilepostdataTemplatebyte.Length);
 
-                byte[] end_endbytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
+                byte[] closebytes = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
 
-                postData.Write(end_endbytes, 0, end_endbytes.Length);
+                postData.Write(closebytes, 0, closebytes.Length);
                 reponse = request.GetResponse() as HttpWebResponse;
 
                 using (StreamReader reader = new StreamReader(reponse.GetResponseStream(), System.Text.Encoding.GetEncoding("utf-8")))
@@ -409,10 +409,10 @@ namespace pub
                 if (!string.IsNullOrEmpty(strSysMac))
                     par.put("strSysMac", strSysMac);
                 par.put("key", key);
-                StringBuilder p_result = new StringBuilder();
-                p_result.Append("{\"data\":\"").Append(SecurityEncrypt.StringEncode(valueControler.GetJsonString(par))).Append("\"}");
+                StringBuilder sbData = new StringBuilder();
+                sbData.Append("{\"data\":\"").Append(SecurityEncrypt.StringEncode(valueControler.GetJsonString(par))).Append("\"}");
 
-                return HttpRequestHelp.Request(requestIp + "api/Mobile/getMobileWebPOSTData", p_result.ToString(),false);
+                return HttpRequestHelp.Request(requestIp + "api/Mobile/getMobileWebPOSTData", sbData.ToString(),false);
             }
 
         }

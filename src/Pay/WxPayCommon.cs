@@ -335,9 +335,7 @@ namespace pub.Pay
             string xml = ToXml();
 
             string response = HttpRequestHelp.Request(url, xml, false, "POST", "application/x-www-form-urlencoded");//调用HTTP通信接口以提交数据到API
-            Map map = FromXml(response);
-
-            return map;
+            return FromXml(response);
         }
         string GetJsApiParameters(string appid, string prepay_id, string key)
         {

@@ -93,8 +93,6 @@ namespace pub
             if (!valueControler.isNullorEmpty(serverFolder))
                 strUri = strUri + serverFolder.TrimEnd('/') + "/";
 
-            string myGuid = Guid.NewGuid().ToString();
-            
             if (!System.IO.File.Exists(localFilePath))
             {
                 dd.put("errMsg","文件不存在");
@@ -471,7 +469,6 @@ namespace pub
             try
             {
                 response = (FtpWebResponse)ftp.GetResponse();
-                long size = response.ContentLength;
                 using (Stream datastream = response.GetResponseStream())
                 {
                     using (StreamReader sr = new StreamReader(datastream, Encoding.Default))

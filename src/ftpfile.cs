@@ -286,17 +286,17 @@ namespace pub
                     strUri = strUri + strServerPath.TrimEnd('/') + "/";
 
 
-                foreach(var work in lstServerFileName) { 
+                foreach(var strFileName in lstServerFileName) { 
 
-                    string newUri = strUri + work ;
+                    string newUri = strUri + strFileName ;
                     req = CreateRequest(newUri);
                     req.Method = "DELE";
                     req.KeepAlive = true;
                     resp = (FtpWebResponse)req.GetResponse();
                     if (resp.StatusCode == FtpStatusCode.FileActionOK)
-                        dd.put(work, "删除成功");
+                        dd.put(strFileName, "删除成功");
                     else
-                        dd.put(work, "删除失败");
+                        dd.put(strFileName, "删除失败");
                     resp.Close();
                     resp = null;
                 }

@@ -9,7 +9,7 @@ namespace pub.Tests
     public class ConnectTests
     {
         [Fact]
-        public void D13_getConnect_default_ids_and_decode()
+        public void getConnect_default_ids_and_decode()
         {
             Map connects = valueControler.getConnect();// 其他测试线程可能同时首次读取
             Map def = (Map)connects.get("default");
@@ -28,7 +28,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D1_getDataTable_rows_by_column_value()
+        public void getDataTable_rows_by_column_value()
         {
             SqlServer.Exec("create table ConnTestItem (id int identity(1,1) primary key, strName nvarchar(50) not null, strKind nvarchar(20) null)"
                 + " insert into ConnTestItem (strName, strKind) values ('a', 'x') insert into ConnTestItem (strName, strKind) values ('b', 'y')"

@@ -51,7 +51,7 @@ namespace pub.Tests
         static string Err(object r) => (string)((Map)r).get("errMsg");
 
         [Fact]
-        public void D2_exeReader()
+        public void exeReader()
         {
             var dao = New("create table d1_read (id int primary key, strName nvarchar(5)) insert into d1_read values (1, 'a') insert into d1_read values (2, 'b')");
             Map r = dao.exeReader("select strName from d1_read where id > @id", M("id", 1));
@@ -63,7 +63,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D3_getDataTableByMethod_filters()
+        public void getDataTableByMethod_filters()
         {
             var dao = New("create table d1_item (id int identity(1,1) primary key, strName nvarchar(10) not null, strKind nvarchar(5) null, intQty int null)"
                 + string.Concat(new[] { "'ab','x',1", "'ba','x',2", "'cab','y',3", "'dd','x',4", "'ee','z',2", "'xy','x',3" }
@@ -81,7 +81,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D3_getDataSetByMethod_paging_total_and_bGetInfo()
+        public void getDataSetByMethod_paging_total_and_bGetInfo()
         {
             var dao = New("create table d1_page (id int identity(1,1) primary key, strName nvarchar(10) not null, strKind nvarchar(5) null)"
                 + string.Concat(new[] { "'a','x'", "'b','y'", "'c','x'", "'d','x'", "'e','x'" }.Select(v => $" insert into d1_page (strName, strKind) values ({v})")));
@@ -96,7 +96,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D4_tbSaveByMethod_and_tbUnusalSave_rows_affected()
+        public void tbSaveByMethod_and_tbUnusalSave_rows_affected()
         {
             var dao = New("create table d1_upd (id int primary key, strKind nvarchar(5), intQty int)"
                 + " insert into d1_upd values (1, 'x', 1) insert into d1_upd values (2, 'x', 1) insert into d1_upd values (3, 'y', 1)");
@@ -111,7 +111,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D5_tbSave_insert_identity_update_by_key_uidVouch()
+        public void tbSave_insert_identity_update_by_key_uidVouch()
         {
             var dao = New("create table d1_save (id int identity(1,1) primary key, strName nvarchar(5) not null, strKind nvarchar(5) null)"
                 + " create table d1_detail (id int identity(1,1) primary key, uidVouch nvarchar(36) not null, strName nvarchar(5) null)");
@@ -133,7 +133,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D5_tbSave_checks_conditions_and_errors()
+        public void tbSave_checks_conditions_and_errors()
         {
             var dao = New("create table d1_code (code nvarchar(5) primary key, strName nvarchar(5) not null, strKind nvarchar(5) null)"
                 + " insert into d1_code values ('k1', 'a', 'x') create table d1_nokey (a int)");
@@ -152,7 +152,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D6_deleteControl()
+        public void deleteControl()
         {
             var dao = New("create table d1_del (id int primary key, strName nvarchar(5), strKind nvarchar(5)) create table d1_del2 (id int primary key)"
                 + " insert into d1_del values (1, 'a', 'x') insert into d1_del values (2, 'b', 'y') insert into d1_del values (3, 'c', 'y') insert into d1_del2 values (1)");
@@ -166,7 +166,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D7_bExistData()
+        public void bExistData()
         {
             var dao = New("create table d1_ex (id int primary key, strName nvarchar(5)) insert into d1_ex values (1, 'a')");
             Assert.Equal(true, PDao.bExistData(D("tblName", "d1_ex", "strName", "a")));
@@ -175,7 +175,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D12_SqlHelper_statics()
+        public void SqlHelper_statics()
         {
             var dao = New("create table d1_tx (id int primary key, strName nvarchar(5) not null)");
             string ins = "insert into d1_tx values (@id, @n)";
@@ -197,7 +197,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D6_deleteControl_checks_each_value_by_its_column()
+        public void deleteControl_checks_each_value_by_its_column()
         {
             var dao = New("create table d1_chk (id int primary key, strName nvarchar(5) null, code nvarchar(3) not null) insert into d1_chk values (1, 'abcd', 'abc')");
             Assert.Equal("表名:[d1_chk],字段名:{code}字段最大长度为{3}", Err(dao.deleteControl("d1_chk", "code", "toolong")));
@@ -207,7 +207,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D3_D4_methods_called_without_parameters()
+        public void methods_called_without_parameters()
         {
             var dao = New("create table d1_opt (id int primary key, strName nvarchar(5)) insert into d1_opt values (1, 'a')");
             Method("d1_opt", "select strName", "from d1_opt", null, "strName|like|@n|0|");
@@ -217,7 +217,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D5_tbSave_by_name_given_with_condition()
+        public void tbSave_by_name_given_with_condition()
         {
             var dao = New("create table d1_named (code nvarchar(5) primary key, strName nvarchar(5) null) insert into d1_named values ('k1', 'a')");
             Assert.Equal("1", dao.tbSave("d1_named", T("", "code,strName", R("k1", "b")), T("", "code", R("k1"))).get("data"));
@@ -239,7 +239,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D5_tbSave_max_column_and_concurrent_inserts()
+        public void tbSave_max_column_and_concurrent_inserts()
         {
             var dao = New("create table d1_max (id int identity(1,1) primary key, strText nvarchar(max) null)");
             Assert.Equal("ok", dao.tbSave(T("d1_max", "strText", R(new string('t', 5000)))).get("result"));
@@ -252,7 +252,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D10_getTableColumns_by_condition()
+        public void getTableColumns_by_condition()
         {
             New("create table d1_cols (id int primary key, strName nvarchar(5), strKind nvarchar(5))");
             var get = typeof(PDao).Assembly.GetType("pub.Dao.pubDao").GetMethod("getTableColumns", System.Reflection.BindingFlags.NonPublic

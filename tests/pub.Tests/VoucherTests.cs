@@ -28,7 +28,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D10_DaoUid_tbSave_table_named_by_uid()
+        public void DaoUid_tbSave_table_named_by_uid()
         {
             string uid = "D2000000-0000-0000-0000-000000000010";
             SqlServer.Exec("create table d2_uid (id int identity(1,1) primary key, strName nvarchar(10) not null, strMemo nvarchar(20) null)"
@@ -49,7 +49,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D8_DaoVocher_master_and_details_in_one_transaction()
+        public void DaoVocher_master_and_details_in_one_transaction()
         {
             SqlServer.Exec("create table d2_vouch (id int identity(1,1) primary key, strCode nvarchar(10) not null, strMemo nvarchar(20) null)"
                 + " create table d2_vouchs (id int primary key, idVouch int not null, strItem nvarchar(10) not null)"
@@ -93,7 +93,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D8_DaoVocher_db_table_saves_in_that_connection()
+        public void DaoVocher_db_table_saves_in_that_connection()
         {
             // a DBConfig id of its own database: a second SQL Server on 1434
             var other = new SqlServerStandIn.TdsServer(1434, System.IO.Path.GetTempFileName());
@@ -111,7 +111,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D9_DaoGridVocher_tbSave_rows_by_rowState()
+        public void DaoGridVocher_tbSave_rows_by_rowState()
         {
             SqlServer.Exec("create table d2_grid (id int identity(1,1) primary key, strName nvarchar(10) not null)"
                 + " insert into d2_grid (strName) values ('a') insert into d2_grid (strName) values ('b')");
@@ -123,7 +123,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D11_MapDao_tbSave_insert_or_update_by_key()
+        public void MapDao_tbSave_insert_or_update_by_key()
         {
             SqlServer.Exec("create table d2_map (strCode nvarchar(10) primary key, strName nvarchar(20) not null, strMemo nvarchar(20) null)"
                 + " create table d2_mapi (id int identity(1,1) primary key, strName nvarchar(20) not null)");
@@ -147,7 +147,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D8_D9_tables_saved_by_the_names_given()
+        public void tables_saved_by_the_names_given()
         {
             SqlServer.Exec("create table d2_named (id int identity(1,1) primary key, strName nvarchar(10) not null)"
                 + " create table d2_namedd (id int identity(1,1) primary key, strName nvarchar(10) not null)"
@@ -159,7 +159,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D10_DaoUid_column_records_one_per_column_without_credentials()
+        public void DaoUid_column_records_one_per_column_without_credentials()
         {
             string uid = "D2000000-0000-0000-0000-000000000035";
             string c = con.Replace("User ID=sa;Password=pub", "Application Name=d2desc;User ID=d2user;Password=d2secret");
@@ -177,7 +177,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D8_DaoVocher_numbers_by_SysVouchRule()
+        public void DaoVocher_numbers_by_SysVouchRule()
         {
             SqlServer.Exec("create table d2_code (id int identity(1,1) primary key, strCode nvarchar(20) null, strName nvarchar(10) null)"
                 + " insert into SysVouchRule (uid, strEntity, strProject, strRule, strCodeName, intOrderBy) values ('" + Guid.NewGuid() + "', 'd2_code', 'mySelf', 'PO', 'strCode', 1)");
@@ -189,7 +189,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D11_MapDao_tbSaveDTC_sets_of_one_connection_and_a_failing_row()
+        public void MapDao_tbSaveDTC_sets_of_one_connection_and_a_failing_row()
         {
             SqlServer.Exec("create table d2_dtc1 (id int primary key, strName nvarchar(10) not null) create table d2_dtc2 (id int primary key, strName nvarchar(10) not null)");
             var dao = new MapDao();
@@ -206,7 +206,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void D9_DaoGridVocher_not_null_column_without_value()
+        public void DaoGridVocher_not_null_column_without_value()
         {
             SqlServer.Exec("create table d2_gridn (id int identity(1,1) primary key, strName nvarchar(10) not null)");
             Map r = (Map)new DaoGridVocher().tbSave(table("d2_gridn", new[] { "strName", "rowState" }, new object[] { DBNull.Value, "A" }));

@@ -30,7 +30,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void H1_HttpFileUploadRequest_url_id_default_json()
+        public void HttpFileUploadRequest_url_id_default_json()
         {
             string f = tempFile("h1 上传.txt", "hello 上传");
             Map json = new Map(); json.put("strMethod", "saveFile");
@@ -51,7 +51,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void H2_HttpWXFileUploadRequest()
+        public void HttpWXFileUploadRequest()
         {
             string f = tempFile("h2.jpg", "jpeg bytes");
             Map re = HttpRequestHelp.HttpWXFileUploadRequest(strRoot + "cgi-bin/media/upload?access_token=T&type=image", f);
@@ -62,7 +62,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void H3_tbRequest_encoded_post_to_configured_target()
+        public void tbRequest_encoded_post_to_configured_target()
         {
             Map param = new Map(); param.put("id", 7);
             JObject re = JObject.Parse(HttpRequestHelp.tbRequest("getList", param));
@@ -77,7 +77,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void H4_GetAjaxData_getVouchAjaxData_tbSaveAjaxData()
+        public void GetAjaxData_getVouchAjaxData_tbSaveAjaxData()
         {
             Map par = new Map(); par.put("a", "1");
             JObject re = JObject.Parse(HttpRequestHelp.GetAjaxData(par, "mac1"));
@@ -96,7 +96,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void H5_Post_xml_with_and_without_cert()
+        public void Post_xml_with_and_without_cert()
         {
             string xml = "<xml><a><![CDATA[中]]></a></xml>";
             Assert.Equal(xml, new HttpRequestHelp().Post(xml, strRoot + "xml", false, 10));
@@ -134,7 +134,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void W1_ToXml_MakeSign_FromXml_checks_sign()
+        public void ToXml_MakeSign_FromXml_checks_sign()
         {
             Map d = new Map(); d.put("return_code", "SUCCESS"); d.put("total_fee", 1); d.put("attach", "");
             Map c = config(); c.put("data", d);
@@ -149,7 +149,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void W1_AddOrder_required_fields()
+        public void AddOrder_required_fields()
         {
             var cases = new[] {
                 new[] { "out_trade_no", "缺少统一支付接口必填参数out_trade_no！" }, new[] { "body", "缺少统一支付接口必填参数body！" },
@@ -165,7 +165,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void W1_AddOrder_JSAPI_paySign_and_NATIVE()
+        public void AddOrder_JSAPI_paySign_and_NATIVE()
         {
             Map re = new WxPayCommon(config()).AddOrder(order());
             Assert.Equal("SUCCESS", re.get("result_code"));
@@ -185,7 +185,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void W1_QueryOrder_unpaid_then_paid_close_and_bill()
+        public void QueryOrder_unpaid_then_paid_close_and_bill()
         {
             Map d = order();
             string no = d.get("out_trade_no");
@@ -216,7 +216,7 @@ namespace pub.Tests
         }
 
         [Fact]
-        public void W1_pay_service_unreachable_is_an_error()
+        public void pay_service_unreachable_is_an_error()
         {
             Map c = config(); c.put("apiRoot", "http://127.0.0.1:1/");
             Assert.StartsWith("内部错误", (string)new WxPayCommon(c).AddOrder(order()).get("errMsg"));
@@ -228,7 +228,7 @@ namespace pub.Tests
     public class FtpTests
     {
         [Fact]
-        public void F1_upload_list_rename_download_delete_mkdir()
+        public void upload_list_rename_download_delete_mkdir()
         {
             string root = Path.Combine(Path.GetTempPath(), "ftproot-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);

@@ -13,7 +13,7 @@ using StandIn = WebApiStandIn.WebApiStandIn;
 
 namespace pub.Tests
 {
-    /// <summary>HttpRequestHelp (H1–H5) against the Web API stand-in on 127.0.0.1:14350</summary>
+    /// <summary>HttpRequestHelp against the Web API stand-in on 127.0.0.1:14350</summary>
     public class WebTests
     {
         internal const string strPayKey = "pubTestMerchantKey0123456789abcd";
@@ -105,7 +105,7 @@ namespace pub.Tests
         }
     }
 
-    /// <summary>WxPayCommon (W1) against the WeChat Pay stand-in</summary>
+    /// <summary>WxPayCommon against the WeChat Pay stand-in</summary>
     public class WxPayTests
     {
         public WxPayTests() { StandIn.Start(WebTests.strRoot, WebTests.strPayKey); }
@@ -224,7 +224,7 @@ namespace pub.Tests
         }
     }
 
-    /// <summary>ftpFileController (F1) against Debian's python3-pyftpdlib</summary>
+    /// <summary>ftpFileController against Debian's python3-pyftpdlib</summary>
     public class FtpTests
     {
         [Fact]

@@ -19,9 +19,9 @@ namespace pub.Tests
             // a file of its own under another key: getConnect caches what it read per key
             string other = "Data Source=127.0.0.1,1433;Initial Catalog=other;User ID=sa;Password=pub";
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "<config><connectsD13><add id=\"plain\" connection=\"Data Source=x\" />"
-                + "<add id=\"coded\" connection=\"" + SecurityEncrypt.Encode(other) + "\" decode=\"true\" default=\"true\" /></connectsD13></config>");
-            Map m = valueControler.getConnect("connectsD13", file);
+            File.WriteAllText(file, "<config><connectsOther><add id=\"plain\" connection=\"Data Source=x\" />"
+                + "<add id=\"coded\" connection=\"" + SecurityEncrypt.Encode(other) + "\" decode=\"true\" default=\"true\" /></connectsOther></config>");
+            Map m = valueControler.getConnect("connectsOther", file);
             Assert.Equal("Data Source=x", ((Map)m.get("plain")).get("con"));
             Assert.Equal(other, ((Map)m.get("coded")).get("con"));
             Assert.Same(m.get("coded"), m.get("default"));

@@ -146,14 +146,14 @@ namespace pub.Tests
         public void MSocketClient_heartbeat_bind_forward_AutoListen()
         {
             Start();
-            var b = new MSocketClient(strIP, intPort, true, 4000, 3000);
+            var mc = new MSocketClient(strIP, intPort, true, 4000, 3000);
             Map got = null;
             var ev = new ManualResetEvent(false);
-            b.AutoSocketCallBackEvent += d => { got = (Map)d; ev.Set(); };
+            mc.AutoSocketCallBackEvent += d => { got = (Map)d; ev.Set(); };
             // 心跳(4)服务端不回应，连接照常可用(请求等待长于接收循环，避免负载下中止线程)
-            Map r = (Map)b.SendMessage<Map>(new Map { { "strMsg", "heart" } }, 4, 6000);
+            Map r = (Map)mc.SendMessage<Map>(new Map { { "strMsg", "heart" } }, 4, 6000);
             Assert.Equal("访问超时.207", r.get("errMsg"));
-            r = (Map)b.SendMessage<Map>(new Map { { "strUser", "sockUser2" } }, 2);
+            r = (Map)mc.SendMessage<Map>(new Map { { "strUser", "sockUser2" } }, 2);
             Assert.Equal("绑定成功", r.get("msg"));
             // 其他客户端按用户列表里的 strIP 转发，MSocketClient 由 AutoListen 收到
             var c = newClient(intPort);
@@ -349,21 +349,21 @@ namespace pub.Tests
         [Fact]
         public void MSocketClient_coalesced_reply_busy_close()
         {
-            var b = new MSocketClient(strIP, fakeServer(new[] { pack(0, "一").Concat(pack(0, "二")).ToArray() }, new[] { new byte[] { 8 } }), false, 4000, 4000);
+            var mc = new MSocketClient(strIP, fakeServer(new[] { pack(0, "一").Concat(pack(0, "二")).ToArray() }, new[] { new byte[] { 8 } }), false, 4000, 4000);
             Map got = null;
             var ev = new ManualResetEvent(false);
-            b.AutoSocketCallBackEvent += d => { got = (Map)d; ev.Set(); };
-            b.CreateConnect();
+            mc.AutoSocketCallBackEvent += d => { got = (Map)d; ev.Set(); };
+            mc.CreateConnect();
             // 应答与推送一起到达：应答返回，推送交给 AutoListen
-            Assert.Equal("一", ((Map)b.SendMessage<Map>(new Map())).get("msg"));
+            Assert.Equal("一", ((Map)mc.SendMessage<Map>(new Map())).get("msg"));
             Assert.True(ev.WaitOne(5000));
             Assert.Equal("二", got.get("msg"));
             // 等待应答时再发请求：系统正忙；服务端发关闭字节：等待中的请求得到"服务器主动关闭"
             Map r = null;
-            var t = new Thread(() => r = (Map)b.SendMessage<Map>(new Map()));
+            var t = new Thread(() => r = (Map)mc.SendMessage<Map>(new Map()));
             t.Start();
             Thread.Sleep(300);
-            Assert.Equal("系统正忙...请稍后", ((Map)b.SendMessage<Map>(new Map())).get("errMsg"));
+            Assert.Equal("系统正忙...请稍后", ((Map)mc.SendMessage<Map>(new Map())).get("errMsg"));
             t.Join();
             Assert.Equal("服务器主动关闭", r.get("errMsg"));
         }

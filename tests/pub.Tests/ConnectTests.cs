@@ -9,7 +9,7 @@ namespace pub.Tests
     public class ConnectTests
     {
         [Fact]
-        public void D13_getConnect_default_ids_and_decode()
+        public void getConnect_default_ids_and_decode()
         {
             Map connects = valueControler.getConnect();// 其他测试线程可能同时首次读取
             Map def = (Map)connects.get("default");
@@ -19,16 +19,16 @@ namespace pub.Tests
             // a file of its own under another key: getConnect caches what it read per key
             string other = "Data Source=127.0.0.1,1433;Initial Catalog=other;User ID=sa;Password=pub";
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "<config><connectsD13><add id=\"plain\" connection=\"Data Source=x\" />"
-                + "<add id=\"coded\" connection=\"" + SecurityEncrypt.Encode(other) + "\" decode=\"true\" default=\"true\" /></connectsD13></config>");
-            Map m = valueControler.getConnect("connectsD13", file);
+            File.WriteAllText(file, "<config><connectsOther><add id=\"plain\" connection=\"Data Source=x\" />"
+                + "<add id=\"coded\" connection=\"" + SecurityEncrypt.Encode(other) + "\" decode=\"true\" default=\"true\" /></connectsOther></config>");
+            Map m = valueControler.getConnect("connectsOther", file);
             Assert.Equal("Data Source=x", ((Map)m.get("plain")).get("con"));
             Assert.Equal(other, ((Map)m.get("coded")).get("con"));
             Assert.Same(m.get("coded"), m.get("default"));
         }
 
         [Fact]
-        public void D1_getDataTable_rows_by_column_value()
+        public void getDataTable_rows_by_column_value()
         {
             SqlServer.Exec("create table ConnTestItem (id int identity(1,1) primary key, strName nvarchar(50) not null, strKind nvarchar(20) null)"
                 + " insert into ConnTestItem (strName, strKind) values ('a', 'x') insert into ConnTestItem (strName, strKind) values ('b', 'y')"

@@ -88,9 +88,6 @@ namespace pub.DranelorSocket
 
         private static readonly object SynObject = new object();
         /// <summary>
-        /// 监听消息 
-        /// </summary>
-        /// <summary>
         /// 本条消息的字节收入 ArrayRecieveData，同一次多收的下一条消息留在 tbRest；整包收完时返回 true
         /// </summary>
         private bool addToMessage(List<byte> tb2, List<byte> tbRest)
@@ -102,6 +99,9 @@ namespace pub.DranelorSocket
             return model.intSumDataLen == model.intDataLen;
         }
 
+        /// <summary>
+        /// 监听消息 
+        /// </summary>
         private void SocketListener()
         {
             DateTime dt = DateTime.Now;

@@ -90,12 +90,12 @@ namespace pub.DranelorSocket
         /// <summary>
         /// 本条消息的字节收入 ArrayRecieveData，同一次多收的下一条消息留在 tbRest；整包收完时返回 true
         /// </summary>
-        private bool addToMessage(List<byte> tb2, List<byte> tbRest)
+        private bool addToMessage(List<byte> tbData, List<byte> tbRest)
         {
-            tbRest.AddRange(tb2.Skip((int)(model.intDataLen - model.intSumDataLen)));
-            tb2 = tb2.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
-            model.intSumDataLen += tb2.Count;
-            model.ArrayRecieveData.AddRange(tb2.ToArray());
+            tbRest.AddRange(tbData.Skip((int)(model.intDataLen - model.intSumDataLen)));
+            tbData = tbData.Take((int)(model.intDataLen - model.intSumDataLen)).ToList();
+            model.intSumDataLen += tbData.Count;
+            model.ArrayRecieveData.AddRange(tbData.ToArray());
             return model.intSumDataLen == model.intDataLen;
         }
 
@@ -150,18 +150,18 @@ namespace pub.DranelorSocket
                         Msg(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + ",服务器主动关闭");
                         return;//服务端主动关闭
                     }
-                    List<byte> tb2 = tbRest.Concat(tb).ToList();//transfer to list
+                    List<byte> tbData = tbRest.Concat(tb).ToList();//transfer to list
                     tbRest.Clear();
-                    string strTest = Encoding.UTF8.GetString(tb2.ToArray());
+                    string strTest = Encoding.UTF8.GetString(tbData.ToArray());
 
                     if (model.intReadStatus == -1) //代表第一次收到消息
                     {
                         Msg("开始接收" + model.strIP);//进入等待消息状态
                         model.GCCollection();
                         strTest = strTest.Remove(0, 1);//移除第一个字节
-                        model.intReadStatus = tb2[0];
+                        model.intReadStatus = tbData[0];
                         intLen--;
-                        tb2.RemoveAt(0);
+                        tbData.RemoveAt(0);
                     }
                     else if (strTest.Contains("<intDataLen>"))//消息拆条
                     {
@@ -169,9 +169,9 @@ namespace pub.DranelorSocket
                         model.GCCollection();
                         //移除头字节
                         strTest = strTest.Remove(0, 1);
-                        model.intReadStatus = tb2[0];
+                        model.intReadStatus = tbData[0];
                         intLen--;
-                        tb2.RemoveAt(0);
+                        tbData.RemoveAt(0);
                     }
 
                     switch (model.intReadStatus)
@@ -180,14 +180,14 @@ namespace pub.DranelorSocket
                             if (strTest.Contains("<intDataLen>"))
                             {
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
-                                tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
+                                tbData.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            if (addToMessage(tb2, tbRest))//收完整包
+                            if (addToMessage(tbData, tbRest))//收完整包
                             {
-                                byte[] tb3 = valueControler.tbDecompressData(model.ArrayRecieveData.ToArray());
+                                byte[] tbUnzip = valueControler.tbDecompressData(model.ArrayRecieveData.ToArray());
                                 //解压 
 
-                                model.strRecieveData = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(tb3));
+                                model.strRecieveData = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(tbUnzip));
                                 Msg("strRecieveData =" + model.strRecieveData);
 
                                 //将Json字符串还原成Map
@@ -204,9 +204,9 @@ namespace pub.DranelorSocket
                             if (strTest.Contains("<intDataLen>"))
                             {
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
-                                tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
+                                tbData.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            if (!addToMessage(tb2, tbRest))
+                            if (!addToMessage(tbData, tbRest))
                                 break;//分段到达：收完整包再解压
                             string strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(model.ArrayRecieveData.ToArray())));
                             Msg(strJson);
@@ -225,9 +225,9 @@ namespace pub.DranelorSocket
                             if (strTest.Contains("<intDataLen>"))
                             {
                                 model.intDataLen = Convert.ToInt32(strTest.Split(new string[] { "<intDataLen>" }, StringSplitOptions.RemoveEmptyEntries)[0]);
-                                tb2.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
+                                tbData.RemoveRange(0, model.intDataLen.ToString().Length + model.intWithLen);
                             }
-                            if (!addToMessage(tb2, tbRest))
+                            if (!addToMessage(tbData, tbRest))
                                 break;//分段到达：收完整包再解压
                             strJson = SecurityEncrypt.Decrypt(Encoding.UTF8.GetString(valueControler.tbDecompressData(model.ArrayRecieveData.ToArray())));
                             Msg(strJson);
@@ -467,7 +467,7 @@ namespace pub.DranelorSocket
                         return setLog.writeMapError("文件不能超过" + lMaxSize + strNewSize);
                     }
 
-                    List<byte> tb3 = new List<byte>();
+                    List<byte> tbFile = new List<byte>();
                     using (FileStream fs = new FileStream(strFileFullPath, FileMode.Open, FileAccess.Read))
                     {
                         //单文件 
@@ -484,12 +484,12 @@ namespace pub.DranelorSocket
 
                             tbTemp = new byte[intPartLength];
                             fs.Read(tbTemp, 0, tbTemp.Length);
-                            tb3.AddRange(tbTemp);
+                            tbFile.AddRange(tbTemp);
                         }
                         
                         if (model.sSocket.Connected)
                         {
-                            model.sSocket.Send(tb3.ToArray());//发送文件
+                            model.sSocket.Send(tbFile.ToArray());//发送文件
                             ato.WaitOne(1000*12);
                         }
                         else 
@@ -592,8 +592,8 @@ namespace pub.DranelorSocket
                     return true;
                 }
 
-                double dTotalSeconds = (DateTime.Now - dt).TotalHours;
-                if (dTotalSeconds > 1.00 && message.Count > 0)//1小时还没得到处理
+                double dTotalHours = (DateTime.Now - dt).TotalHours;
+                if (dTotalHours > 1.00 && message.Count > 0)//1小时还没得到处理
                 {
                     lock (message) message.Clear();
                 }

@@ -297,10 +297,10 @@ namespace pub.DranelorSocket
 
 
                 Msg("准备执行");
-                int intLen = model.sSocket.Send(arrayCollector.ToArray());
+                model.sSocket.Send(arrayCollector.ToArray());
 
                 Msg("等待请求");
-                bool isPass = ato.WaitOne(1000*50);//等待服务端的响应,配合监听线程使用
+                ato.WaitOne(1000*50);//等待服务端的响应,配合监听线程使用
                 if (message.Count == 1 && message[0] == map)
                 {
                     Msg("再等30秒");
@@ -602,7 +602,7 @@ namespace pub.DranelorSocket
             {
                 setLog.Info("StopException", e.ToString());
                 System.GC.Collect();
-                Map map = setLog.writeMapError(e.Message, e.ToString());
+                setLog.writeMapError(e.Message, e.ToString());
             }
             return false;
 

@@ -102,47 +102,47 @@ namespace pub.DranelorSocket
                         return valueControler.ObjectToMap(dateTable);
                     }
                     else {
-                        dynamic map4 = new Map();
-                        map4.put("result", "ok");
-                        map4.put("data", dateTable);
-                        return map4;
+                        dynamic mapResult = new Map();
+                        mapResult.put("result", "ok");
+                        mapResult.put("data", dateTable);
+                        return mapResult;
                     }
 
                 }
                 string methodId = map.getWithClearKey("uid");
                 dynamic sysmap = new Map();
                 sysmap.put("@uid", methodId);
-                dynamic dateTable2 = pub.getDataTableByMethod("getSysInvokeMethod", sysmap);
-                if (dateTable2.GetType().Name == "Map") {
-                    return valueControler.ObjectToMap(dateTable2);
+                dynamic objResult = pub.getDataTableByMethod("getSysInvokeMethod", sysmap);
+                if (objResult.GetType().Name == "Map") {
+                    return valueControler.ObjectToMap(objResult);
                 }
-                DataTable dataTable = (DataTable)dateTable2;
+                DataTable dataTable = (DataTable)objResult;
                 if (dataTable.Rows.Count != 0) {
                     DataRow dataRow = dataTable.Rows[0];
                     if (Convert.ToBoolean(dataRow["bFromFile"])) {
                         string strApplicationCollection = Convert.ToString(dataRow["strApplicationCollection"]);
                         string strNameSpace = dataRow["strNameSpace"].ToString();
                         if (string.IsNullOrEmpty(strApplicationCollection)) {
-                            string str1 = System.Configuration.ConfigurationManager.AppSettings["strDLLPath"];
-                            var file = string.Format("{0}{1}.dll", string.IsNullOrEmpty(str1) ? AppDomain.CurrentDomain.BaseDirectory + "DLL\\" : str1, strNameSpace);
-                            dateTable2 = pub.invokeMethodByFileName(file, strNameSpace + "." + dataRow["strClassName"].ToString(), dataRow["strMethod"].ToString(), map);
+                            string strDLLPath = System.Configuration.ConfigurationManager.AppSettings["strDLLPath"];
+                            var file = string.Format("{0}{1}.dll", string.IsNullOrEmpty(strDLLPath) ? AppDomain.CurrentDomain.BaseDirectory + "DLL\\" : strDLLPath, strNameSpace);
+                            objResult = pub.invokeMethodByFileName(file, strNameSpace + "." + dataRow["strClassName"].ToString(), dataRow["strMethod"].ToString(), map);
                         }
                         else {
-                            dateTable2 = pub.invokeMethodByFileName(strApplicationCollection, strNameSpace + "." + dataRow["strClassName"].ToString(), dataRow["strMethod"].ToString(), map);
+                            objResult = pub.invokeMethodByFileName(strApplicationCollection, strNameSpace + "." + dataRow["strClassName"].ToString(), dataRow["strMethod"].ToString(), map);
                         }
                     }
                     else {
-                        dateTable2 = pub.ExecMethod(dataRow["strNameSpace"].ToString(), dataRow["strClassName"].ToString(), dataRow["strMethod"].ToString(), map);
+                        objResult = pub.ExecMethod(dataRow["strNameSpace"].ToString(), dataRow["strClassName"].ToString(), dataRow["strMethod"].ToString(), map);
 
                     }
-                    if (dateTable2.GetType().Name == "Map") {
-                        return dateTable2;
+                    if (objResult.GetType().Name == "Map") {
+                        return objResult;
                     }
                     else {
-                        dynamic map1 = new Map();
-                        map1.put("result", "ok");
-                        map1.put("data", dateTable2);
-                        return map1;
+                        dynamic mapResult = new Map();
+                        mapResult.put("result", "ok");
+                        mapResult.put("data", objResult);
+                        return mapResult;
                     }
                 }
                 else {
@@ -193,10 +193,10 @@ namespace pub.DranelorSocket
                 if (result.GetType().Name == "Map") {
                     return (Map)result;
                 }
-                dynamic m1 = new Map();
-                m1.put("result", "ok");
-                m1.put("data", result);
-                return m1;
+                dynamic mapResult = new Map();
+                mapResult.put("result", "ok");
+                mapResult.put("data", result);
+                return mapResult;
             }
             catch (Exception err) {
                 return setLog.writeMapError("请求异常", err.Message);
@@ -329,17 +329,17 @@ namespace pub.DranelorSocket
         }
         internal dynamic CreateServiceSocket(string ip, int port,bool bTcp)
         {
-            IPEndPoint VIpEndPoint = new IPEndPoint(System.Net.IPAddress.Parse(ip), port);
+            IPEndPoint ipEndPoint = new IPEndPoint(System.Net.IPAddress.Parse(ip), port);
             if (bTcp) {
-                TcpListener serverWelcomeSocket = new TcpListener(VIpEndPoint);
+                TcpListener serverWelcomeSocket = new TcpListener(ipEndPoint);
                 serverWelcomeSocket.Start(500);
                 return serverWelcomeSocket;
             }
-            Socket serverWelcomeSocket2 = new Socket(AddressFamily.InterNetwork,
+            Socket serverSocket = new Socket(AddressFamily.InterNetwork,
                 SocketType.Stream, ProtocolType.Tcp);
-            serverWelcomeSocket2.Bind(VIpEndPoint);
-            serverWelcomeSocket2.Listen(250);
-            return serverWelcomeSocket2;
+            serverSocket.Bind(ipEndPoint);
+            serverSocket.Listen(250);
+            return serverSocket;
 
         }
         public void StopThread(Thread thread1)
@@ -404,9 +404,9 @@ namespace pub.DranelorSocket
                         return false;
                     }
                     if (clients.ContainsKey(ip)) {
-                        InfoModel m1 =(InfoModel) clients[ip];
-                        if (m1 != null) {
-                            m1.GCCollection(true);
+                        InfoModel model =(InfoModel) clients[ip];
+                        if (model != null) {
+                            model.GCCollection(true);
                         }
                         clients.Remove(ip); return true;
                     }
@@ -423,21 +423,21 @@ namespace pub.DranelorSocket
         }
         public List<string> getIPList()
         {
-            List<string> l2 = new List<String>();
+            List<string> listIP = new List<String>();
             foreach (String key in clients.Keys) {
-                l2.Add(key);
+                listIP.Add(key);
             }
-            return l2;
+            return listIP;
         }
         public List<Map> getUserList()
         {
-            List<Map> list1 = new List<Map>();
+            List<Map> listUser = new List<Map>();
             foreach (String key in clients.Keys) {
                 Map m = ((InfoModel)clients[key]).mUserInfo;
                 if (m != null)
-                    list1.Add(m);
+                    listUser.Add(m);
             }
-            return list1;
+            return listUser;
         }
         //变量
         Encoding encode = System.Text.Encoding.UTF8;

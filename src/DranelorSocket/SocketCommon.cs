@@ -41,7 +41,6 @@ namespace pub.DranelorSocket
         internal bool SendMessage(InfoModel model, dynamic map, byte intOper)
         {
             try {
-                var time = DateTime.Now;
                 //检测锁（死锁处理）
                 if (Monitor.TryEnter(map, 20000) == false) {
                     setLog.Info("dd", "death Log");
@@ -191,7 +190,7 @@ namespace pub.DranelorSocket
                 mapS.Append("}");
                 var result = pub.getHtml5DataByJsonString(mapS.ToString());
                 if (result.GetType().Name == "Map") {
-                    return (Map)result;
+                    return result;
                 }
                 dynamic mapResult = new Map();
                 mapResult.put("result", "ok");

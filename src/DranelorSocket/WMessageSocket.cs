@@ -27,7 +27,7 @@ namespace pub.DranelorSocket
 
         private List<Thread> threads = new List<Thread>();
 
-        private Thread thread1 = null;
+        private Thread mainThread = null;
         //池缓存
         private Thread listenThread = null;
 
@@ -63,27 +63,27 @@ namespace pub.DranelorSocket
                 //消息监听线程
                 listenThread = null;
 
-                thread1 = new Thread(() =>
+                mainThread = new Thread(() =>
                 {
 
                     //保证监听socket能合理的出现
-                    Socket SingleserverSocket = null;
+                    Socket clientSocket = null;
                     try
                     {
                         Msg("开始监听");
                         //监听消息
-                        while ((SingleserverSocket = serverWelcomeSocket.Accept()) != null)
+                        while ((clientSocket = serverWelcomeSocket.Accept()) != null)
                         {
-                            string strIP = SingleserverSocket.RemoteEndPoint.ToString() + intType;
+                            string strIP = clientSocket.RemoteEndPoint.ToString() + intType;
                             SocketCommon.Instance.RemoveModel(strIP);
                             Msg(strIP + "挂起client...");
-                            SingleserverSocket.SendTimeout = 1000 * 120;
-                            SingleserverSocket.ReceiveTimeout = 1000 * 120;
-                            SingleserverSocket.SendBufferSize = 1024 * 10 * 1024;
-                            SingleserverSocket.ReceiveBufferSize = 1024 * 10 * 1024;
+                            clientSocket.SendTimeout = 1000 * 120;
+                            clientSocket.ReceiveTimeout = 1000 * 120;
+                            clientSocket.SendBufferSize = 1024 * 10 * 1024;
+                            clientSocket.ReceiveBufferSize = 1024 * 10 * 1024;
                             //将此句柄放入列表统计
                             InfoModel model = new InfoModel();
-                            model.sSocket = SingleserverSocket;
+                            model.sSocket = clientSocket;
                             model.intSocketType = intType;
                             model.strIP = strIP;
                             //需要将此类型对象转发
@@ -102,10 +102,10 @@ namespace pub.DranelorSocket
                     lock (readObj) threads.Add(Thread.CurrentThread);
                 });
                 // 后台线程
-                thread1.IsBackground = true;
+                mainThread.IsBackground = true;
                 // 线程的名字
-                thread1.Name = "MessageMain";
-                thread1.Start();
+                mainThread.Name = "MessageMain";
+                mainThread.Start();
                 //超时断开清理过期的连接
                 listenThread = new Thread(() =>
                 {
@@ -121,10 +121,10 @@ namespace pub.DranelorSocket
                                 {
                                     for (int i = 0; i < threads.Count; i++)
                                     {
-                                        Thread td2 = threads[i];
+                                        Thread thread = threads[i];
                                         threads.Remove(threads[i]);
-                                        SocketCommon.Instance.StopThread(td2);
-                                        td2 = null;
+                                        SocketCommon.Instance.StopThread(thread);
+                                        thread = null;
                                         i--;
                                     }//for
                                 }
@@ -157,7 +157,7 @@ namespace pub.DranelorSocket
         private void ExecListener(object model)
         {
             //10分钟一次心跳
-            DateTime GetHeartTimeDate = DateTime.Now;
+            DateTime lastDt = DateTime.Now;
             while (true)
             {
                 string strIPM = "";
@@ -185,17 +185,17 @@ namespace pub.DranelorSocket
                             if (serMsgSocket.Available == 0)
                             {
                                 //10分钟一次心跳包
-                                if ((DateTime.Now - GetHeartTimeDate).TotalMinutes >= 10)
+                                if ((DateTime.Now - lastDt).TotalMinutes >= 10)
                                 {
                                     //心跳包
-                                    GetHeartTimeDate = DateTime.Now;
+                                    lastDt = DateTime.Now;
                                     SocketCommon.Instance.SendMessage((model as InfoModel),
                                         setLog.writeMapSuccess("PC离线状态" + (model as InfoModel).strIP), 4);
                                 }
                             }
                             else
                             {//抓包
-                                GetHeartTimeDate = DateTime.Now;
+                                lastDt = DateTime.Now;
                                 //为客户端显性化
                                 byte[] client_receive = new byte[serMsgSocket.Available];
                                 int recv = serMsgSocket.Receive(client_receive);
@@ -290,7 +290,7 @@ namespace pub.DranelorSocket
                                                 int intAddLenChipe = rDatas.Count;
                                                 (model as InfoModel).intSumDataLen += intAddLenChipe;
                                                 (model as InfoModel).ArrayRecieveData.AddRange(rDatas.ToArray());
-                                                tbDealWithServiceMessage((model as InfoModel));
+                                                DealWithServiceMessage((model as InfoModel));
                                                 break;
                                         }
                                         break;
@@ -332,7 +332,7 @@ namespace pub.DranelorSocket
             }
         }
 
-        private void tbDealWithServiceMessage(InfoModel model)
+        private void DealWithServiceMessage(InfoModel model)
         {
             if ((model as InfoModel).intSumDataLen == (model as InfoModel).intDataLen)
             {
@@ -385,8 +385,8 @@ namespace pub.DranelorSocket
                 if (strIP != model.strIP)
                 {
                     //转发类型的Ajax需要发送到指定用户
-                    var model4 = SocketCommon.Instance.GetModel(strIP);
-                    bool bSend = SocketCommon.Instance.SendMessage(model4, mapReturnData);
+                    var modelOther = SocketCommon.Instance.GetModel(strIP);
+                    bool bSend = SocketCommon.Instance.SendMessage(modelOther, mapReturnData);
                     SocketCommon.Instance.SendMessage((model as InfoModel), setLog.writeMapSuccess("success"), 9);//给自己返回发送完毕状态
                 }
                 else

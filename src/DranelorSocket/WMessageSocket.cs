@@ -207,8 +207,7 @@ namespace pub.DranelorSocket
                                 {
                                     //发送一个50x的错误代码
                                     serMsgSocket.Send(SocketCommon.Instance.PackHandShakeData(SocketCommon.Instance.GetSecKeyAccetp(strResult)));
-                                    string strtc = "\"result\",\"sysMsg\":\"内部抛出错误\",\"errMsg\":\"系统拒绝链接\"";
-                                    serMsgSocket.Send(SocketCommon.Instance.PackData(strtc));
+                                    serMsgSocket.Send(SocketCommon.Instance.PackData("\"result\",\"sysMsg\":\"内部抛出错误\",\"errMsg\":\"系统拒绝链接\""));
 
                                     SocketCommon.Instance.RemoveModel((model as InfoModel).strIP);
                                     break;
@@ -287,8 +286,7 @@ namespace pub.DranelorSocket
                                             default://读取流程统一控制
 
                                                 //累计长度
-                                                int intAddLenChipe = rDatas.Count;
-                                                (model as InfoModel).intSumDataLen += intAddLenChipe;
+                                                (model as InfoModel).intSumDataLen += rDatas.Count;
                                                 (model as InfoModel).ArrayRecieveData.AddRange(rDatas.ToArray());
                                                 DealWithServiceMessage((model as InfoModel));
                                                 break;
@@ -334,15 +332,14 @@ namespace pub.DranelorSocket
 
         private void DealWithServiceMessage(InfoModel model)
         {
-            if ((model as InfoModel).intSumDataLen == (model as InfoModel).intDataLen)
+            if (model.intSumDataLen == model.intDataLen)
             {
-                DateTime beginTime = DateTime.Now;
                 //拿到最后一次请求数据--根据会话生成唯一的key
                 byte[] DCRecieveData = valueControler.tbDecompressData(model.ArrayRecieveData.ToArray());
                 //转换
-                (model as InfoModel).strRecieveData = SecurityEncrypt.Decrypt(encode.GetString(DCRecieveData));
-                Msg((model as InfoModel).strRecieveData);
-                var map = valueControler.ObjectToMap((model as InfoModel).strRecieveData);
+                model.strRecieveData = SecurityEncrypt.Decrypt(encode.GetString(DCRecieveData));
+                Msg(model.strRecieveData);
+                var map = valueControler.ObjectToMap(model.strRecieveData);
                 var strIP = model.strIP;
                 if (map.containKey("strOtherClientIP"))
                     strIP = map.getWithClearKey("strOtherClientIP");
@@ -356,28 +353,28 @@ namespace pub.DranelorSocket
                 {
                     //都不包含认为只是转发字符串消息
                     mapReturnData = new Map();
-                    mapReturnData.put("data", (model as InfoModel).strRecieveData);
+                    mapReturnData.put("data", model.strRecieveData);
                 }
 
 
                 //下一个事务--注意事务可能会在同意socket会话中接受到
                 if (!map.containKey("setSKStatus"))
-                    (model as InfoModel).GCCollection();
+                    model.GCCollection();
                 else
                     //连续事务情况下需要清除上一步事务全部内容
                 {
-                    (model as InfoModel).GCCollection();
-                    (model as InfoModel).ArrayRecieveData.Clear();
-                    (model as InfoModel).intSumDataLen = 0;
-                    (model as InfoModel).intReadStatus = Convert.ToInt32(map.get("setSKStatus"));
-                    if ((model as InfoModel).intReadStatus == 1)
+                    model.GCCollection();
+                    model.ArrayRecieveData.Clear();
+                    model.intSumDataLen = 0;
+                    model.intReadStatus = Convert.ToInt32(map.get("setSKStatus"));
+                    if (model.intReadStatus == 1)
                     {//文件：之后的字节写入 strNewPath + strNewFileName，须在服务端 socketFolder 文件夹内(未设置时为当前目录)
                         string strFolder = System.IO.Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["socketFolder"] + ".").TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar;
                         if (!(System.IO.Path.GetFullPath(map.get("strNewPath") + ".") + System.IO.Path.DirectorySeparatorChar).StartsWith(strFolder) || !System.IO.Path.GetFullPath(map.get("strNewPath") + map.get("strNewFileName")).StartsWith(strFolder))
                             throw new Exception("保存路径不在socketFolder内");
                         System.IO.Directory.CreateDirectory(map.get("strNewPath"));
-                        (model as InfoModel).fStream = new System.IO.FileStream(map.get("strNewPath") + map.get("strNewFileName"), System.IO.FileMode.Create);
-                        (model as InfoModel).intDataLen = Convert.ToInt64(map.get("intFileSize"));
+                        model.fStream = new System.IO.FileStream(map.get("strNewPath") + map.get("strNewFileName"), System.IO.FileMode.Create);
+                        model.intDataLen = Convert.ToInt64(map.get("intFileSize"));
                     }
                 }
 
@@ -387,11 +384,11 @@ namespace pub.DranelorSocket
                     //转发类型的Ajax需要发送到指定用户
                     var modelOther = SocketCommon.Instance.GetModel(strIP);
                     bool bSend = SocketCommon.Instance.SendMessage(modelOther, mapReturnData);
-                    SocketCommon.Instance.SendMessage((model as InfoModel), setLog.writeMapSuccess("success"), 9);//给自己返回发送完毕状态
+                    SocketCommon.Instance.SendMessage(model, setLog.writeMapSuccess("success"), 9);//给自己返回发送完毕状态
                 }
                 else
                 {
-                    SocketCommon.Instance.SendMessage((model as InfoModel), mapReturnData);
+                    SocketCommon.Instance.SendMessage(model, mapReturnData);
                 }
             }
         }

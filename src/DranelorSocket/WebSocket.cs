@@ -17,7 +17,7 @@ namespace pub.DranelorSocket
         private readonly object readObj = new object();
         Encoding encode = Encoding.UTF8;
         private List<Thread> threads = new List<Thread>();
-        Thread thread1 = null;
+        Thread mainThread = null;
         Thread listenThread = null;
         readonly int intType = 2;
         AutoResetEvent ato = new AutoResetEvent(false);
@@ -52,7 +52,7 @@ namespace pub.DranelorSocket
                 serverWelcomeSocket = SocketCommon.Instance.CreateServiceSocket(ip_, port_, true);
                 bListenRun = true;
                 listenThread = null;
-                thread1 = new Thread(() =>
+                mainThread = new Thread(() =>
                 {
                     Socket sSocket = null;
                     try
@@ -83,9 +83,9 @@ namespace pub.DranelorSocket
                     }
                     lock (readObj) threads.Add(Thread.CurrentThread);
                 });
-                thread1.IsBackground = true;
-                thread1.Name = "MessageMain";
-                thread1.Start();
+                mainThread.IsBackground = true;
+                mainThread.Name = "MessageMain";
+                mainThread.Start();
                 listenThread = new Thread(() =>
                 {
                     while (bListenRun)
@@ -173,8 +173,8 @@ namespace pub.DranelorSocket
                             }
                             _sSocket.Send(SocketCommon.Instance.PackHandShakeData(SocketCommon.Instance.GetSecKeyAccetp(strReceive)));
 
-                            string SocketAjaxRequest = strReceive.Split(new string[] { "GET /" }, StringSplitOptions.None)[1].Split(new string[] { " HTTP/1.1" }, StringSplitOptions.None)[0];
-                            if (string.IsNullOrEmpty(SocketAjaxRequest))
+                            string strPath = strReceive.Split(new string[] { "GET /" }, StringSplitOptions.None)[1].Split(new string[] { " HTTP/1.1" }, StringSplitOptions.None)[0];
+                            if (string.IsNullOrEmpty(strPath))
                             {
                                 SocketCommon.Instance.RemoveModel(model.strIP);
                                 lock (readObj) threads.Add(Thread.CurrentThread);
@@ -243,20 +243,20 @@ namespace pub.DranelorSocket
                                     continue;
                                 }
 
-                                Map map1 = SocketCommon.Instance.SocketAjaxRequest(valueControler.ObjectToMap(strReceive));
+                                Map mapResult = SocketCommon.Instance.SocketAjaxRequest(valueControler.ObjectToMap(strReceive));
 
                                 if (map.containKey("strMethod"))
                                 {
-                                    map1.put("strMethod", map.get("strMethod"));
+                                    mapResult.put("strMethod", map.get("strMethod"));
                                 }
-                                else if (map1.containKey("param") && map1.get("param") != null)
+                                else if (mapResult.containKey("param") && mapResult.get("param") != null)
                                 {
-                                    map1.put("strMethod", valueControler.ObjectToMap(map.get("param")).get("strMethod"));
+                                    mapResult.put("strMethod", valueControler.ObjectToMap(map.get("param")).get("strMethod"));
                                 }
-                                map1.put("uid", map.get("uid"));
+                                mapResult.put("uid", map.get("uid"));
 
-                                Msg(valueControler.GetJsonString(map1));
-                                SocketCommon.Instance.SendMessage(model, map1);
+                                Msg(valueControler.GetJsonString(mapResult));
+                                SocketCommon.Instance.SendMessage(model, mapResult);
                             }
                         }
                     }

@@ -101,7 +101,7 @@ namespace pub.DranelorSocket
                                 }
                                 else
                                 {
-                                    bool signal = ato.WaitOne(1000);
+                                    ato.WaitOne(1000);
                                     for (int i = 0; i < threads.Count; i++)
                                     {
                                         Thread thread = threads[i];
@@ -161,7 +161,7 @@ namespace pub.DranelorSocket
                         if (_sSocket.Available > 0)
                         {
                             byte[] buffs = new byte[_sSocket.Available];
-                            int sReadSize = _sSocket.Receive(buffs);
+                            _sSocket.Receive(buffs);
                             List<byte> Listbuff = buffs.ToList();
                             string strReceive = encode.GetString(Listbuff.ToArray());
 
@@ -218,8 +218,7 @@ namespace pub.DranelorSocket
 
                         if (_sSocket.Connected)
                         {
-                            int iCount = _sSocket.Available;
-                            if (iCount == 0)
+                            if (_sSocket.Available == 0)
                             {
                                 if ((DateTime.Now - lastDt).TotalMinutes >= 10)
                                 {
@@ -232,7 +231,7 @@ namespace pub.DranelorSocket
                             {
                                 lastDt = DateTime.Now;
                                 byte[] Receive_ReadBuffer = new byte[_sSocket.Available];
-                                int sReadSize = _sSocket.Receive(Receive_ReadBuffer);
+                                _sSocket.Receive(Receive_ReadBuffer);
 
                                 string strReceive = SocketCommon.Instance.AnalyticData(Receive_ReadBuffer, Receive_ReadBuffer.Length);
 

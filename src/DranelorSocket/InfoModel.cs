@@ -188,9 +188,8 @@ namespace pub.DranelorSocket
 
         void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            System.Collections.Generic.Dictionary<string, object> dd = new System.Collections.Generic.Dictionary<string, object>();
-            Type ss = this.GetType();
-            var _primitiveFields = ss.GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            Type type = this.GetType();
+            var _primitiveFields = type.GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                                             .Where(f => f.FieldType.IsPrimitive || f.FieldType.IsValueType || (f.FieldType == typeof(string)))
                                             .Select(o => new
                                             {
@@ -199,8 +198,7 @@ namespace pub.DranelorSocket
                                             });
             foreach (var prop in _primitiveFields)
             {
-                string c = prop.Name.Replace("_", "");
-                info.AddValue(c, prop.Value);
+                info.AddValue(prop.Name.Replace("_", ""), prop.Value);
             }
         }
     }

@@ -57,7 +57,7 @@ namespace pub.DranelorSocket
             par.put("strSysCode", strMehod);
 
             Type returnValue = typeof(T);
-            if (callBack == null) { callBack = (data) => { return (object)data; }; }
+            if (callBack == null) { callBack = (data) => { return data; }; }
             var objResult = client.SendMessage(par, callBack);
             objResult.reMoveKey("result");
             if (objResult.Count == 1)

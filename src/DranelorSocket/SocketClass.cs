@@ -56,21 +56,21 @@ namespace pub.DranelorSocket
             par.put("strAuthor", strThirdPlatKey);
             par.put("strSysCode", strMehod);
 
-            Type returnValue = typeof(T);
+            Type returnType = typeof(T);
             if (callBack == null) { callBack = (data) => { return data; }; }
             var objResult = client.SendMessage(par, callBack);
             objResult.reMoveKey("result");
             if (objResult.Count == 1)
             {
-                switch (returnValue.Name)
+                switch (returnType.Name)
                 {
                     case "String": return objResult.get(0).ToString();
-                    default: return valueControler.objectToObject(objResult.get(0), returnValue);
+                    default: return valueControler.objectToObject(objResult.get(0), returnType);
                 }
             }
             else
             {
-                switch (returnValue.Name)
+                switch (returnType.Name)
                 {
                     case "String": return (valueControler.GetJsonString(objResult));
                     default: return objResult;

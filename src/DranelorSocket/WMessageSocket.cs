@@ -27,7 +27,7 @@ namespace pub.DranelorSocket
 
         private List<Thread> threads = new List<Thread>();
 
-        private Thread thread1 = null;
+        private Thread mainThread = null;
         //池缓存
         private Thread listenThread = null;
 
@@ -63,27 +63,27 @@ namespace pub.DranelorSocket
                 //消息监听线程
                 listenThread = null;
 
-                thread1 = new Thread(() =>
+                mainThread = new Thread(() =>
                 {
 
                     //保证监听socket能合理的出现
-                    Socket SingleserverSocket = null;
+                    Socket clientSocket = null;
                     try
                     {
                         Msg("开始监听");
                         //监听消息
-                        while ((SingleserverSocket = serverWelcomeSocket.Accept()) != null)
+                        while ((clientSocket = serverWelcomeSocket.Accept()) != null)
                         {
-                            string strIP = SingleserverSocket.RemoteEndPoint.ToString() + intType;
+                            string strIP = clientSocket.RemoteEndPoint.ToString() + intType;
                             SocketCommon.Instance.RemoveModel(strIP);
                             Msg(strIP + "挂起client...");
-                            SingleserverSocket.SendTimeout = 1000 * 120;
-                            SingleserverSocket.ReceiveTimeout = 1000 * 120;
-                            SingleserverSocket.SendBufferSize = 1024 * 10 * 1024;
-                            SingleserverSocket.ReceiveBufferSize = 1024 * 10 * 1024;
+                            clientSocket.SendTimeout = 1000 * 120;
+                            clientSocket.ReceiveTimeout = 1000 * 120;
+                            clientSocket.SendBufferSize = 1024 * 10 * 1024;
+                            clientSocket.ReceiveBufferSize = 1024 * 10 * 1024;
                             //将此句柄放入列表统计
                             InfoModel model = new InfoModel();
-                            model.sSocket = SingleserverSocket;
+                            model.sSocket = clientSocket;
                             model.intSocketType = intType;
                             model.strIP = strIP;
                             //需要将此类型对象转发
@@ -102,10 +102,10 @@ namespace pub.DranelorSocket
                     lock (readObj) threads.Add(Thread.CurrentThread);
                 });
                 // 后台线程
-                thread1.IsBackground = true;
+                mainThread.IsBackground = true;
                 // 线程的名字
-                thread1.Name = "MessageMain";
-                thread1.Start();
+                mainThread.Name = "MessageMain";
+                mainThread.Start();
                 //超时断开清理过期的连接
                 listenThread = new Thread(() =>
                 {
@@ -121,10 +121,10 @@ namespace pub.DranelorSocket
                                 {
                                     for (int i = 0; i < threads.Count; i++)
                                     {
-                                        Thread td2 = threads[i];
+                                        Thread thread = threads[i];
                                         threads.Remove(threads[i]);
-                                        SocketCommon.Instance.StopThread(td2);
-                                        td2 = null;
+                                        SocketCommon.Instance.StopThread(thread);
+                                        thread = null;
                                         i--;
                                     }//for
                                 }
@@ -157,7 +157,7 @@ namespace pub.DranelorSocket
         private void ExecListener(object model)
         {
             //10分钟一次心跳
-            DateTime GetHeartTimeDate = DateTime.Now;
+            DateTime lastDt = DateTime.Now;
             while (true)
             {
                 string strIPM = "";
@@ -185,17 +185,17 @@ namespace pub.DranelorSocket
                             if (serMsgSocket.Available == 0)
                             {
                                 //10分钟一次心跳包
-                                if ((DateTime.Now - GetHeartTimeDate).TotalMinutes >= 10)
+                                if ((DateTime.Now - lastDt).TotalMinutes >= 10)
                                 {
                                     //心跳包
-                                    GetHeartTimeDate = DateTime.Now;
+                                    lastDt = DateTime.Now;
                                     SocketCommon.Instance.SendMessage((model as InfoModel),
                                         setLog.writeMapSuccess("PC离线状态" + (model as InfoModel).strIP), 4);
                                 }
                             }
                             else
                             {//抓包
-                                GetHeartTimeDate = DateTime.Now;
+                                lastDt = DateTime.Now;
                                 //为客户端显性化
                                 byte[] client_receive = new byte[serMsgSocket.Available];
                                 int recv = serMsgSocket.Receive(client_receive);
@@ -207,8 +207,7 @@ namespace pub.DranelorSocket
                                 {
                                     //发送一个50x的错误代码
                                     serMsgSocket.Send(SocketCommon.Instance.PackHandShakeData(SocketCommon.Instance.GetSecKeyAccetp(strResult)));
-                                    string strtc = "\"result\",\"sysMsg\":\"内部抛出错误\",\"errMsg\":\"系统拒绝链接\"";
-                                    serMsgSocket.Send(SocketCommon.Instance.PackData(strtc));
+                                    serMsgSocket.Send(SocketCommon.Instance.PackData("\"result\",\"sysMsg\":\"内部抛出错误\",\"errMsg\":\"系统拒绝链接\""));
 
                                     SocketCommon.Instance.RemoveModel((model as InfoModel).strIP);
                                     break;
@@ -287,10 +286,9 @@ namespace pub.DranelorSocket
                                             default://读取流程统一控制
 
                                                 //累计长度
-                                                int intAddLenChipe = rDatas.Count;
-                                                (model as InfoModel).intSumDataLen += intAddLenChipe;
+                                                (model as InfoModel).intSumDataLen += rDatas.Count;
                                                 (model as InfoModel).ArrayRecieveData.AddRange(rDatas.ToArray());
-                                                tbDealWithServiceMessage((model as InfoModel));
+                                                DealWithServiceMessage((model as InfoModel));
                                                 break;
                                         }
                                         break;
@@ -332,17 +330,16 @@ namespace pub.DranelorSocket
             }
         }
 
-        private void tbDealWithServiceMessage(InfoModel model)
+        private void DealWithServiceMessage(InfoModel model)
         {
-            if ((model as InfoModel).intSumDataLen == (model as InfoModel).intDataLen)
+            if (model.intSumDataLen == model.intDataLen)
             {
-                DateTime beginTime = DateTime.Now;
                 //拿到最后一次请求数据--根据会话生成唯一的key
                 byte[] DCRecieveData = valueControler.tbDecompressData(model.ArrayRecieveData.ToArray());
                 //转换
-                (model as InfoModel).strRecieveData = SecurityEncrypt.Decrypt(encode.GetString(DCRecieveData));
-                Msg((model as InfoModel).strRecieveData);
-                var map = valueControler.ObjectToMap((model as InfoModel).strRecieveData);
+                model.strRecieveData = SecurityEncrypt.Decrypt(encode.GetString(DCRecieveData));
+                Msg(model.strRecieveData);
+                var map = valueControler.ObjectToMap(model.strRecieveData);
                 var strIP = model.strIP;
                 if (map.containKey("strOtherClientIP"))
                     strIP = map.getWithClearKey("strOtherClientIP");
@@ -356,28 +353,28 @@ namespace pub.DranelorSocket
                 {
                     //都不包含认为只是转发字符串消息
                     mapReturnData = new Map();
-                    mapReturnData.put("data", (model as InfoModel).strRecieveData);
+                    mapReturnData.put("data", model.strRecieveData);
                 }
 
 
                 //下一个事务--注意事务可能会在同意socket会话中接受到
                 if (!map.containKey("setSKStatus"))
-                    (model as InfoModel).GCCollection();
+                    model.GCCollection();
                 else
                     //连续事务情况下需要清除上一步事务全部内容
                 {
-                    (model as InfoModel).GCCollection();
-                    (model as InfoModel).ArrayRecieveData.Clear();
-                    (model as InfoModel).intSumDataLen = 0;
-                    (model as InfoModel).intReadStatus = Convert.ToInt32(map.get("setSKStatus"));
-                    if ((model as InfoModel).intReadStatus == 1)
+                    model.GCCollection();
+                    model.ArrayRecieveData.Clear();
+                    model.intSumDataLen = 0;
+                    model.intReadStatus = Convert.ToInt32(map.get("setSKStatus"));
+                    if (model.intReadStatus == 1)
                     {//文件：之后的字节写入 strNewPath + strNewFileName，须在服务端 socketFolder 文件夹内(未设置时为当前目录)
                         string strFolder = System.IO.Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["socketFolder"] + ".").TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar;
                         if (!(System.IO.Path.GetFullPath(map.get("strNewPath") + ".") + System.IO.Path.DirectorySeparatorChar).StartsWith(strFolder) || !System.IO.Path.GetFullPath(map.get("strNewPath") + map.get("strNewFileName")).StartsWith(strFolder))
                             throw new Exception("保存路径不在socketFolder内");
                         System.IO.Directory.CreateDirectory(map.get("strNewPath"));
-                        (model as InfoModel).fStream = new System.IO.FileStream(map.get("strNewPath") + map.get("strNewFileName"), System.IO.FileMode.Create);
-                        (model as InfoModel).intDataLen = Convert.ToInt64(map.get("intFileSize"));
+                        model.fStream = new System.IO.FileStream(map.get("strNewPath") + map.get("strNewFileName"), System.IO.FileMode.Create);
+                        model.intDataLen = Convert.ToInt64(map.get("intFileSize"));
                     }
                 }
 
@@ -385,13 +382,13 @@ namespace pub.DranelorSocket
                 if (strIP != model.strIP)
                 {
                     //转发类型的Ajax需要发送到指定用户
-                    var model4 = SocketCommon.Instance.GetModel(strIP);
-                    bool bSend = SocketCommon.Instance.SendMessage(model4, mapReturnData);
-                    SocketCommon.Instance.SendMessage((model as InfoModel), setLog.writeMapSuccess("success"), 9);//给自己返回发送完毕状态
+                    var modelOther = SocketCommon.Instance.GetModel(strIP);
+                    bool bSend = SocketCommon.Instance.SendMessage(modelOther, mapReturnData);
+                    SocketCommon.Instance.SendMessage(model, setLog.writeMapSuccess("success"), 9);//给自己返回发送完毕状态
                 }
                 else
                 {
-                    SocketCommon.Instance.SendMessage((model as InfoModel), mapReturnData);
+                    SocketCommon.Instance.SendMessage(model, mapReturnData);
                 }
             }
         }

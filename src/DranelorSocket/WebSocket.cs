@@ -17,7 +17,7 @@ namespace pub.DranelorSocket
         private readonly object readObj = new object();
         Encoding encode = Encoding.UTF8;
         private List<Thread> threads = new List<Thread>();
-        Thread thread1 = null;
+        Thread mainThread = null;
         Thread listenThread = null;
         readonly int intType = 2;
         AutoResetEvent ato = new AutoResetEvent(false);
@@ -52,7 +52,7 @@ namespace pub.DranelorSocket
                 serverWelcomeSocket = SocketCommon.Instance.CreateServiceSocket(ip_, port_, true);
                 bListenRun = true;
                 listenThread = null;
-                thread1 = new Thread(() =>
+                mainThread = new Thread(() =>
                 {
                     Socket sSocket = null;
                     try
@@ -83,9 +83,9 @@ namespace pub.DranelorSocket
                     }
                     lock (readObj) threads.Add(Thread.CurrentThread);
                 });
-                thread1.IsBackground = true;
-                thread1.Name = "MessageMain";
-                thread1.Start();
+                mainThread.IsBackground = true;
+                mainThread.Name = "MessageMain";
+                mainThread.Start();
                 listenThread = new Thread(() =>
                 {
                     while (bListenRun)
@@ -101,7 +101,7 @@ namespace pub.DranelorSocket
                                 }
                                 else
                                 {
-                                    bool signal = ato.WaitOne(1000);
+                                    ato.WaitOne(1000);
                                     for (int i = 0; i < threads.Count; i++)
                                     {
                                         Thread thread = threads[i];
@@ -161,7 +161,7 @@ namespace pub.DranelorSocket
                         if (_sSocket.Available > 0)
                         {
                             byte[] buffs = new byte[_sSocket.Available];
-                            int sReadSize = _sSocket.Receive(buffs);
+                            _sSocket.Receive(buffs);
                             List<byte> Listbuff = buffs.ToList();
                             string strReceive = encode.GetString(Listbuff.ToArray());
 
@@ -173,8 +173,8 @@ namespace pub.DranelorSocket
                             }
                             _sSocket.Send(SocketCommon.Instance.PackHandShakeData(SocketCommon.Instance.GetSecKeyAccetp(strReceive)));
 
-                            string SocketAjaxRequest = strReceive.Split(new string[] { "GET /" }, StringSplitOptions.None)[1].Split(new string[] { " HTTP/1.1" }, StringSplitOptions.None)[0];
-                            if (string.IsNullOrEmpty(SocketAjaxRequest))
+                            string strPath = strReceive.Split(new string[] { "GET /" }, StringSplitOptions.None)[1].Split(new string[] { " HTTP/1.1" }, StringSplitOptions.None)[0];
+                            if (string.IsNullOrEmpty(strPath))
                             {
                                 SocketCommon.Instance.RemoveModel(model.strIP);
                                 lock (readObj) threads.Add(Thread.CurrentThread);
@@ -218,8 +218,7 @@ namespace pub.DranelorSocket
 
                         if (_sSocket.Connected)
                         {
-                            int iCount = _sSocket.Available;
-                            if (iCount == 0)
+                            if (_sSocket.Available == 0)
                             {
                                 if ((DateTime.Now - lastDt).TotalMinutes >= 10)
                                 {
@@ -232,7 +231,7 @@ namespace pub.DranelorSocket
                             {
                                 lastDt = DateTime.Now;
                                 byte[] Receive_ReadBuffer = new byte[_sSocket.Available];
-                                int sReadSize = _sSocket.Receive(Receive_ReadBuffer);
+                                _sSocket.Receive(Receive_ReadBuffer);
 
                                 string strReceive = SocketCommon.Instance.AnalyticData(Receive_ReadBuffer, Receive_ReadBuffer.Length);
 
@@ -243,20 +242,20 @@ namespace pub.DranelorSocket
                                     continue;
                                 }
 
-                                Map map1 = SocketCommon.Instance.SocketAjaxRequest(valueControler.ObjectToMap(strReceive));
+                                Map mapResult = SocketCommon.Instance.SocketAjaxRequest(valueControler.ObjectToMap(strReceive));
 
                                 if (map.containKey("strMethod"))
                                 {
-                                    map1.put("strMethod", map.get("strMethod"));
+                                    mapResult.put("strMethod", map.get("strMethod"));
                                 }
-                                else if (map1.containKey("param") && map1.get("param") != null)
+                                else if (mapResult.containKey("param") && mapResult.get("param") != null)
                                 {
-                                    map1.put("strMethod", valueControler.ObjectToMap(map.get("param")).get("strMethod"));
+                                    mapResult.put("strMethod", valueControler.ObjectToMap(map.get("param")).get("strMethod"));
                                 }
-                                map1.put("uid", map.get("uid"));
+                                mapResult.put("uid", map.get("uid"));
 
-                                Msg(valueControler.GetJsonString(map1));
-                                SocketCommon.Instance.SendMessage(model, map1);
+                                Msg(valueControler.GetJsonString(mapResult));
+                                SocketCommon.Instance.SendMessage(model, mapResult);
                             }
                         }
                     }

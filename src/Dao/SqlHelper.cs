@@ -16,16 +16,14 @@ namespace pub.Dao
         static String syscon = null;
         public SqlHelper()
         {
-            String con = ((Map)valueControler.getConnect().get("default")).get("con").ToString();
-            _con = con.ToString();
+            _con = ((Map)valueControler.getConnect().get("default")).get("con").ToString();
             syscon = _con;
         }
         public static string ConPoproty {
             get {
                 if (string.IsNullOrEmpty(_con))
                 {
-                    string con = ((Map)valueControler.getConnect().get("default")).get("con").ToString();
-                    return con.ToString();
+                    return ((Map)valueControler.getConnect().get("default")).get("con").ToString();
                 }
                 else
                 {
@@ -78,11 +76,7 @@ namespace pub.Dao
         {
             try
             {
-                DataTable dt = null;
-                object obj = getObject(con, "datatable", sql, sqlParams);
-                if (obj != null)
-                    dt = (DataTable)obj;
-                return dt;
+                return (DataTable)getObject(con, "datatable", sql, sqlParams);
             }
             catch(Exception exp)
             {
@@ -140,8 +134,7 @@ namespace pub.Dao
             try
             {
                 
-                object obj = getObject(con, "dataSet",sql,sqlParams);
-                return (DataSet)obj;
+                return (DataSet)getObject(con, "dataSet",sql,sqlParams);
             }
             catch (Exception exp)
             {
@@ -416,7 +409,7 @@ namespace pub.Dao
                         cmd.Transaction = sqlTran;
                         while (enu.MoveNext())
                         {
-                            KeyValuePair<string, Map> pair = (KeyValuePair<string, Map>)enu.Current;
+                            KeyValuePair<string, Map> pair = enu.Current;
                             cmd.CommandText = pair.Key;
                             if(pair.Value!=null && pair.Value.Count>0)
                             {

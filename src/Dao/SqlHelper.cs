@@ -188,8 +188,8 @@ namespace pub.Dao
                     string key = dic.Key.Replace("$", "@");
                     if (!(key.StartsWith("@")))
                         key = "@" + key;
-                    System.String va = Convert.ToString(dic.Value);
-                    if(va == "undefined")
+                    System.String strValue = Convert.ToString(dic.Value);
+                    if(strValue == "undefined")
                         SqlParams[i] = new SqlParameter(key,"");
                     else
                         SqlParams[i] = new SqlParameter(key, dic.Value);
@@ -476,42 +476,42 @@ namespace pub.Dao
         public static int ExcuteNonQuery(Dictionary<string, Dictionary<string, object>> strSqlAndParam)
         {
             int result = 0;
-            SqlTransaction query = null;
+            SqlTransaction sqlTran = null;
             using (SqlConnection sqlCon = new SqlConnection())
             {
                 sqlCon.ConnectionString = _con;
                 sqlCon.Open();
 
-                query = sqlCon.BeginTransaction();
+                sqlTran = sqlCon.BeginTransaction();
                 using (SqlCommand cmd = sqlCon.CreateCommand())
                 {
-                    cmd.Transaction = query;
+                    cmd.Transaction = sqlTran;
                     try
                     {
 
                         foreach (KeyValuePair<string, Dictionary<string, object>> pair in strSqlAndParam)
                         {
                             cmd.CommandText = pair.Key;
-                            Dictionary<string, object> sqlAndParam = pair.Value;
+                            Dictionary<string, object> dicParams = pair.Value;
                             List<SqlParameter> sqlParamList = new List<SqlParameter>();
-                            foreach (KeyValuePair<string, object> param in sqlAndParam)
+                            foreach (KeyValuePair<string, object> param in dicParams)
                             {
                                 sqlParamList.Add(new SqlParameter(param.Key, param.Value));
                             }
 
-                            IEnumerator<SqlParameter> eArray = sqlParamList.GetEnumerator();
+                            IEnumerator<SqlParameter> enuParam = sqlParamList.GetEnumerator();
                             cmd.Parameters.Clear();
-                            while (eArray.MoveNext())
+                            while (enuParam.MoveNext())
                             {
-                                cmd.Parameters.Add(eArray.Current);
+                                cmd.Parameters.Add(enuParam.Current);
                             }
                             result += cmd.ExecuteNonQuery();
                         }
-                        query.Commit();
+                        sqlTran.Commit();
                     }
                     catch (Exception exp)
                     {
-                        query.Rollback();
+                        sqlTran.Rollback();
                         throw exp;
                     }
                 }

@@ -109,7 +109,7 @@ namespace pub.Dao
         internal static object tbSave(string idVouch, string tblVouch, Map msql)
         {
 
-            int ir = 0, intCons = msql.Count;
+            int intRows = 0, intCons = msql.Count;
             object obj = null;
             CommittableTransaction trans = null;
             try
@@ -121,10 +121,10 @@ namespace pub.Dao
                     string consql = ienums.Current;
                     Map map = msql.get(consql) as Map;
                     if (string.IsNullOrEmpty(consql)) consql = ConPoproty;
-                    using (SqlConnection _con = new SqlConnection(consql))
+                    using (SqlConnection sqlCon = new SqlConnection(consql))
                     {
-                        _con.Open();
-                        _con.EnlistTransaction(trans);//将连接到事务上
+                        sqlCon.Open();
+                        sqlCon.EnlistTransaction(trans);//将连接到事务上
                         try {
 
                         IEnumerator<string> ienu = map.getKeys();
@@ -132,7 +132,7 @@ namespace pub.Dao
                         {
                             string sql = ienu.Current;
 
-                            using (SqlCommand sqlComm = _con.CreateCommand())
+                            using (SqlCommand sqlComm = sqlCon.CreateCommand())
                             {
                                 sqlComm.CommandText = sql;
                                 DataTable dt = valueControler.objectToDataTable(map.get(sql));
@@ -164,9 +164,9 @@ namespace pub.Dao
                                     {
                                         while (inumer.MoveNext())
                                         {
-                                            SqlParameter[] aa = (SqlParameter[])prams.get(inumer.Current);
-                                            sqlComm.Parameters.AddRange(aa);
-                                            ir += sqlComm.ExecuteNonQuery();
+                                            SqlParameter[] sqlParams = (SqlParameter[])prams.get(inumer.Current);
+                                            sqlComm.Parameters.AddRange(sqlParams);
+                                            intRows += sqlComm.ExecuteNonQuery();
                                             sqlComm.Parameters.Clear();
                                         }
                                     }
@@ -177,7 +177,7 @@ namespace pub.Dao
 
                                     DataTable dtCodeRule = null;
 
-                                    bool flag = false;
+                                    bool bCodeRule = false;
 
                                     if (sql.StartsWith("insert into"))
                                     {
@@ -185,7 +185,7 @@ namespace pub.Dao
                                         if (CacheInfo.getCache(cacheKey) != null)
                                         {
                                             dtCodeRule = CacheInfo.getCache(cacheKey) as DataTable;
-                                            flag = true;
+                                            bCodeRule = true;
                                         }
                                         else
                                         {
@@ -198,7 +198,7 @@ namespace pub.Dao
                                                 if (dtCodeRule.Rows.Count >= 1 && dt.Columns.Contains(Convert.ToString(dtCodeRule.Rows[0]["strCodeName"])))
                                                 {
                                                     // 有单据编号规则且数据含编号列,标记这个实体自动设置单据编号并缓存规则
-                                                    flag = true;
+                                                    bCodeRule = true;
 
                                                     CacheInfo.setCache(cacheKey, dtCodeRule);
                                                 }
@@ -208,33 +208,33 @@ namespace pub.Dao
 
 
 
-                                    if (!flag)
+                                    if (!bCodeRule)
                                     {
                                         Map prams = getSqlParams(dt, idVouch, tblVouch, mapID);
                                         IEnumerator<string> inumer = prams.getKeys();
 
                                         while (inumer.MoveNext())
                                         {
-                                            SqlParameter[] aa = (SqlParameter[])prams.get(inumer.Current);
-                                            sqlComm.Parameters.AddRange(aa);
+                                            SqlParameter[] sqlParams = (SqlParameter[])prams.get(inumer.Current);
+                                            sqlComm.Parameters.AddRange(sqlParams);
                                             string tabName = dt.TableName;
                                             if (sql.ToLower().Contains("insert") && tblVouch == tabName && dt.Rows.Count == 1)
                                             {
                                                 var tname = tabName.Replace("..", "");
                                                 sqlComm.CommandText = string.Format("{0} \n SELECT  ISNULL(SCOPE_IDENTITY(),1)  {1}", sql, tname);
                                                 var da = new SqlDataAdapter(sqlComm);
-                                                DataTable abl = new DataTable();
-                                                da.Fill(abl);
-                                                obj = abl.Rows[0][tname];
+                                                DataTable dtID = new DataTable();
+                                                da.Fill(dtID);
+                                                obj = dtID.Rows[0][tname];
                                                 if (mapID != null) mapID.put(tblVouch, obj);
 
 
-                                                ir++;
+                                                intRows++;
                                             }
                                             else
                                             {
 
-                                                ir += sqlComm.ExecuteNonQuery();
+                                                intRows += sqlComm.ExecuteNonQuery();
                                             }
 
                                             sqlComm.Parameters.Clear();
@@ -293,21 +293,21 @@ namespace pub.Dao
                                                 ienumCols.Reset();
                                                 sqlComm.CommandText = strSQLMAX.ToString();//在本事务中取,读到本次已更新的流水号
 
-                                                string intMaxId = Convert.ToString(sqlComm.ExecuteScalar());
-                                                if (intMaxId == "1")
-                                                    sqlComm.CommandText = string.Format("insert into SysVouchNumber (intMaxId ,strEntity,strRule ) values({0},'{1}','{2}') ", intMaxId, dt.TableName.Replace("'", "''"), columnValue);
+                                                string strMaxId = Convert.ToString(sqlComm.ExecuteScalar());
+                                                if (strMaxId == "1")
+                                                    sqlComm.CommandText = string.Format("insert into SysVouchNumber (intMaxId ,strEntity,strRule ) values({0},'{1}','{2}') ", strMaxId, dt.TableName.Replace("'", "''"), columnValue);
                                                 else
-                                                    sqlComm.CommandText = string.Format("update SysVouchNumber set intMaxId={0} where strEntity='{1}' and strRule='{2}' ", intMaxId, dt.TableName.Replace("'", "''"), columnValue);
+                                                    sqlComm.CommandText = string.Format("update SysVouchNumber set intMaxId={0} where strEntity='{1}' and strRule='{2}' ", strMaxId, dt.TableName.Replace("'", "''"), columnValue);
 
-                                                columnValue.Append(intMaxId);
+                                                columnValue.Append(strMaxId);
 
                                                 sqlComm.ExecuteNonQuery();
                                                 sqlComm.CommandText = sql;
                                                 drRow[CodeName] = columnValue.ToString().Trim();
-                                                columnValue.Length -= intMaxId.Length;//下一行仍以规则前缀开始
+                                                columnValue.Length -= strMaxId.Length;//下一行仍以规则前缀开始
 
                                                 int j = 0;
-                                                SqlParameter[] aa = new SqlParameter[dt.Columns.Count];
+                                                SqlParameter[] sqlParams = new SqlParameter[dt.Columns.Count];
                                                 while (ienumCols.MoveNext())
                                                 {
                                                     DataColumn dbc = (DataColumn)ienumCols.Current;
@@ -317,31 +317,31 @@ namespace pub.Dao
                                                         if (!string.IsNullOrEmpty(tblVouch) && mapID != null)
                                                             drRow[dbc.ColumnName] = mapID.get(tblVouch);
                                                     }
-                                                    aa[j] = new SqlParameter("@" + dbc.ColumnName, drRow[dbc.ColumnName]);
+                                                    sqlParams[j] = new SqlParameter("@" + dbc.ColumnName, drRow[dbc.ColumnName]);
 
                                                     j++;
                                                 }
 
-                                                sqlComm.Parameters.AddRange(aa);
+                                                sqlComm.Parameters.AddRange(sqlParams);
                                                 string tabName = dt.TableName;
                                                 if (sql.ToLower().Contains("insert") && tblVouch == tabName)
                                                 {
                                                     var tname = tabName.Replace("..", "");
                                                     sqlComm.CommandText = string.Format("{0} \n SELECT  ISNULL(SCOPE_IDENTITY(),1)  {1}", sql, tname);
                                                     var da = new SqlDataAdapter(sqlComm);
-                                                    DataTable abl = new DataTable();
-                                                    da.Fill(abl);
-                                                    obj = abl.Rows[0][tname];
+                                                    DataTable dtID = new DataTable();
+                                                    da.Fill(dtID);
+                                                    obj = dtID.Rows[0][tname];
                                                     if (mapID != null) mapID.put(tblVouch, obj);
 
 
-                                                    ir++;
+                                                    intRows++;
                                                 }
                                                 else
                                                 {
                                                     try
                                                     {
-                                                        ir += sqlComm.ExecuteNonQuery();
+                                                        intRows += sqlComm.ExecuteNonQuery();
                                                     }
                                                     catch (Exception ex)
                                                     {
@@ -381,7 +381,7 @@ namespace pub.Dao
                 trans = null;
             }
 
-            return obj == null ? ir : obj;
+            return obj == null ? intRows : obj;
         }
 
 
@@ -403,7 +403,7 @@ namespace pub.Dao
                 {
                     DataRow drRow = (DataRow)ienumRows.Current;
                     int j = 0;
-                    SqlParameter[] aa = new SqlParameter[dt.Columns.Count];
+                    SqlParameter[] sqlParams = new SqlParameter[dt.Columns.Count];
                     while (ienumCols.MoveNext())
                     {
                         DataColumn dbc = (DataColumn)ienumCols.Current;
@@ -413,12 +413,12 @@ namespace pub.Dao
                             if (!string.IsNullOrEmpty(tblVouch) && mapID != null)
                                 drRow[dbc.ColumnName] = mapID.get(tblVouch);
                         }
-                        aa[j] = new SqlParameter("@" + dbc.ColumnName, drRow[dbc.ColumnName]);
+                        sqlParams[j] = new SqlParameter("@" + dbc.ColumnName, drRow[dbc.ColumnName]);
 
                         j++;
                     }
                     ienumCols.Reset();
-                    mapreturn.put(i.ToString(), aa);
+                    mapreturn.put(i.ToString(), sqlParams);
                     i++;
                 }
 

@@ -38,14 +38,14 @@ namespace pub.Dao
             try
             {
                 param = new Map();
-                Map pp = new Map();
-                pp.put("data", map);
-                pp.put("condition", condition);
+                Map mapDataSet = new Map();
+                mapDataSet.put("data", map);
+                mapDataSet.put("condition", condition);
                 if (con == null) con = "default";
-                param.put(con, pp);
+                param.put(con, mapDataSet);
 
-                dynamic oo = tbSaveDTC(param);
-                if (oo.get("result").ToString() == "err") return oo;
+                dynamic dyResult = tbSaveDTC(param);
+                if (dyResult.get("result").ToString() == "err") return dyResult;
             }
             catch (Exception ex)
             {
@@ -58,7 +58,7 @@ namespace pub.Dao
         {
             Dao dao = new Dao();
             var ie = map.getKeys();
-            Map ppr = new Map();
+            Map mapOper = new Map();
             while (ie.MoveNext())
             {
                 string tbName = ie.Current;
@@ -74,37 +74,37 @@ namespace pub.Dao
                     lm = valueControler.objectToListMap(dyData);
                 }
 
-                DataTable dc = pubDao.getTableColumns(tbName);
-                dc.TableName = tbName;
-                var ie2 = dc.Rows.GetEnumerator();
-                DataRow[] drr = dc.Select("isPrimary=1");
+                DataTable dtColumns = pubDao.getTableColumns(tbName);
+                dtColumns.TableName = tbName;
+                var ieCols = dtColumns.Rows.GetEnumerator();
+                DataRow[] drr = dtColumns.Select("isPrimary=1");
                 if (drr.Length == 0) return setLog.writeMapError(string.Format("表{0} 不存在主键", tbName));
                 string primary = drr[0]["colName"].ToString();
                 Map tbValue=new Map();
                 if(condition!=null&&condition.containKey(tbName))
                 {
                     Map conditionMap = new Map();
-                    Map nm =valueControler.ObjectToMap(condition.get(tbName));
-                    if(nm.Count!=0)
+                    Map tbCondition =valueControler.ObjectToMap(condition.get(tbName));
+                    if(tbCondition.Count!=0)
                     {
-                        var ie3=nm.getKeys();
-                        while(ie3.MoveNext())
+                        var ieCond=tbCondition.getKeys();
+                        while(ieCond.MoveNext())
                         {
-                            bool b1 = false;
-                            while (ie2.MoveNext())
+                            bool bFound = false;
+                            while (ieCols.MoveNext())
                             {
-                                string colName = ((DataRow)ie2.Current)["colName"].ToString();
-                                if (colName.ToLower() == ie3.Current.ToLower())
+                                string colName = ((DataRow)ieCols.Current)["colName"].ToString();
+                                if (colName.ToLower() == ieCond.Current.ToLower())
                                 {
-                                    b1 = true;
+                                    bFound = true;
                                     break;
                                 }
                             }
-                            if (b1)
+                            if (bFound)
                             {
-                                 conditionMap.put(ie3.Current, nm.get(ie3.Current));
+                                 conditionMap.put(ieCond.Current, tbCondition.get(ieCond.Current));
                             }
-                            ie2.Reset();
+                            ieCols.Reset();
                         }
                         if (conditionMap.Count > 0)
                         {
@@ -120,39 +120,39 @@ namespace pub.Dao
                 for (int i = 0; i < tbData.Columns.Count;i++ )
                 {
                     //判断是否存在对应的列
-                    bool b1 = false;
+                    bool bFound = false;
                     string colName = tbData.Columns[i].ToString();
-                    while (ie2.MoveNext())
+                    while (ieCols.MoveNext())
                     {
-                        string valColName = ((DataRow)ie2.Current)["colName"].ToString();
-                        if (valColName.ToLower() == colName.ToLower()) b1 = true;
+                        string valColName = ((DataRow)ieCols.Current)["colName"].ToString();
+                        if (valColName.ToLower() == colName.ToLower()) bFound = true;
                     }
-                    ie2.Reset();
-                    if (!b1)
+                    ieCols.Reset();
+                    if (!bFound)
                     {
                         tbData.Columns.Remove(colName);
                         i--;
                     }
                 }
                 lm = valueControler.objectToListMap(tbData);
-                var ie1 = lm.GetEnumerator();
+                var ieRows = lm.GetEnumerator();
                 List<Map> upd = new List<Map>(), ins = new List<Map>();
-                while (ie1.MoveNext())
+                while (ieRows.MoveNext())
                 {
-                    Map val=ie1.Current;
-                    var ie4=val.getKeys();
-                    object mVal1=null;
-                    while(ie4.MoveNext())
+                    Map val=ieRows.Current;
+                    var ieFields=val.getKeys();
+                    object primaryVal=null;
+                    while(ieFields.MoveNext())
                     {
-                        string fieldName = ie4.Current;
+                        string fieldName = ieFields.Current;
                         dynamic fvVal = val.get(fieldName);
-                        DataRow[] drs = dc.Select(string.Format(" colName='{0}'", fieldName));
+                        DataRow[] drs = dtColumns.Select(string.Format(" colName='{0}'", fieldName));
                         DataRow dr = drs[0];
                         int isIdentity = Convert.ToInt32(dr["isIdentity"]);
                         object PDefaultVal = dr["colDefaultValue"];
-                        bool isNull = Convert.ToInt32(dr["bIsNull"])==0?true:false;
+                        bool isNotNull = Convert.ToInt32(dr["bIsNull"])==0?true:false;
                         dynamic mVal = val.get(fieldName);
-                        if(isNull&&(mVal==null||mVal.ToString()==""))
+                        if(isNotNull&&(mVal==null||mVal.ToString()==""))
                         {
                             return setLog.writeMapError(string.Format("表名:[{0}],字段名:{1}值不能为空", tbName, fieldName));
                         }
@@ -171,7 +171,7 @@ namespace pub.Dao
                         {
                             if (!(fvVal!=null && fvVal.ToString()!="") ||(fvVal!=null&&isIdentity!=0&&!tbValue.containKey("condition"))) return setLog.writeMapError(string.Format("{0}为自增长字段", primary));
                             else
-                                mVal1=mVal;
+                                primaryVal=mVal;
                         }
                     }
 
@@ -180,10 +180,10 @@ namespace pub.Dao
                         ins.Add(val);
                         continue;
                     }
-                    bool bIsExist = MapSqlHelper.bExistData(con,string.Format(" select top 1 1 from {0} where {1}=@{1}", tbName, primary), primary, mVal1);
+                    bool bIsExist = MapSqlHelper.bExistData(con,string.Format(" select top 1 1 from {0} where {1}=@{1}", tbName, primary), primary, primaryVal);
                     if (bIsExist)
                     {
-                        val.put("@", new { primary, obj = mVal1 });
+                        val.put("@", new { primary, obj = primaryVal });
                         upd.Add(val);
                     }
                     else
@@ -193,11 +193,11 @@ namespace pub.Dao
                 }
                 tbValue.put("update", upd);
                 tbValue.put("insert", ins);
-                 ie2.Reset();
-                ppr.put(tbName, tbValue);
+                 ieCols.Reset();
+                mapOper.put(tbName, tbValue);
             }
 
-            return ppr;
+            return mapOper;
         }
 
         /// <summary>
@@ -213,31 +213,31 @@ namespace pub.Dao
             Map tbsPara = new Map();
             while (ie.MoveNext())
             {
-                string tbs = ie.Current;
+                string conName = ie.Current;
 
-                dynamic connectStr = connects.get(tbs);
-                if (string.IsNullOrEmpty(Convert.ToString(connectStr))) connectStr = connects.get("default");
+                dynamic dyConnect = connects.get(conName);
+                if (string.IsNullOrEmpty(Convert.ToString(dyConnect))) dyConnect = connects.get("default");
 
-                string connectConfig = Convert.ToString(valueControler.ObjectToMap(connectStr).get("con"));
-                Map ms = valueControler.ObjectToMap(connectStr);
+                string connectConfig = Convert.ToString(valueControler.ObjectToMap(dyConnect).get("con"));
+                Map mConnect = valueControler.ObjectToMap(dyConnect);
                 string connect = "";
 
-                bool bisDecode = ms.containKey("decode") ? Convert.ToBoolean(ms.get("decode")) : false;
+                bool bisDecode = mConnect.containKey("decode") ? Convert.ToBoolean(mConnect.get("decode")) : false;
                 if (bisDecode)
                 {
-                    connect = Convert.ToString(SecurityEncrypt.Decrypt(ms.get("con").ToString()));
+                    connect = Convert.ToString(SecurityEncrypt.Decrypt(mConnect.get("con").ToString()));
                 }
                 else
                 {
-                    connect = Convert.ToString(ms.get("con").ToString());
+                    connect = Convert.ToString(mConnect.get("con").ToString());
                 }
 
-                dynamic val = param.get(tbs);
+                dynamic val = param.get(conName);
                 if (val == null || val.GetType().Name != "Map")
                 {
-                    return setLog.writeMapError(string.Format("{0}数据集请用Map类型进行装载", tbs));
+                    return setLog.writeMapError(string.Format("{0}数据集请用Map类型进行装载", conName));
                 }
-                Map tb = valueControler.ObjectToMap(param.get(tbs));
+                Map tb = valueControler.ObjectToMap(param.get(conName));
                 if (!tb.containKey("data"))
                 {
                     return setLog.writeMapError("关键字data丢失");
@@ -252,9 +252,9 @@ namespace pub.Dao
                 else tbsPara.put(connect, res);
             }
 
-           int res1= MapSqlHelper.tbSave(tbsPara);
+           int intRows= MapSqlHelper.tbSave(tbsPara);
            Map mapResult = setLog.writeMapSuccess("保存成功");
-           mapResult.put("data", res1);
+           mapResult.put("data", intRows);
            return mapResult;
         }
         /// <summary>
@@ -269,7 +269,7 @@ namespace pub.Dao
             Map tbs = new Map();
             while (ie.MoveNext())
             {
-                Map ppr = new Map();
+                Map sqlAndParams = new Map();
                 string tbName = ie.Current;
                 Map infoM = valueControler.ObjectToMap(param.get(tbName));
                 List<Map> insLs = valueControler.objectToListMap(infoM.get("insert"));
@@ -282,21 +282,21 @@ namespace pub.Dao
                     while (insER.MoveNext())
                     {
                         Map tbValue = insER.Current;
-                        var ie1 = tbValue.getKeys();
-                        SqlParameter[] p1 = MapSqlHelper.getSqlParams(tbValue);
+                        var ieFields = tbValue.getKeys();
+                        SqlParameter[] ps = MapSqlHelper.getSqlParams(tbValue);
                         if (parasIns.Length == 0)
                         {
-                            while (ie1.MoveNext())
+                            while (ieFields.MoveNext())
                             {
-                                string tbField = ie1.Current;
+                                string tbField = ieFields.Current;
                                 parasIns.AppendFormat("{0},", tbField);
                             }
                         }
-                        pa.Add(p1);
+                        pa.Add(ps);
                     }
                     parasIns.Remove(parasIns.Length - 1, 1);
                     string sql = string.Format(" insert into {0}({1}) values(@{2})", tbName, parasIns.ToString(), parasIns.ToString().Replace(",", ",@"));
-                    ppr.put(sql, pa);
+                    sqlAndParams.put(sql, pa);
                 }
 
                 if (updLs.Count > 0)
@@ -309,7 +309,7 @@ namespace pub.Dao
                     IEnumerator<Map> updER = updLs.GetEnumerator();
                     List<SqlParameter[]> pi = new List<SqlParameter[]>();
                     List<SqlParameter[]> pu = new List<SqlParameter[]>();
-                    string sql1 = null;
+                    string sqlPrimary = null;
                     string sqlWhere = null;
                     string upSql = string.Format(" update {0} set ",tbName);
                     while (updER.MoveNext())
@@ -321,17 +321,17 @@ namespace pub.Dao
                             Map m=valueControler.ObjectToMap(tbValue.getWithClearKey("@"));
                             SqlParameter[] ps = MapSqlHelper.getSqlParams(tbValue);
                             pi.Add(ps);
-                            if (sql1 != null) continue;
-                            var ie1 = tbValue.getKeys();
+                            if (sqlPrimary != null) continue;
+                            var ieFields = tbValue.getKeys();
                             string primary = Convert.ToString(m.get("primary"));
                             dynamic pmVal = m.get("obj");
-                            while (ie1.MoveNext())
+                            while (ieFields.MoveNext())
                             {
-                                string tbField = ie1.Current;
+                                string tbField = ieFields.Current;
                                 colValue.Append(tbField);
                                 colValue.AppendFormat("=@" + tbField + ",");
                             }
-                            sql1 = string.Format(" {0} {1} where {2}=@{3} ", upSql, colValue.ToString().TrimEnd(new char[] { ',' }), primary, primary);
+                            sqlPrimary = string.Format(" {0} {1} where {2}=@{3} ", upSql, colValue.ToString().TrimEnd(new char[] { ',' }), primary, primary);
                         }
                         else
                         {
@@ -339,10 +339,10 @@ namespace pub.Dao
                            SqlParameter[] ps= MapSqlHelper.getSqlParams(tbValue);
                             pu.Add(ps);
                             if (sqlWhere != null) continue;
-                            var ie1 = tbValue.getKeys();
-                            while (ie1.MoveNext())
+                            var ieFields = tbValue.getKeys();
+                            while (ieFields.MoveNext())
                             {
-                                string tbField = ie1.Current;
+                                string tbField = ieFields.Current;
                                 colValue.Append(tbField);
                                 colValue.AppendFormat("=@" + tbField + ",");
                             }
@@ -350,10 +350,10 @@ namespace pub.Dao
                         }
                         
                     }
-                    if(sql1!=null) ppr.put(sql1, pi);
-                    if (sqlWhere != null) ppr.put(sqlWhere, pu);
+                    if(sqlPrimary!=null) sqlAndParams.put(sqlPrimary, pi);
+                    if (sqlWhere != null) sqlAndParams.put(sqlWhere, pu);
                 }
-                tbs.put(tbName, ppr);
+                tbs.put(tbName, sqlAndParams);
 
             }
 

@@ -150,7 +150,7 @@ namespace pub.Dao
                         DataRow dr = drs[0];
                         int isIdentity = Convert.ToInt32(dr["isIdentity"]);
                         object PDefaultVal = dr["colDefaultValue"];
-                        bool isNotNull = Convert.ToInt32(dr["bIsNull"])==0?true:false;
+                        bool isNotNull = Convert.ToInt32(dr["bIsNull"])==0;
                         dynamic mVal = val.get(fieldName);
                         if(isNotNull&&(mVal==null||mVal.ToString()==""))
                         {
@@ -229,7 +229,7 @@ namespace pub.Dao
                 }
                 else
                 {
-                    connect = Convert.ToString(mConnect.get("con").ToString());
+                    connect = mConnect.get("con").ToString();
                 }
 
                 dynamic val = param.get(conName);

@@ -108,11 +108,11 @@ namespace pub.Dao
         internal static int tbSave(Map param)
         {
             int ret = 0, intCons = param.Count;
-            CommittableTransaction selected_trans = null;
+            CommittableTransaction trans = null;
             System.Collections.Generic.IEnumerator<string> keys = param.getKeys();
             try
             {
-                selected_trans = new CommittableTransaction();//出错时由 catch 回滚并释放
+                trans = new CommittableTransaction();//出错时由 catch 回滚并释放
                 {
                     while (keys.MoveNext())
                     {
@@ -120,35 +120,35 @@ namespace pub.Dao
                         using (SqlConnection con = new SqlConnection(tbCon))
                         {
                             con.Open();
-                            con.EnlistTransaction(selected_trans);
+                            con.EnlistTransaction(trans);
                             try {
                             Map tbSqls = valueControler.ObjectToMap(param.get(tbCon));
-                            System.Collections.Generic.IEnumerator<string> ss = tbSqls.getKeys();
+                            System.Collections.Generic.IEnumerator<string> tbKeys = tbSqls.getKeys();
                             using (SqlCommand cmd = con.CreateCommand())
                             {
-                                while (ss.MoveNext())
+                                while (tbKeys.MoveNext())
                                 {
-                                    string tbSql = ss.Current;
-                                    Map parms = valueControler.ObjectToMap(tbSqls.get(tbSql));
-                                    System.Collections.Generic.IEnumerator<string> kk = parms.getKeys();
-                                    while (kk.MoveNext())
+                                    string tbName = tbKeys.Current;
+                                    Map sqlAndParams = valueControler.ObjectToMap(tbSqls.get(tbName));
+                                    System.Collections.Generic.IEnumerator<string> sqlKeys = sqlAndParams.getKeys();
+                                    while (sqlKeys.MoveNext())
                                     {
-                                        string k = kk.Current;
-                                        foreach (SqlParameter[] param_arr in (System.Collections.Generic.List<SqlParameter[]>)parms.get(k)) {
+                                        string sql = sqlKeys.Current;
+                                        foreach (SqlParameter[] param_arr in (System.Collections.Generic.List<SqlParameter[]>)sqlAndParams.get(sql)) {
                                         cmd.Parameters.AddRange(param_arr);
-                                        if (returnInsertID && k.ToLower().Contains("insert"))
+                                        if (returnInsertID && sql.ToLower().Contains("insert"))
                                         {
-                                            cmd.CommandText = k + " \n SELECT  ISNULL(SCOPE_IDENTITY(),1)   " + tbSql;
+                                            cmd.CommandText = sql + " \n SELECT  ISNULL(SCOPE_IDENTITY(),1)   " + tbName;
                                             SqlDataAdapter da = new SqlDataAdapter(cmd);
                                             DataTable tb = new DataTable();
                                             da.Fill(tb);
                                             if (mapID == null) mapID = new Map();
-                                            mapID.put(tbSql, valueControler.ObjectToMap(tb.Rows[0][tbSql]));
+                                            mapID.put(tbName, valueControler.ObjectToMap(tb.Rows[0][tbName]));
                                             ret += 1;
                                         }
                                         else
                                         {
-                                            cmd.CommandText = k;
+                                            cmd.CommandText = sql;
                                             ret += cmd.ExecuteNonQuery();
                                         }
                                         cmd.Parameters.Clear();
@@ -156,8 +156,8 @@ namespace pub.Dao
                                     }
                                 }
                             }
-                            if (--intCons == 0) selected_trans.Commit();//连接关闭前提交、回滚 (Mono)
-                            } catch { selected_trans.Rollback(); throw; }
+                            if (--intCons == 0) trans.Commit();//连接关闭前提交、回滚 (Mono)
+                            } catch { trans.Rollback(); throw; }
                         }
 
                     }
@@ -168,15 +168,15 @@ namespace pub.Dao
             {
                 setLog.Info("tbSaveError", string.Format("\r\n DataTime={0},Error={1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), ee.ToString()));
                 setLog.Info("tbSave", string.Format("\r\n DataTime={0},Param={1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), valueControler.GetJsonString(param)));
-                if (selected_trans != null)
+                if (trans != null)
                 {
-                    selected_trans.Rollback();
-                    selected_trans.Dispose();
+                    trans.Rollback();
+                    trans.Dispose();
                 }
                 throw ee;
             }
 
-            selected_trans.Dispose();
+            trans.Dispose();
             return ret;
         }
         #endregion

@@ -395,18 +395,18 @@ namespace pub.Dao
                         }
                     }
                 }
-                String sbFilters = "";
+                String strFilters = "";
                 if (sbFliter.ToString() != "")
                 {
                     if (!Convert.ToBoolean(row["bAppend"]))
                     {
-                        sbFilters += " where ";
+                        strFilters += " where ";
                     }
                     else
                     {
-                        sbFilters += " and ";
+                        strFilters += " and ";
                     }
-                    sbFilters += sbFliter.ToString().Remove(sbFliter.ToString().Length - 4, 4);
+                    strFilters += sbFliter.ToString().Remove(sbFliter.ToString().Length - 4, 4);
                 }
                 if (Convert.ToBoolean(row["bPage"]))
                 {
@@ -443,27 +443,27 @@ namespace pub.Dao
                     if (String.IsNullOrEmpty(strFrom))
                     {
                         int index = strMethod.ToLower().LastIndexOf("from");
-                        total = String.Format("  select count(1) intByPageIndex/*intEmptyByPageIndex*/ {0} \n {1}  \n", strMethod.Substring(index, strMethod.Length - index), sbFilters);
+                        total = String.Format("  select count(1) intByPageIndex/*intEmptyByPageIndex*/ {0} \n {1}  \n", strMethod.Substring(index, strMethod.Length - index), strFilters);
                     }
                     else
                     {
                         if (groupby.ToLower().Contains("group"))//如果为汇总表可能会得到查询记录会大于真实的记录
                         {
-                            total = String.Format(" select count(intCount) intByPageIndex/*intGroupByBPageIndex */ from ( select count(1) intCount  {0} \n {1} \n {2} ) t ", strFrom, sbFilters, groupby);
+                            total = String.Format(" select count(intCount) intByPageIndex/*intGroupByBPageIndex */ from ( select count(1) intCount  {0} \n {1} \n {2} ) t ", strFrom, strFilters, groupby);
                         }
                         else
                         {
-                            total = String.Format("  select count(1) intByPageIndex/*intFromByPageIndex*/ {0} \n {1} \n", strFrom, sbFilters);
+                            total = String.Format("  select count(1) intByPageIndex/*intFromByPageIndex*/ {0} \n {1} \n", strFrom, strFilters);
                         }
                     }
                     var rowNumIndex = strMethod.ToLower().IndexOf("row_number()");
                     if (rowNumIndex > 0) strMethod = strMethod.Insert(rowNumIndex, String.Format("  top {0}   ", rowIndex * pageRecord));
-                    strMethod = String.Format(" select * from ( {0}  {1} {2}) t where t.rowNum>=(@rowIndex-1)*convert(int,@pageRecord)+1 and t.rowNum<=@rowIndex*convert(int,@pageRecord) \n", strMethod, sbFilters, groupby);
+                    strMethod = String.Format(" select * from ( {0}  {1} {2}) t where t.rowNum>=(@rowIndex-1)*convert(int,@pageRecord)+1 and t.rowNum<=@rowIndex*convert(int,@pageRecord) \n", strMethod, strFilters, groupby);
                     strMethod += total;//增加返回总行数统计语句
                 }
                 else//非分页方法
                 {
-                    strMethod = strMethod + sbFilters + " " + groupby;
+                    strMethod = strMethod + strFilters + " " + groupby;
                 }
                 if (param != null && param.Count > 0)
                 {
@@ -496,11 +496,11 @@ namespace pub.Dao
 
         public Map getMethodInfo(Object method)
         {
-            System.Collections.Generic.IDictionary<string, Object> cn = new System.Collections.Generic.Dictionary<string, Object>();
+            System.Collections.Generic.IDictionary<string, Object> dicCondition = new System.Collections.Generic.Dictionary<string, Object>();
             String name =method.GetType().Name.ToLower();
-            if (name != "guid") cn.Add("strName", method);
-            else cn.Add("uid", method);
-            return this.getDataTable( this.getSyscon, "SysQueryMethod",null, cn);
+            if (name != "guid") dicCondition.Add("strName", method);
+            else dicCondition.Add("uid", method);
+            return this.getDataTable( this.getSyscon, "SysQueryMethod",null, dicCondition);
         }
 
         public static Object bExistData(IDictionary<String, Object>dic)
@@ -697,8 +697,8 @@ namespace pub.Dao
                             else return setLog.writeMapError("操作失败,表:" + tblName + " 字段:" + pk + " 主键或外键值丢失");
                         }
                     }
-                    var language = prePareSql(cmd, dtSaveInfo, dtCondition);
-                    dic.Add(language, new System.Data.DataTable[] { dtSaveInfo, dtCondition });
+                    var strSql = prePareSql(cmd, dtSaveInfo, dtCondition);
+                    dic.Add(strSql, new System.Data.DataTable[] { dtSaveInfo, dtCondition });
                 }
                 if (beforeSaveEvent != null)
                 {
@@ -877,18 +877,18 @@ namespace pub.Dao
                     Object objDelCheck = this.checkColumnLegal(map, tblColumns);
                     if (objDelCheck.GetType().Name != "Boolean") return (Map)objDelCheck;
                     System.Collections.Generic.IEnumerator<String> enums = map.getKeys();
-                    System.Text.StringBuilder using_delete_conditon_strarr = new System.Text.StringBuilder();
+                    System.Text.StringBuilder sbWhere = new System.Text.StringBuilder();
                     while (enums.MoveNext())
                     {
                         String column = enums.Current;
                         if (!bExistColumn(column, tblColumns)) return setLog.writeMapError("表名:[" + pair.Key + "],字段名:{" + column + "}不存在");
-                        if (using_delete_conditon_strarr.ToString() != "") using_delete_conditon_strarr.Append(" and ");
-                        else using_delete_conditon_strarr.Append(" where ");
-                        using_delete_conditon_strarr.AppendFormat(" {0}=@{0} ", column);
+                        if (sbWhere.ToString() != "") sbWhere.Append(" and ");
+                        else sbWhere.Append(" where ");
+                        sbWhere.AppendFormat(" {0}=@{0} ", column);
                     }
-                    String sbCmd = String.Format(" delete from {0} {1} ", pair.Key , using_delete_conditon_strarr.ToString());
-                    if (dicDel.ContainsKey(sbCmd)) return setLog.writeMapError("删除语句信息重复，请查看");
-                    dicDel.Add(sbCmd, map);
+                    String strCmd = String.Format(" delete from {0} {1} ", pair.Key , sbWhere.ToString());
+                    if (dicDel.ContainsKey(strCmd)) return setLog.writeMapError("删除语句信息重复，请查看");
+                    dicDel.Add(strCmd, map);
                 }
                 int rowsAffected = (int)SqlHelper.deleteControl(dicDel);
                 Map result = new Map();

@@ -147,7 +147,7 @@ namespace pub.Dao
 
         public Map getDataTable(String tblName, List<String> columns,IDictionary<string, Object> dic)
         {
-            return getDataTable((string)null, tblName, columns, dic);
+            return getDataTable(null, tblName, columns, dic);
         }
 
 
@@ -522,7 +522,7 @@ namespace pub.Dao
                 sql.AppendFormat("{0}{1}=@{1}", separator, enums.Current);
                 separator = " and ";
             }
-            return SqlHelper.bExistData((String)null, sql.ToString(), dic);
+            return SqlHelper.bExistData(null, sql.ToString(), dic);
         }
         public static object bExistData(String con, String tblName, IDictionary<String, Object> dic)
         {
@@ -890,7 +890,7 @@ namespace pub.Dao
                     if (dicDel.ContainsKey(strCmd)) return setLog.writeMapError("删除语句信息重复，请查看");
                     dicDel.Add(strCmd, map);
                 }
-                int rowsAffected = (int)SqlHelper.deleteControl(dicDel);
+                int rowsAffected = SqlHelper.deleteControl(dicDel);
                 Map result = new Map();
                 result.put("result","ok");
                 if (rowsAffected>0) result.put("msg", String.Format("操作成功，{0}行受影响", rowsAffected));
@@ -905,7 +905,7 @@ namespace pub.Dao
         }
         public object tbUnusalSave(String strMethod, Map map)
         {
-            return tbUnusalSave((String)null, strMethod, map);
+            return tbUnusalSave(null, strMethod, map);
         }
         public object tbUnusalSave(String con,String strMethod, Map map)
         {
@@ -920,7 +920,7 @@ namespace pub.Dao
                 {
                     DataTable dt = (DataTable)result.get("msg");
                     if (dt == null || dt.Rows.Count == 0) return setLog.writeMapError("找不到对应方法");
-                    int rows = (int)SqlHelper.tbUnusalSave(con,dt.Rows[0]["strMethod"].ToString(), map);
+                    int rows = SqlHelper.tbUnusalSave(con,dt.Rows[0]["strMethod"].ToString(), map);
                     if (map == null) map = new Map();//未传参数时结果另建
                     map.put("result", "ok");
                     if (rows == 0) map.put("msg","无记录影响");

@@ -65,8 +65,7 @@ namespace pub.Dao
         }
         public void ThreadStartPrepare(String type,IDictionary<String,IDictionary<String,Object>> dc)
         {
-            ParameterizedThreadStart parameter = new ParameterizedThreadStart(ThreadStart);
-            Thread thread = new Thread(parameter);
+            Thread thread = new Thread(new ParameterizedThreadStart(ThreadStart));
             thread.Name = type;
             lock (this) if(!dic.ContainsKey(type))dic.Add(type,thread);//dic 与工作线程共用，同一把锁
             thread.Start(dc);
@@ -738,7 +737,7 @@ namespace pub.Dao
                 foreach (System.Data.DataColumn column in dtSaveInfo.Columns)
                 {
                     if (sbColumns.ToString() != "") sbColumns.Append(",");
-                    sbColumns.AppendFormat(column.ColumnName, new object[0]);
+                    sbColumns.AppendFormat(column.ColumnName);
                 }
                 String param = sbColumns.ToString().Replace(",", ",@");
                 param = "@" + param;

@@ -125,10 +125,10 @@ namespace pub.Dao
             if (dtSaveInfo.GetType().Name == "Dictionary`2") return this.tbSave(null, idVouch, tblVouch, dtSaveInfo as IDictionary<string, DataTable>);
 
             DataTable dtTbSave = dtSaveInfo as DataTable;
-            IDictionary<string, DataTable> map = new Dictionary<string, DataTable>();
-            map.Add(string.IsNullOrEmpty(tblVouch) ? dtTbSave.TableName : tblVouch, dtTbSave);
+            IDictionary<string, DataTable> dicSaveInfo = new Dictionary<string, DataTable>();
+            dicSaveInfo.Add(string.IsNullOrEmpty(tblVouch) ? dtTbSave.TableName : tblVouch, dtTbSave);
 
-            return this.tbSave(null, idVouch, tblVouch, map);
+            return this.tbSave(null, idVouch, tblVouch, dicSaveInfo);
 
 
         }

@@ -163,8 +163,7 @@ namespace pub.Dao
         {
             dtSaveInfo.AcceptChanges();
             string tablename = dtSaveInfo.TableName;
-            int ibIsNull = Convert.ToInt32(col["bIsNull"]);
-            bool bIsNull = ibIsNull == 1 ? true : false;
+            bool bIsNull = Convert.ToInt32(col["bIsNull"]) == 1 ? true : false;
             string dataType = col["dataType"].ToString();
 
             for (int i = 0; i < dtSaveInfo.Rows.Count; i++)
@@ -225,7 +224,7 @@ namespace pub.Dao
             IDictionary<string, object> dic = new Dictionary<string, object>();
             string strSql = string.Format("select top 1 1 from {0} where {1}=@p0 ", quoteName(tblName), quoteName(strPrimary));
             dic.Add("p0", objPrimary);
-            return SqlHelper.bExistData(con, strSql.ToString(), dic);
+            return SqlHelper.bExistData(con, strSql, dic);
         }
         /// <summary>
         /// 是否存在该字段的值

@@ -61,19 +61,19 @@ namespace pub.Dao
                 //检查数据是否有效
                 for (int k = 0; k < dtSaveInfo.Columns.Count; k++)
                 {
-                    DataColumn colName = dtSaveInfo.Columns[k];
-                    if (colName.ColumnName == "rowState") continue;
+                    DataColumn column = dtSaveInfo.Columns[k];
+                    if (column.ColumnName == "rowState") continue;
 
                     //获取字段的类型
-                    DataRow[] drCol = dtTbColumnsInfo.Select(string.Format(" colName='{0}'", colName.ColumnName));
+                    DataRow[] drCol = dtTbColumnsInfo.Select(string.Format(" colName='{0}'", column.ColumnName));
                     if (drCol.Length == 0)
                     {
-                        dtSaveInfo.Columns.Remove(colName);
+                        dtSaveInfo.Columns.Remove(column);
                         k--;
                         continue;
                     }
 
-                    object bSuccess = this.beforeSaveCheck(colName, drCol[0], dtSaveInfo);
+                    object bSuccess = this.beforeSaveCheck(column, drCol[0], dtSaveInfo);
                     if (bSuccess.GetType().Name != "Boolean") return (Map)bSuccess;
                 }
                 IDictionary<String, DataTable> dicSql_Datas = prePareSql(strCon, strPrimary, dtSaveInfo, Convert.ToInt32(drPrimaryInfo[0]["isIdentity"]));
@@ -136,13 +136,13 @@ namespace pub.Dao
 
             String tblName = dtSaveInfo.TableName;
             String updCols = "";
-            DataTable newDataTable1 = null;
+            DataTable dtUpdate = null;
 
             String delSql = "";
-            DataTable newDataTable2 = null;
+            DataTable dtDelete = null;
 
             String insertCols = "";
-            DataTable newDataTable3 = null;
+            DataTable dtInsert = null;
 
             for (int i = 0; i < dtSaveInfo.Rows.Count; i++)
             {
@@ -164,43 +164,43 @@ namespace pub.Dao
                             if (delSql == "")
                             {
                                 delSql = String.Format("delete from {0} where {1}=@{1}", tblName, strPrimary);
-                                newDataTable2 = new DataTable(dtSaveInfo.TableName);
-                                newDataTable2.Columns.Add(strPrimary);
-                                dicSql_Datas.Add(delSql, newDataTable2);
+                                dtDelete = new DataTable(dtSaveInfo.TableName);
+                                dtDelete.Columns.Add(strPrimary);
+                                dicSql_Datas.Add(delSql, dtDelete);
                             }
 
-                            DataRow newRow = newDataTable2.NewRow();
-                            newRow[strPrimary] = dr[strPrimary];
-                            newDataTable2.Rows.Add(newRow);
+                            DataRow drDelete = dtDelete.NewRow();
+                            drDelete[strPrimary] = dr[strPrimary];
+                            dtDelete.Rows.Add(drDelete);
                             continue;
                         }
                     }
 
                     if (updCols == "")
                     {
-                        newDataTable1 = new DataTable(tblName);
+                        dtUpdate = new DataTable(tblName);
                         StringBuilder sb = new StringBuilder();
                         for (int k = 0; k < dtSaveInfo.Columns.Count; k++)
                         {
                             DataColumn dc = dtSaveInfo.Columns[k];
                             if (dc.ColumnName == "rowState") continue;
-                            newDataTable1.Columns.Add(dc.ColumnName);
+                            dtUpdate.Columns.Add(dc.ColumnName);
                             if (dc.ColumnName != strPrimary)
                                 sb.AppendFormat(" {0}=@{0},", dc.ColumnName);
                         }
                         updCols = sb.ToString().TrimEnd(',').Replace(String.Format("{0}=@{0},", strPrimary), "");
 
-                        dicSql_Datas.Add(String.Format("update  {0} set {1} where {2}=@{2}", tblName, updCols, strPrimary), newDataTable1);
+                        dicSql_Datas.Add(String.Format("update  {0} set {1} where {2}=@{2}", tblName, updCols, strPrimary), dtUpdate);
                     }
 
-                    DataRow newRow1 = newDataTable1.NewRow();
-                    for (int k = 0; k < newDataTable1.Columns.Count; k++)
+                    DataRow drUpdate = dtUpdate.NewRow();
+                    for (int k = 0; k < dtUpdate.Columns.Count; k++)
                     {
-                        string colName = newDataTable1.Columns[k].ColumnName;
-                        newRow1[colName] = dr[colName];
+                        string colName = dtUpdate.Columns[k].ColumnName;
+                        drUpdate[colName] = dr[colName];
                     }
 
-                    newDataTable1.Rows.Add(newRow1);
+                    dtUpdate.Rows.Add(drUpdate);
                     continue;
                 }
 
@@ -208,32 +208,32 @@ namespace pub.Dao
                 if (dtSaveInfo.Columns.Contains("rowState") && dr["rowState"].ToString() == "D") continue;//要删除的行库中不存在时不插入
                 if (insertCols == "")
                 {
-                    newDataTable3 = new DataTable(tblName);
-                    StringBuilder sb3 = new StringBuilder();
-                    StringBuilder sb1 = new StringBuilder();
+                    dtInsert = new DataTable(tblName);
+                    StringBuilder sbInsert = new StringBuilder();
+                    StringBuilder sbColumns = new StringBuilder();
                     foreach (DataColumn dc in dtSaveInfo.Columns)
                     {
                         if (dc.ColumnName == "rowState" || (isIdentity > 0 && strPrimary == dc.ColumnName)) continue;
-                        sb1.AppendFormat("{0},", dc.ColumnName);
-                        newDataTable3.Columns.Add(dc.ColumnName);
+                        sbColumns.AppendFormat("{0},", dc.ColumnName);
+                        dtInsert.Columns.Add(dc.ColumnName);
                     }
-                    insertCols = sb1.ToString().TrimEnd(',');
+                    insertCols = sbColumns.ToString().TrimEnd(',');
 
-                    string params1 = String.Format("@{0}", insertCols.Replace(",", ",@"));
-                    sb3.AppendFormat("insert into {0} (", dtSaveInfo.TableName);
-                    sb3.Append(insertCols).Append(") values(").Append(params1).Append(")");
+                    string strParams = String.Format("@{0}", insertCols.Replace(",", ",@"));
+                    sbInsert.AppendFormat("insert into {0} (", dtSaveInfo.TableName);
+                    sbInsert.Append(insertCols).Append(") values(").Append(strParams).Append(")");
 
-                    dicSql_Datas.Add(sb3.ToString(), newDataTable3);
+                    dicSql_Datas.Add(sbInsert.ToString(), dtInsert);
                 }
 
-                DataRow newRow2 = newDataTable3.NewRow();
-                for (int k = 0; k < newDataTable3.Columns.Count; k++)
+                DataRow drInsert = dtInsert.NewRow();
+                for (int k = 0; k < dtInsert.Columns.Count; k++)
                 {
-                    string colName = newDataTable3.Columns[k].ColumnName;
-                    newRow2[colName] = dr[colName];
+                    string colName = dtInsert.Columns[k].ColumnName;
+                    drInsert[colName] = dr[colName];
                 }
 
-                newDataTable3.Rows.Add(newRow2);
+                dtInsert.Rows.Add(drInsert);
             }
             return dicSql_Datas;
         }
@@ -250,12 +250,12 @@ namespace pub.Dao
             for (int i = 0; i < dtSaveInfo.Rows.Count; i++)
             {
                 DataRow dr = dtSaveInfo.Rows[i];
-                String tmpValue = Convert.ToString(dr[colName.ColumnName]);
+                String strValue = Convert.ToString(dr[colName.ColumnName]);
 
                 //不允许为空时，值不能为空
                 if (!bIsNull)
                 {
-                    if (Convert.ToInt32(col["isIdentity"]) != 1 && String.IsNullOrEmpty(tmpValue))
+                    if (Convert.ToInt32(col["isIdentity"]) != 1 && String.IsNullOrEmpty(strValue))
                         return setLog.writeMapError(String.Concat("操作失败，" + "原因：数据存在空值" + ";表：[", strTblName, " ]第(", (i + 1), " )行,字段[", colName.ColumnName, "]不能为空"));
                 }
 

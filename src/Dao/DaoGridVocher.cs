@@ -107,7 +107,7 @@ namespace pub.Dao
                 }
 
                 if (dtSaveInfo == null || dtSaveInfo.Rows.Count == 0)
-                    return setLog.writeMapError("" + String.Format("{0}表,数据无效", tblName) + "");
+                    return setLog.writeMapError(String.Format("{0}表,数据无效", tblName));
                 dtSaveInfo.TableName = tblName;
 
                 //获取数据表中所有字段的信息

@@ -46,7 +46,7 @@ namespace pub.Dao
                     tblVouch = tblName;
 
                 if (dtSaveInfo == null || dtSaveInfo.Rows.Count == 0)
-                    return setLog.writeMapError("" + String.Format("{0}表,数据无效", tblName) + "");
+                    return setLog.writeMapError(String.Format("{0}表,数据无效", tblName));
                 dtSaveInfo.TableName = tblName;
 
                 //获取数据表中所有字段的信息

@@ -189,8 +189,8 @@ namespace pub
                 IEnumerator objIE = node.Attributes.GetEnumerator();
                 while (objIE.MoveNext())
                 {
-                    XmlAttribute tmpMap = (XmlAttribute)objIE.Current;
-                    retuMap.put(tmpMap.Name, tmpMap.Value);
+                    XmlAttribute tmpAttr = (XmlAttribute)objIE.Current;
+                    retuMap.put(tmpAttr.Name, tmpAttr.Value);
                 }
             }
             if (!node.HasChildNodes || (node.HasChildNodes && node.ChildNodes[0].Name == "#cdata-section")){
@@ -201,12 +201,12 @@ namespace pub
                 IEnumerator objIE = node.ChildNodes.GetEnumerator();
                 while (objIE.MoveNext())
                 {
-                    XmlNode tmpMap = (XmlNode)objIE.Current;
-                    object tmpOld = retuMap.get(tmpMap.Name);
+                    XmlNode tmpNode = (XmlNode)objIE.Current;
+                    object tmpOld = retuMap.get(tmpNode.Name);
                     //同名子节点收集成 List<Map>
-                    if (tmpOld is Map) retuMap.put(tmpMap.Name, new List<Map> { (Map)tmpOld, XmlNodeToMap(tmpMap) });
-                    else if (tmpOld is List<Map>) ((List<Map>)tmpOld).Add(XmlNodeToMap(tmpMap));
-                    else retuMap.put(tmpMap.Name, XmlNodeToMap(tmpMap));
+                    if (tmpOld is Map) retuMap.put(tmpNode.Name, new List<Map> { (Map)tmpOld, XmlNodeToMap(tmpNode) });
+                    else if (tmpOld is List<Map>) ((List<Map>)tmpOld).Add(XmlNodeToMap(tmpNode));
+                    else retuMap.put(tmpNode.Name, XmlNodeToMap(tmpNode));
                 }
             }
             return retuMap;
@@ -246,10 +246,10 @@ namespace pub
         public static dynamic objectToObject(object obj,Type type) {
             if (type == null)
                 return JsonConvert.DeserializeObject(obj.ToString());
-            String clumes = obj.GetType().Name;
-            if (clumes == "List`1")
+            String strTypeName = obj.GetType().Name;
+            if (strTypeName == "List`1")
             {
-                if (type.Name == clumes)
+                if (type.Name == strTypeName)
                 {
                     return obj;
                 }
@@ -260,13 +260,13 @@ namespace pub
             }
             if (typeof(DataTable) == type) {
                 String objJSon =  obj.ToString();
-                if (clumes == "Map")
+                if (strTypeName == "Map")
                 {
                     List<Map> objLT = new List<Map>();
                     objLT.Add((Map)obj);
                     objJSon = GetJsonString(objLT);
                 }
-                else if (clumes == type.Name)
+                else if (strTypeName == type.Name)
                 {
                     return obj;
                 }
@@ -309,14 +309,14 @@ namespace pub
                 case "List`1":
                     try {
                         List<Map> lt = (List<Map>)obj;
-                        StringBuilder re1 = new StringBuilder();
+                        StringBuilder sb = new StringBuilder();
                         IEnumerator<Map> objIE = lt.GetEnumerator();
                         while (objIE.MoveNext())
                         {
                             String tmpStr = JsonConvert.SerializeObject(RecursionMapToDictionary(objIE.Current));
-                            re1.Append(tmpStr).Append(',');
+                            sb.Append(tmpStr).Append(',');
                         }
-                        re = string.Format("[{0}]", re1.ToString().TrimEnd(new char[] { ',' }));
+                        re = string.Format("[{0}]", sb.ToString().TrimEnd(new char[] { ',' }));
 
                     }
                     catch (Exception) {
@@ -437,8 +437,8 @@ namespace pub
             IEnumerator objIE = typeof(T).GetProperties().GetEnumerator();
             while (objIE.MoveNext())
             {
-                PropertyInfo value = (PropertyInfo)objIE.Current;
-                string PropName = value.Name;//获取属性名字  
+                PropertyInfo property = (PropertyInfo)objIE.Current;
+                string PropName = property.Name;//获取属性名字  
                 while (objmapIE.MoveNext()) {
                     
                     string mapKey = objmapIE.Current;

@@ -65,11 +65,9 @@ namespace pub
             //获取文件的信息
             FileInfo info = new FileInfo(@localFilePath);
             if (!info.Exists) { return setLog.writeMapError("文件不存在或已删除"); }
-            double len = System.Convert.ToInt64(info.Length);
+            double len = info.Length;
             String unit = "字节";
-            String str = len + unit;
             while (len > 1024) {
-                str = len + unit;
                 switch (unit)
                 {
                     case "字节":
@@ -113,8 +111,7 @@ namespace pub
         /// <param name="obj"></param>
         /// <returns></returns>
         public static Map ObjectToSortedMap(object obj) {
-            Map retuMap = (Map)objectToObject(obj, typeof(Map));
-            return retuMap;
+            return (Map)objectToObject(obj, typeof(Map));
         }
         /// <summary>
         /// 转换成动态类型数据
@@ -122,8 +119,7 @@ namespace pub
         /// <param name="obj"></param>
         /// <returns></returns>
         public static dynamic objectToDynamic(object obj) {
-            dynamic retuMap = JsonConvert.DeserializeObject<dynamic>(valueControler.GetJsonString(obj));
-            return retuMap;
+            return JsonConvert.DeserializeObject<dynamic>(valueControler.GetJsonString(obj));
         }
         /// <summary>
         /// 把object参数转换成Map -主要用在参数转换工作上
@@ -171,8 +167,7 @@ namespace pub
                     obj = objectToObject(obj.ToString(), typeof(Map));
                     retuMap = (Map)obj; break;
                 default:
-                    string JsonStr = GetJsonString(obj);
-                    retuMap = ObjectToMap(JsonStr);
+                    retuMap = ObjectToMap(GetJsonString(obj));
                     break;
             }
             return retuMap;
@@ -274,7 +269,6 @@ namespace pub
             }
             if (typeof(List<Map>) == type)
             {
-                List<Map> re = new List<Map>();
                 String tmpStr = "";
                 if (obj.GetType().Name == "DataTable")
                 {
@@ -361,8 +355,7 @@ namespace pub
                         while (objIEList.MoveNext())
                         {
                             Map tmpMap = objIEList.Current;
-                            JToken jV = JToken.FromObject(RecursionMapToDictionary(tmpMap));
-                            valueList.Add(jV);
+                            valueList.Add(JToken.FromObject(RecursionMapToDictionary(tmpMap)));
                         }
                         result.put(tmpKey, valueList);
                         break;         

@@ -272,8 +272,8 @@ namespace pub
             //自定义私钥的公钥放在私钥旁(私钥路径 + .pub),不覆盖默认公钥
             if (strPrivateFilePath != AppDomain.CurrentDomain.BaseDirectory + "NORVIVIAPrivateKey.pem") strPublicFilePath = strPrivateFilePath + ".pub";
             if (!File.Exists(strPrivateFilePath)) CreateKey(strPrivateFilePath, strPublicFilePath);
-            string privateKey = string.Format("{0}Private", strPublicFilePath);
-            RSACryptoServiceProvider rsa = CacheInfo.getCache(privateKey);
+            string strCacheKey = string.Format("{0}Private", strPublicFilePath);
+            RSACryptoServiceProvider rsa = CacheInfo.getCache(strCacheKey);
             if (rsa == null)
             {
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(strPrivateFilePath, Encoding.UTF8))
@@ -292,7 +292,7 @@ namespace pub
                     rsa = new RSACryptoServiceProvider();
                     rsa.FromXmlString(key);
                 }
-                CacheInfo.setCache(privateKey, rsa);
+                CacheInfo.setCache(strCacheKey, rsa);
             }
             byte[] bs = Encoding.UTF8.GetBytes(str);
             byte[] Result = rsa.SignData(bs, halg);
@@ -318,8 +318,8 @@ namespace pub
         /// </summary>
         public static bool VerifyData(string str, string strPublicFilePath, string sign, string halg = "SHA1")
         {
-            string publicKey = string.Format("{0}Public", strPublicFilePath);
-            RSACryptoServiceProvider rsa = CacheInfo.getCache(publicKey);
+            string strCacheKey = string.Format("{0}Public", strPublicFilePath);
+            RSACryptoServiceProvider rsa = CacheInfo.getCache(strCacheKey);
             if (rsa == null)
             {
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(strPublicFilePath, Encoding.UTF8))
@@ -330,7 +330,7 @@ namespace pub
                     rsa = new RSACryptoServiceProvider();
                     rsa.FromXmlString(key);
                 }
-                CacheInfo.setCache(publicKey, rsa);
+                CacheInfo.setCache(strCacheKey, rsa);
             }
 
             byte[] byte_sign = Convert.FromBase64String(sign);

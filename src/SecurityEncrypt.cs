@@ -131,8 +131,7 @@ namespace pub
             }
             ret.Append("____").Append(tmp.TrimEnd(','));
 
-            string last = StringEncode(ret.ToString());
-            return last;
+            return StringEncode(ret.ToString());
         }
 
         /// <summary>
@@ -186,9 +185,7 @@ namespace pub
                 cs.Write(EnBytes, 0, EnBytes.Length);
                 cs.FlushFinalBlock();
 
-                StringBuilder ret = new StringBuilder();
-                string st = System.Text.Encoding.UTF8.GetString(ms.ToArray());
-                return st;
+                return System.Text.Encoding.UTF8.GetString(ms.ToArray());
             }
             catch (Exception)
             {
@@ -260,7 +257,7 @@ namespace pub
         {
             string strApp = AppDomain.CurrentDomain.BaseDirectory;
             string strPrivate = string.Format("{0}{1}", strApp, "NORVIVIAPrivateKey.pem");
-            return SignData(data, strPrivate); ;
+            return SignData(data, strPrivate);
         }
 
         /// <summary>
@@ -296,8 +293,7 @@ namespace pub
             }
             byte[] bs = Encoding.UTF8.GetBytes(str);
             byte[] Result = rsa.SignData(bs, halg);
-            string signStr = Convert.ToBase64String(Result);
-            return signStr;
+            return Convert.ToBase64String(Result);
         }
         #endregion
 
@@ -334,8 +330,7 @@ namespace pub
             }
 
             byte[] byte_sign = Convert.FromBase64String(sign);
-            bool vft = rsa.VerifyData(Encoding.UTF8.GetBytes(str), halg, byte_sign);
-            return vft;
+            return rsa.VerifyData(Encoding.UTF8.GetBytes(str), halg, byte_sign);
 
         }
         #endregion

@@ -15,14 +15,14 @@ namespace pub
         {
             lock (info_lock)
             {
-                string m_ExePath = System.AppDomain.CurrentDomain.BaseDirectory + "log\\";
-                if (!System.IO.Directory.Exists(m_ExePath))
+                string strLogPath = System.AppDomain.CurrentDomain.BaseDirectory + "log\\";
+                if (!System.IO.Directory.Exists(strLogPath))
                 {
-                    System.IO.Directory.CreateDirectory(m_ExePath);
+                    System.IO.Directory.CreateDirectory(strLogPath);
                 }
 
-                m_ExePath = m_ExePath + server + LogFileName;
-                System.IO.File.AppendAllText(m_ExePath, String.Format("{0} :{1}\r\n", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ffff"), info), Encoding.GetEncoding("GBK"));
+                strLogPath = strLogPath + server + LogFileName;
+                System.IO.File.AppendAllText(strLogPath, String.Format("{0} :{1}\r\n", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ffff"), info), Encoding.GetEncoding("GBK"));
             }
         }
 

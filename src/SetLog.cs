@@ -75,8 +75,7 @@ namespace pub
         }
         public static byte[] writeSocketError( string str, string sysError)
         {
-            string srtConont = valueControler.GetJsonString( writeMapError( str, sysError ) );
-            return Encoding.UTF8.GetBytes( srtConont );
+            return Encoding.UTF8.GetBytes( valueControler.GetJsonString( writeMapError( str, sysError ) ) );
         }
 
         public static byte[] writeSocketSuccess( string str )
@@ -86,8 +85,7 @@ namespace pub
 
         public static byte[] writeSocketSuccess( string str, string sysError)
         {
-            string srtConont = valueControler.GetJsonString( writeMapSuccess( str ) );
-            return Encoding.UTF8.GetBytes( srtConont );
+            return Encoding.UTF8.GetBytes( valueControler.GetJsonString( writeMapSuccess( str ) ) );
         }
 
         public static Map writeMapError( string str )

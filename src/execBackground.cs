@@ -56,8 +56,7 @@ namespace pub
             {
                 if (Execute != null)
                 {
-                    object V = Execute(e.Argument);
-                    e.Result = V;
+                    e.Result = Execute(e.Argument);
                 }
             }
             catch (Exception ex) {

@@ -50,8 +50,8 @@ namespace pub
                 {
                     obj = form;
                 }
-                Delegate e1= Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
-                control.GetType().GetEvent(strEvent).AddEventHandler(control, e1);
+                Delegate handler= Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
+                control.GetType().GetEvent(strEvent).AddEventHandler(control, handler);
             }
 
             string strEvent1 = Convert.ToString(cm.get("strEvent1"));
@@ -68,8 +68,8 @@ namespace pub
                 {
                     obj = form;
                 }
-                Delegate e1 = Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
-                control.GetType().GetEvent(strEvent1).AddEventHandler(control, e1);
+                Delegate handler = Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
+                control.GetType().GetEvent(strEvent1).AddEventHandler(control, handler);
             }
             Map m = new Map();
             m.put("control", control);
@@ -87,8 +87,8 @@ namespace pub
                 }
                 string type;
                 type = oParent.GetType().Name;
-              object obj1= pub.getAttribute(oParent, type == "ToolStrip" ? "Items" : "Controls");
-                pub.ExecMethod(obj1, "Add", m);
+              object oChildren= pub.getAttribute(oParent, type == "ToolStrip" ? "Items" : "Controls");
+                pub.ExecMethod(oChildren, "Add", m);
                 if(type == "ToolStrip")
                 {
                     type = "Items";
@@ -102,7 +102,7 @@ namespace pub
                     control2= ctrl[uidButton + strName2];
                     m.Clear();
                     m.put("control", control2);
-                    pub.ExecMethod(obj1, "Add", m);
+                    pub.ExecMethod(oChildren, "Add", m);
                 }
             }
            
@@ -162,8 +162,8 @@ namespace pub
             {
                 obj = findControl(strName, obj);
             }
-            string s= Convert.ToString(tag.get(strName));
-            object value=pub.getAttribute(obj, s);
+            string strProperty= Convert.ToString(tag.get(strName));
+            object value=pub.getAttribute(obj, strProperty);
             return value;
         }
 
@@ -172,9 +172,9 @@ namespace pub
         /// </summary>
         public static void setAttributes(string aName, string strAttribute, object obj)
         {
-            string s = Convert.ToString(((Map)pub.getAttribute(obj, "Tag")).get(aName));
+            string strProperty = Convert.ToString(((Map)pub.getAttribute(obj, "Tag")).get(aName));
             obj = findControl(aName, obj);
-            object value = pub.getAttribute(obj, s);
+            object value = pub.getAttribute(obj, strProperty);
             pub.setAttribute(obj, strAttribute, value);
         }
 

@@ -28,8 +28,7 @@ namespace pub
             Hashtable ctrl = formCtrl.GetValue(form, f => new Hashtable());
             if (!ctrl.ContainsKey(uidButton))
             {
-                Type type1 = assembly.GetType("System.Windows.Forms." + strName);
-                ctrl.Add(uidButton, Activator.CreateInstance(type1));
+                ctrl.Add(uidButton, Activator.CreateInstance(assembly.GetType("System.Windows.Forms." + strName)));
             }
 
             control = ctrl[uidButton];
@@ -96,8 +95,7 @@ namespace pub
                     object control2;
                     if (!ctrl.ContainsKey(uidButton+strName2))
                     {
-                        Type type2 = assembly.GetType("System.Windows.Forms.ToolStripSeparator");
-                        ctrl.Add(uidButton + strName2, Activator.CreateInstance(type2));
+                        ctrl.Add(uidButton + strName2, Activator.CreateInstance(assembly.GetType("System.Windows.Forms.ToolStripSeparator")));
                     }
                     control2= ctrl[uidButton + strName2];
                     m.Clear();
@@ -163,8 +161,7 @@ namespace pub
                 obj = findControl(strName, obj);
             }
             string strProperty= Convert.ToString(tag.get(strName));
-            object value=pub.getAttribute(obj, strProperty);
-            return value;
+            return pub.getAttribute(obj, strProperty);
         }
 
         /// <summary>

@@ -89,18 +89,18 @@ namespace Evritra.TELREVEX.IA.Pub
         {
             string strFileName;
             string[] strTexts;
-            string intHour;
-            string intMinute;
-            string intSecond;
+            string strHour;
+            string strMinute;
+            string strSecond;
 
 
             strFileName = Public.GetFileNameFromPath(strPath);
             strTexts = strFileName.Split('_');
-            intHour = strTexts[strTexts.Length - 1].Substring(0, 2);
-            intMinute = strTexts[strTexts.Length - 1].Substring(2, 2);
-            intSecond = strTexts[strTexts.Length - 1].Substring(4, 2);
+            strHour = strTexts[strTexts.Length - 1].Substring(0, 2);
+            strMinute = strTexts[strTexts.Length - 1].Substring(2, 2);
+            strSecond = strTexts[strTexts.Length - 1].Substring(4, 2);
 
-            return intHour + ':' + intMinute + ':' + intSecond;
+            return strHour + ':' + strMinute + ':' + strSecond;
         }
 
         public static void ShowHelp()
@@ -179,7 +179,7 @@ namespace Evritra.TELREVEX.IA.Pub
             XmlTextReader reader = null;
             int intParentNode_SECTION = 0; //SECTION
             int intParentNode_TABLE = 0; //TABLE
-            string STR_text = "";
+            string strText = "";
             string strNodeName = "";
             string strEndNodeName = "";
             string strTempString = "";
@@ -220,7 +220,7 @@ namespace Evritra.TELREVEX.IA.Pub
                     // Else if node type is text
                     else if (nType == XmlNodeType.Text)
                     {
-                        STR_text = reader.Value;
+                        strText = reader.Value;
                     }
                     // Else if node type is endelement
                     else if (nType == XmlNodeType.EndElement)

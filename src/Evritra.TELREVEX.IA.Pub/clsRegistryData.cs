@@ -27,8 +27,8 @@ namespace Evritra.TELREVEX.IA.Pub
         {
             try
             {
-                RegistryKey rLocalMachine = Registry.CurrentUser;
-                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                RegistryKey rCurrentUser = Registry.CurrentUser;
+                RegistryKey OpenKey = rCurrentUser.OpenSubKey(dir, true);
                 string str = OpenKey.GetValue(name).ToString();
                 return str;
             }
@@ -47,8 +47,8 @@ namespace Evritra.TELREVEX.IA.Pub
 
         public static void WriteRegistryHKCU(string name, string keyValue, string dir)
         {
-            RegistryKey rLocalMachine = Registry.CurrentUser;
-            RegistryKey CreateKey = rLocalMachine.CreateSubKey(dir);
+            RegistryKey rCurrentUser = Registry.CurrentUser;
+            RegistryKey CreateKey = rCurrentUser.CreateSubKey(dir);
             CreateKey.SetValue(name, keyValue);
         }
 
@@ -79,8 +79,8 @@ namespace Evritra.TELREVEX.IA.Pub
         {
             try
             {
-                RegistryKey rLocalMachine = Registry.CurrentUser;
-                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                RegistryKey rCurrentUser = Registry.CurrentUser;
+                RegistryKey OpenKey = rCurrentUser.OpenSubKey(dir, true);
 
                 String[] names = OpenKey.GetValueNames();
                 // Loop through the array and delete the matching name.

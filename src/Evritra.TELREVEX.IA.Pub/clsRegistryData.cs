@@ -14,8 +14,7 @@ namespace Evritra.TELREVEX.IA.Pub
             {
                 RegistryKey rLocalMachine = Registry.LocalMachine;
                 RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, false);
-                string str = OpenKey.GetValue(name).ToString();
-                return str;
+                return OpenKey.GetValue(name).ToString();
             }
             catch
             {
@@ -29,8 +28,7 @@ namespace Evritra.TELREVEX.IA.Pub
             {
                 RegistryKey rCurrentUser = Registry.CurrentUser;
                 RegistryKey OpenKey = rCurrentUser.OpenSubKey(dir, true);
-                string str = OpenKey.GetValue(name).ToString();
-                return str;
+                return OpenKey.GetValue(name).ToString();
             }
             catch
             {

@@ -313,9 +313,7 @@ namespace Evritra.TELREVEX.IA.Pub
             Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(strCulture);
 
             Assembly resourceAssembly = Assembly.LoadFrom("Resource.dll");
-            ResourceManager resources = new ResourceManager("Resource.Strings", resourceAssembly);
-
-            return resources;
+            return new ResourceManager("Resource.Strings", resourceAssembly);
         }
 
     }

@@ -131,8 +131,7 @@ namespace pub
             }
             ret.Append("____").Append(tmp.TrimEnd(','));
 
-            string last = StringEncode(ret.ToString());
-            return last;
+            return StringEncode(ret.ToString());
         }
 
         /// <summary>
@@ -186,9 +185,7 @@ namespace pub
                 cs.Write(EnBytes, 0, EnBytes.Length);
                 cs.FlushFinalBlock();
 
-                StringBuilder ret = new StringBuilder();
-                string st = System.Text.Encoding.UTF8.GetString(ms.ToArray());
-                return st;
+                return System.Text.Encoding.UTF8.GetString(ms.ToArray());
             }
             catch (Exception)
             {
@@ -260,7 +257,7 @@ namespace pub
         {
             string strApp = AppDomain.CurrentDomain.BaseDirectory;
             string strPrivate = string.Format("{0}{1}", strApp, "NORVIVIAPrivateKey.pem");
-            return SignData(data, strPrivate); ;
+            return SignData(data, strPrivate);
         }
 
         /// <summary>
@@ -272,8 +269,8 @@ namespace pub
             //自定义私钥的公钥放在私钥旁(私钥路径 + .pub),不覆盖默认公钥
             if (strPrivateFilePath != AppDomain.CurrentDomain.BaseDirectory + "NORVIVIAPrivateKey.pem") strPublicFilePath = strPrivateFilePath + ".pub";
             if (!File.Exists(strPrivateFilePath)) CreateKey(strPrivateFilePath, strPublicFilePath);
-            string privateKey = string.Format("{0}Private", strPublicFilePath);
-            RSACryptoServiceProvider rsa = CacheInfo.getCache(privateKey);
+            string strCacheKey = string.Format("{0}Private", strPublicFilePath);
+            RSACryptoServiceProvider rsa = CacheInfo.getCache(strCacheKey);
             if (rsa == null)
             {
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(strPrivateFilePath, Encoding.UTF8))
@@ -292,12 +289,11 @@ namespace pub
                     rsa = new RSACryptoServiceProvider();
                     rsa.FromXmlString(key);
                 }
-                CacheInfo.setCache(privateKey, rsa);
+                CacheInfo.setCache(strCacheKey, rsa);
             }
             byte[] bs = Encoding.UTF8.GetBytes(str);
             byte[] Result = rsa.SignData(bs, halg);
-            string signStr = Convert.ToBase64String(Result);
-            return signStr;
+            return Convert.ToBase64String(Result);
         }
         #endregion
 
@@ -318,8 +314,8 @@ namespace pub
         /// </summary>
         public static bool VerifyData(string str, string strPublicFilePath, string sign, string halg = "SHA1")
         {
-            string publicKey = string.Format("{0}Public", strPublicFilePath);
-            RSACryptoServiceProvider rsa = CacheInfo.getCache(publicKey);
+            string strCacheKey = string.Format("{0}Public", strPublicFilePath);
+            RSACryptoServiceProvider rsa = CacheInfo.getCache(strCacheKey);
             if (rsa == null)
             {
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(strPublicFilePath, Encoding.UTF8))
@@ -330,12 +326,11 @@ namespace pub
                     rsa = new RSACryptoServiceProvider();
                     rsa.FromXmlString(key);
                 }
-                CacheInfo.setCache(publicKey, rsa);
+                CacheInfo.setCache(strCacheKey, rsa);
             }
 
             byte[] byte_sign = Convert.FromBase64String(sign);
-            bool vft = rsa.VerifyData(Encoding.UTF8.GetBytes(str), halg, byte_sign);
-            return vft;
+            return rsa.VerifyData(Encoding.UTF8.GetBytes(str), halg, byte_sign);
 
         }
         #endregion

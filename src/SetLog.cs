@@ -15,14 +15,14 @@ namespace pub
         {
             lock (info_lock)
             {
-                string m_ExePath = System.AppDomain.CurrentDomain.BaseDirectory + "log\\";
-                if (!System.IO.Directory.Exists(m_ExePath))
+                string strLogPath = System.AppDomain.CurrentDomain.BaseDirectory + "log\\";
+                if (!System.IO.Directory.Exists(strLogPath))
                 {
-                    System.IO.Directory.CreateDirectory(m_ExePath);
+                    System.IO.Directory.CreateDirectory(strLogPath);
                 }
 
-                m_ExePath = m_ExePath + server + LogFileName;
-                System.IO.File.AppendAllText(m_ExePath, String.Format("{0} :{1}\r\n", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ffff"), info), Encoding.GetEncoding("GBK"));
+                strLogPath = strLogPath + server + LogFileName;
+                System.IO.File.AppendAllText(strLogPath, String.Format("{0} :{1}\r\n", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ffff"), info), Encoding.GetEncoding("GBK"));
             }
         }
 
@@ -75,8 +75,7 @@ namespace pub
         }
         public static byte[] writeSocketError( string str, string sysError)
         {
-            string srtConont = valueControler.GetJsonString( writeMapError( str, sysError ) );
-            return Encoding.UTF8.GetBytes( srtConont );
+            return Encoding.UTF8.GetBytes( valueControler.GetJsonString( writeMapError( str, sysError ) ) );
         }
 
         public static byte[] writeSocketSuccess( string str )
@@ -86,8 +85,7 @@ namespace pub
 
         public static byte[] writeSocketSuccess( string str, string sysError)
         {
-            string srtConont = valueControler.GetJsonString( writeMapSuccess( str ) );
-            return Encoding.UTF8.GetBytes( srtConont );
+            return Encoding.UTF8.GetBytes( valueControler.GetJsonString( writeMapSuccess( str ) ) );
         }
 
         public static Map writeMapError( string str )

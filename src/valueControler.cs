@@ -65,11 +65,9 @@ namespace pub
             //获取文件的信息
             FileInfo info = new FileInfo(@localFilePath);
             if (!info.Exists) { return setLog.writeMapError("文件不存在或已删除"); }
-            double len = System.Convert.ToInt64(info.Length);
+            double len = info.Length;
             String unit = "字节";
-            String str = len + unit;
             while (len > 1024) {
-                str = len + unit;
                 switch (unit)
                 {
                     case "字节":
@@ -113,8 +111,7 @@ namespace pub
         /// <param name="obj"></param>
         /// <returns></returns>
         public static Map ObjectToSortedMap(object obj) {
-            Map retuMap = (Map)objectToObject(obj, typeof(Map));
-            return retuMap;
+            return (Map)objectToObject(obj, typeof(Map));
         }
         /// <summary>
         /// 转换成动态类型数据
@@ -122,8 +119,7 @@ namespace pub
         /// <param name="obj"></param>
         /// <returns></returns>
         public static dynamic objectToDynamic(object obj) {
-            dynamic retuMap = JsonConvert.DeserializeObject<dynamic>(valueControler.GetJsonString(obj));
-            return retuMap;
+            return JsonConvert.DeserializeObject<dynamic>(valueControler.GetJsonString(obj));
         }
         /// <summary>
         /// 把object参数转换成Map -主要用在参数转换工作上
@@ -171,8 +167,7 @@ namespace pub
                     obj = objectToObject(obj.ToString(), typeof(Map));
                     retuMap = (Map)obj; break;
                 default:
-                    string JsonStr = GetJsonString(obj);
-                    retuMap = ObjectToMap(JsonStr);
+                    retuMap = ObjectToMap(GetJsonString(obj));
                     break;
             }
             return retuMap;
@@ -189,8 +184,8 @@ namespace pub
                 IEnumerator objIE = node.Attributes.GetEnumerator();
                 while (objIE.MoveNext())
                 {
-                    XmlAttribute tmpMap = (XmlAttribute)objIE.Current;
-                    retuMap.put(tmpMap.Name, tmpMap.Value);
+                    XmlAttribute tmpAttr = (XmlAttribute)objIE.Current;
+                    retuMap.put(tmpAttr.Name, tmpAttr.Value);
                 }
             }
             if (!node.HasChildNodes || (node.HasChildNodes && node.ChildNodes[0].Name == "#cdata-section")){
@@ -201,12 +196,12 @@ namespace pub
                 IEnumerator objIE = node.ChildNodes.GetEnumerator();
                 while (objIE.MoveNext())
                 {
-                    XmlNode tmpMap = (XmlNode)objIE.Current;
-                    object tmpOld = retuMap.get(tmpMap.Name);
+                    XmlNode tmpNode = (XmlNode)objIE.Current;
+                    object tmpOld = retuMap.get(tmpNode.Name);
                     //同名子节点收集成 List<Map>
-                    if (tmpOld is Map) retuMap.put(tmpMap.Name, new List<Map> { (Map)tmpOld, XmlNodeToMap(tmpMap) });
-                    else if (tmpOld is List<Map>) ((List<Map>)tmpOld).Add(XmlNodeToMap(tmpMap));
-                    else retuMap.put(tmpMap.Name, XmlNodeToMap(tmpMap));
+                    if (tmpOld is Map) retuMap.put(tmpNode.Name, new List<Map> { (Map)tmpOld, XmlNodeToMap(tmpNode) });
+                    else if (tmpOld is List<Map>) ((List<Map>)tmpOld).Add(XmlNodeToMap(tmpNode));
+                    else retuMap.put(tmpNode.Name, XmlNodeToMap(tmpNode));
                 }
             }
             return retuMap;
@@ -246,10 +241,10 @@ namespace pub
         public static dynamic objectToObject(object obj,Type type) {
             if (type == null)
                 return JsonConvert.DeserializeObject(obj.ToString());
-            String clumes = obj.GetType().Name;
-            if (clumes == "List`1")
+            String strTypeName = obj.GetType().Name;
+            if (strTypeName == "List`1")
             {
-                if (type.Name == clumes)
+                if (type.Name == strTypeName)
                 {
                     return obj;
                 }
@@ -260,13 +255,13 @@ namespace pub
             }
             if (typeof(DataTable) == type) {
                 String objJSon =  obj.ToString();
-                if (clumes == "Map")
+                if (strTypeName == "Map")
                 {
                     List<Map> objLT = new List<Map>();
                     objLT.Add((Map)obj);
                     objJSon = GetJsonString(objLT);
                 }
-                else if (clumes == type.Name)
+                else if (strTypeName == type.Name)
                 {
                     return obj;
                 }
@@ -274,7 +269,6 @@ namespace pub
             }
             if (typeof(List<Map>) == type)
             {
-                List<Map> re = new List<Map>();
                 String tmpStr = "";
                 if (obj.GetType().Name == "DataTable")
                 {
@@ -309,14 +303,14 @@ namespace pub
                 case "List`1":
                     try {
                         List<Map> lt = (List<Map>)obj;
-                        StringBuilder re1 = new StringBuilder();
+                        StringBuilder sb = new StringBuilder();
                         IEnumerator<Map> objIE = lt.GetEnumerator();
                         while (objIE.MoveNext())
                         {
                             String tmpStr = JsonConvert.SerializeObject(RecursionMapToDictionary(objIE.Current));
-                            re1.Append(tmpStr).Append(',');
+                            sb.Append(tmpStr).Append(',');
                         }
-                        re = string.Format("[{0}]", re1.ToString().TrimEnd(new char[] { ',' }));
+                        re = string.Format("[{0}]", sb.ToString().TrimEnd(new char[] { ',' }));
 
                     }
                     catch (Exception) {
@@ -361,8 +355,7 @@ namespace pub
                         while (objIEList.MoveNext())
                         {
                             Map tmpMap = objIEList.Current;
-                            JToken jV = JToken.FromObject(RecursionMapToDictionary(tmpMap));
-                            valueList.Add(jV);
+                            valueList.Add(JToken.FromObject(RecursionMapToDictionary(tmpMap)));
                         }
                         result.put(tmpKey, valueList);
                         break;         
@@ -437,8 +430,8 @@ namespace pub
             IEnumerator objIE = typeof(T).GetProperties().GetEnumerator();
             while (objIE.MoveNext())
             {
-                PropertyInfo value = (PropertyInfo)objIE.Current;
-                string PropName = value.Name;//获取属性名字  
+                PropertyInfo property = (PropertyInfo)objIE.Current;
+                string PropName = property.Name;//获取属性名字  
                 while (objmapIE.MoveNext()) {
                     
                     string mapKey = objmapIE.Current;

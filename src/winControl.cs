@@ -28,8 +28,7 @@ namespace pub
             Hashtable ctrl = formCtrl.GetValue(form, f => new Hashtable());
             if (!ctrl.ContainsKey(uidButton))
             {
-                Type type1 = assembly.GetType("System.Windows.Forms." + strName);
-                ctrl.Add(uidButton, Activator.CreateInstance(type1));
+                ctrl.Add(uidButton, Activator.CreateInstance(assembly.GetType("System.Windows.Forms." + strName)));
             }
 
             control = ctrl[uidButton];
@@ -50,8 +49,8 @@ namespace pub
                 {
                     obj = form;
                 }
-                Delegate e1= Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
-                control.GetType().GetEvent(strEvent).AddEventHandler(control, e1);
+                Delegate handler= Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
+                control.GetType().GetEvent(strEvent).AddEventHandler(control, handler);
             }
 
             string strEvent1 = Convert.ToString(cm.get("strEvent1"));
@@ -68,8 +67,8 @@ namespace pub
                 {
                     obj = form;
                 }
-                Delegate e1 = Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
-                control.GetType().GetEvent(strEvent1).AddEventHandler(control, e1);
+                Delegate handler = Delegate.CreateDelegate(typeof(System.EventHandler), obj, obj.GetType().GetMethod(strMethod));
+                control.GetType().GetEvent(strEvent1).AddEventHandler(control, handler);
             }
             Map m = new Map();
             m.put("control", control);
@@ -87,8 +86,8 @@ namespace pub
                 }
                 string type;
                 type = oParent.GetType().Name;
-              object obj1= pub.getAttribute(oParent, type == "ToolStrip" ? "Items" : "Controls");
-                pub.ExecMethod(obj1, "Add", m);
+              object oChildren= pub.getAttribute(oParent, type == "ToolStrip" ? "Items" : "Controls");
+                pub.ExecMethod(oChildren, "Add", m);
                 if(type == "ToolStrip")
                 {
                     type = "Items";
@@ -96,13 +95,12 @@ namespace pub
                     object control2;
                     if (!ctrl.ContainsKey(uidButton+strName2))
                     {
-                        Type type2 = assembly.GetType("System.Windows.Forms.ToolStripSeparator");
-                        ctrl.Add(uidButton + strName2, Activator.CreateInstance(type2));
+                        ctrl.Add(uidButton + strName2, Activator.CreateInstance(assembly.GetType("System.Windows.Forms.ToolStripSeparator")));
                     }
                     control2= ctrl[uidButton + strName2];
                     m.Clear();
                     m.put("control", control2);
-                    pub.ExecMethod(obj1, "Add", m);
+                    pub.ExecMethod(oChildren, "Add", m);
                 }
             }
            
@@ -162,9 +160,8 @@ namespace pub
             {
                 obj = findControl(strName, obj);
             }
-            string s= Convert.ToString(tag.get(strName));
-            object value=pub.getAttribute(obj, s);
-            return value;
+            string strProperty= Convert.ToString(tag.get(strName));
+            return pub.getAttribute(obj, strProperty);
         }
 
         /// <summary>
@@ -172,9 +169,9 @@ namespace pub
         /// </summary>
         public static void setAttributes(string aName, string strAttribute, object obj)
         {
-            string s = Convert.ToString(((Map)pub.getAttribute(obj, "Tag")).get(aName));
+            string strProperty = Convert.ToString(((Map)pub.getAttribute(obj, "Tag")).get(aName));
             obj = findControl(aName, obj);
-            object value = pub.getAttribute(obj, s);
+            object value = pub.getAttribute(obj, strProperty);
             pub.setAttribute(obj, strAttribute, value);
         }
 

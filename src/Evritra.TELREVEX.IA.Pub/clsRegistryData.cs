@@ -14,8 +14,7 @@ namespace Evritra.TELREVEX.IA.Pub
             {
                 RegistryKey rLocalMachine = Registry.LocalMachine;
                 RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, false);
-                string str = OpenKey.GetValue(name).ToString();
-                return str;
+                return OpenKey.GetValue(name).ToString();
             }
             catch
             {
@@ -27,10 +26,9 @@ namespace Evritra.TELREVEX.IA.Pub
         {
             try
             {
-                RegistryKey rLocalMachine = Registry.CurrentUser;
-                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
-                string str = OpenKey.GetValue(name).ToString();
-                return str;
+                RegistryKey rCurrentUser = Registry.CurrentUser;
+                RegistryKey OpenKey = rCurrentUser.OpenSubKey(dir, true);
+                return OpenKey.GetValue(name).ToString();
             }
             catch
             {
@@ -47,8 +45,8 @@ namespace Evritra.TELREVEX.IA.Pub
 
         public static void WriteRegistryHKCU(string name, string keyValue, string dir)
         {
-            RegistryKey rLocalMachine = Registry.CurrentUser;
-            RegistryKey CreateKey = rLocalMachine.CreateSubKey(dir);
+            RegistryKey rCurrentUser = Registry.CurrentUser;
+            RegistryKey CreateKey = rCurrentUser.CreateSubKey(dir);
             CreateKey.SetValue(name, keyValue);
         }
 
@@ -79,8 +77,8 @@ namespace Evritra.TELREVEX.IA.Pub
         {
             try
             {
-                RegistryKey rLocalMachine = Registry.CurrentUser;
-                RegistryKey OpenKey = rLocalMachine.OpenSubKey(dir, true);
+                RegistryKey rCurrentUser = Registry.CurrentUser;
+                RegistryKey OpenKey = rCurrentUser.OpenSubKey(dir, true);
 
                 String[] names = OpenKey.GetValueNames();
                 // Loop through the array and delete the matching name.

@@ -61,7 +61,7 @@ namespace pub
         /// <param name="strHostName">服务器IP地址</param>
         /// <param name="strUserName">登录用户名</param>
         /// <param name="strPassword">登录密码</param>
-        /// <param name="isKeep">长连接至少2分钟</param>
+        /// <param name="bKeepAlive">长连接至少2分钟</param>
         public ftpFileController(string strHostName, string strUserName, string strPassword, bool bKeepAlive)
         {
             this.strHostName = strHostName;

@@ -29,14 +29,14 @@ namespace pub.DranelorSocket
 
         private Thread mainThread = null;
         //池缓存
-        private Thread listenThread = null;
+        private Thread cleanThread = null;
 
         //消息
         private readonly int intType = 0;
 
         //控制缓冲池发送速度
         private AutoResetEvent ato = new AutoResetEvent(false);
-        private bool bListenRun = true;
+        private bool bCleanRun = true;
 
         //A客户端到服务端的链接
         private Socket serverWelcomeSocket = null;
@@ -53,15 +53,15 @@ namespace pub.DranelorSocket
             // 完成Service的初始化socket服务
             try
             {
-                bListenRun = false;
+                bCleanRun = false;
                 SocketCommon.Instance.Stop(serverWelcomeSocket);
-                SocketCommon.Instance.StopThread(listenThread);
+                SocketCommon.Instance.StopThread(cleanThread);
                 ato.WaitOne(1000);
                 //开启一个socket作为监听socket
                 serverWelcomeSocket = SocketCommon.Instance.CreateServiceSocket(ip_, port_);
-                bListenRun = true;
+                bCleanRun = true;
                 //消息监听线程
-                listenThread = null;
+                cleanThread = null;
 
                 mainThread = new Thread(() =>
                 {
@@ -107,9 +107,9 @@ namespace pub.DranelorSocket
                 mainThread.Name = "MessageMain";
                 mainThread.Start();
                 //超时断开清理过期的连接
-                listenThread = new Thread(() =>
+                cleanThread = new Thread(() =>
                 {
-                    while (bListenRun)
+                    while (bCleanRun)
                     {
                         try
                         {
@@ -140,12 +140,12 @@ namespace pub.DranelorSocket
                             if (Monitor.IsEntered(readObj)) Monitor.Exit(readObj);
                         }
                     }
-                    bListenRun = true;
+                    bCleanRun = true;
                     //控制器通知可以开始下一轮检测
                     ato.Set();
                 });
-                listenThread.IsBackground = true;
-                listenThread.Start();
+                cleanThread.IsBackground = true;
+                cleanThread.Start();
             }
             catch (Exception)
             {

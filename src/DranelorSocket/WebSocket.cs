@@ -18,10 +18,10 @@ namespace pub.DranelorSocket
         Encoding encode = Encoding.UTF8;
         private List<Thread> threads = new List<Thread>();
         Thread mainThread = null;
-        Thread listenThread = null;
+        Thread cleanThread = null;
         readonly int intType = 2;
         AutoResetEvent ato = new AutoResetEvent(false);
-        bool bListenRun = true;
+        bool bCleanRun = true;
         TcpListener serverWelcomeSocket = null;
         string ip_ = null;
         int port_ = 0;
@@ -45,13 +45,13 @@ namespace pub.DranelorSocket
             }
             try
             {
-                bListenRun = false;
+                bCleanRun = false;
                 SocketCommon.Instance.Stop(serverWelcomeSocket);
-                SocketCommon.Instance.StopThread(listenThread);
+                SocketCommon.Instance.StopThread(cleanThread);
                 ato.WaitOne(1000);
                 serverWelcomeSocket = SocketCommon.Instance.CreateServiceSocket(ip_, port_, true);
-                bListenRun = true;
-                listenThread = null;
+                bCleanRun = true;
+                cleanThread = null;
                 mainThread = new Thread(() =>
                 {
                     Socket sSocket = null;
@@ -86,9 +86,9 @@ namespace pub.DranelorSocket
                 mainThread.IsBackground = true;
                 mainThread.Name = "MessageMain";
                 mainThread.Start();
-                listenThread = new Thread(() =>
+                cleanThread = new Thread(() =>
                 {
-                    while (bListenRun)
+                    while (bCleanRun)
                     {
                         try
                         {
@@ -123,11 +123,11 @@ namespace pub.DranelorSocket
                             ato.Set();
                         }
                     }
-                    bListenRun = true;
+                    bCleanRun = true;
                     ato.Set();
                 });
-                listenThread.IsBackground = true;
-                listenThread.Start();
+                cleanThread.IsBackground = true;
+                cleanThread.Start();
             }
             catch (Exception ew)
             {

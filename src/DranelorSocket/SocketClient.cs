@@ -441,22 +441,19 @@ namespace pub.DranelorSocket
                     long lMaxSize = Convert.ToInt64(ConfigurationManager.AppSettings["maxSocketSize"]);
                     if (intFileSize > lMaxSize)
                     {
-                        string strNewSize = "字节";
-                        string strSize = lMaxSize.ToString() + strNewSize;
+                        string strUnit = "字节";
                         while (lMaxSize > 1024)
                         {
-                            strSize = lMaxSize.ToString() + strNewSize;
-                            
-                            switch (strNewSize)
+                            switch (strUnit)
                             {
                                 case "字节":
-                                    strNewSize = "KB";
+                                    strUnit = "KB";
                                     break;
                                 case "KB":
-                                    strNewSize = "MB";
+                                    strUnit = "MB";
                                     break;
                                 case "MB":
-                                    strNewSize = "GB";
+                                    strUnit = "GB";
                                     break;
                                 default: break;
                             }
@@ -464,7 +461,7 @@ namespace pub.DranelorSocket
                         }
 
                         lock (message) message.Clear();
-                        return setLog.writeMapError("文件不能超过" + lMaxSize + strNewSize);
+                        return setLog.writeMapError("文件不能超过" + lMaxSize + strUnit);
                     }
 
                     List<byte> tbFile = new List<byte>();

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using setLog=pub.setLog;
 using System.Transactions;
 using System.Text;
 using System.Linq;
